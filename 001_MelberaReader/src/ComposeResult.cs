@@ -1,0 +1,12 @@
+namespace Melbera.Reader;
+
+/// <summary>
+/// Outcome of composing a message; an unset value reads as Closed.
+/// </summary>
+public enum ComposeResult
+{
+    Closed = 0,
+    Cancelled = 1,
+    DraftOpened = 2,
+    ComposerOpened = 3,
+}

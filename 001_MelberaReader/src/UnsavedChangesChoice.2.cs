@@ -1,0 +1,11 @@
+namespace Melbera.Reader;
+
+/// <summary>
+/// Cancel is zero, so a default value means nothing was saved or discarded.
+/// </summary>
+public enum UnsavedChangesChoice
+{
+    Cancel = 0,
+    Save = 1,
+    Discard = 2,
+}
