@@ -9,4 +9,6 @@ public enum ComposeResult
     Cancelled = 1,
     DraftOpened = 2,
     ComposerOpened = 3,
+    NotesComposed = 4,
+    MapiComposed = 5,
 }

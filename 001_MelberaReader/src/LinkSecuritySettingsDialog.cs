@@ -40,7 +40,7 @@ public sealed class LinkSecuritySettingsDialog : Window
             (LinkCheckProvider.Cloudflare, "Cloudflare · filtro malware/phishing"),
             (LinkCheckProvider.Quad9, "Quad9 · filtro domini malevoli"),
             (LinkCheckProvider.Custom, "Servizio aziendale · DNS over HTTPS"),
-            (LinkCheckProvider.Disabled, "Nessun servizio esterno · solo controlli locali")
+            (LinkCheckProvider.LocalOnly, "Nessun servizio esterno · solo controlli locali")
         })
             provider.Items.Add(new ComboBoxItem { Content = item.text, Tag = item.value });
         // A provider value that is not a defined enum member leaves nothing selected, so Save

@@ -125,7 +125,7 @@ public static class OfficeConverter
             try { if (document != null) ((dynamic)document).Close(SaveChanges: 0); } catch { }
             try
             {
-                if (options != null && originalUpdateLinks is bool update) options.UpdateLinksAtOpen = update;
+                if (originalUpdateLinks is bool update) if (options != null) options.UpdateLinksAtOpen = update;
             }
             catch { }
             try { if (application != null) application.Quit(SaveChanges: 0); } catch { }

@@ -15,6 +15,7 @@ using Windows.Foundation;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using WinRT;
+using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
 
 namespace Melbera.Reader;
 

@@ -10,6 +10,7 @@ namespace Melbera.Reader;
 /// </summary>
 public sealed class StampLibrary : StampLibraryStore
 {
+    public StampLibrary(string? storagePath,bool signatures):base(StampDefinitionRendering.Validate,signatures?SignatureArtwork.ImportImage:StampDefinitionRendering.ImportImage,storagePath,signatures){}
     public static StampDefinition[] Read(string source, bool signatures=false)=>ReadFile(source,signatures,StampDefinitionRendering.Validate);
     public static void Export(string destination,IEnumerable<StampDefinition> stamps,bool signatures=false)=>WriteFile(destination,stamps,signatures,StampDefinitionRendering.Validate);
 }

@@ -10,6 +10,7 @@ using UglyToad.PdfPig.AcroForms.Fields;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Graphics.Operations;
+using Page = UglyToad.PdfPig.Content.Page;
 
 namespace Melbera.Reader;
 
@@ -117,8 +118,8 @@ public static partial class WordExport
                 var contents = words.Where(
                     word => word.BoundingBox.Centroid.X >= x[c] &&
                             word.BoundingBox.Centroid.X <= x[c + cs] &&
-                            word.BoundingBox.Centroid.Y >= y[r] &&
-                            word.BoundingBox.Centroid.Y <= y[r + rs]).ToArray();
+                            page.Height - word.BoundingBox.Centroid.Y >= y[r] &&
+                            page.Height - word.BoundingBox.Centroid.Y <= y[r + rs]).ToArray();
                 table.Add(new TableCell(r, c, rs, cs, contents));
             }
             // A single outlined text frame inside a paragraph is prose, not a
@@ -137,8 +138,8 @@ public static partial class WordExport
             words.Where(word => !result.Any(
                 table => word.BoundingBox.Centroid.X >= table.X[0] &&
                          word.BoundingBox.Centroid.X <= table.X[^1] &&
-                         word.BoundingBox.Centroid.Y >= table.Y[0] &&
-                         word.BoundingBox.Centroid.Y <= table.Y[^1])).ToArray(),
+                         page.Height - word.BoundingBox.Centroid.Y >= table.Y[0] &&
+                         page.Height - word.BoundingBox.Centroid.Y <= table.Y[^1])).ToArray(),
             result);
         result.RemoveAll(NarrowSeams);
 
@@ -310,4 +311,24 @@ public static partial class WordExport
             new XAttribute(W + "color", color),
             new XAttribute(W + "space", 0));
     }
+
+    private static IEnumerable<Rule> LineSegments(UglyToad.PdfPig.Graphics.PdfPath path, Page page) => PathRules(path, page.Height);
+
+    /// <summary>
+    /// Grids that overlap are one table drawn twice, or not quite on top of itself; the words
+    /// they share then show once, in the first.
+    /// </summary>
+    private static bool Similar(TableGrid table, TableGrid other) =>
+        table.X[0] < other.X[^1] && table.X[^1] > other.X[0] && table.Y[0] < other.Y[^1] && table.Y[^1] > other.Y[0];
+
+    /// <summary>
+    /// The seams of a white-space table are its inner column lines, midway between the columns'
+    /// words. A word within GridTolerance of one, or across it, leaves no white seam: the rows are
+    /// text whose gaps happen to line up, not columns. Ruled grids have rules for seams.
+    /// </summary>
+    private static bool NarrowSeams(TableGrid table) => table.Rules.Length == 0 && table.Cells.Any(cell => cell.Words.Any(word =>
+        cell.Column > 0 && word.BoundingBox.Left < table.X[cell.Column] + GridTolerance ||
+        cell.Column + cell.Columns < table.X.Length - 1 && word.BoundingBox.Right > table.X[cell.Column + cell.Columns] - GridTolerance));
+
+    private static bool LooksLikeData(Word[] cell) => IsNumericCell(cell);
 }

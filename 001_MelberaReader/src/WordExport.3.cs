@@ -5,6 +5,7 @@ using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Graphics;
 using System.IO.Compression;
+using Page = UglyToad.PdfPig.Content.Page;
 
 namespace Melbera.Reader;
 
@@ -182,47 +183,36 @@ public static partial class WordExport
             if (row >= 0 && col >= 0) data[row][col] = TableText.CellText(cell.Words.Where(w => Matches(area, w, visibleSize, rotation)).Select(w => ToPositioned(w, page, rotation, visibleSize)));
         }
         return new TableText(data, true);
+
+        // The boxes of the row's grid cells, between top and bottom, that hold a word's centre.
+        IEnumerable<PageTextBounds> FindRows(double[] x, double top, double bottom, Word[] words) =>
+            Enumerable.Range(0, x.Length - 1).Where(c => words.Any(w => w.BoundingBox.Centroid.X >= x[c] && w.BoundingBox.Centroid.X <= x[c + 1] &&
+                page.Height - w.BoundingBox.Centroid.Y >= top && page.Height - w.BoundingBox.Centroid.Y <= bottom))
+            .Select(c => Area(x[c], top, x[c + 1] - x[c], bottom - top));
     }
 
-    private static IEnumerable<Rule> PathRules(PdfPath path, double height)
+    private static PageTextBounds Area(double left, double top, double width, double height) => new(left, top, width, height);
+
+    /// <summary>
+    /// Turns top-down page points into the units the selection comes in: 1/96 inch, which is 0.75
+    /// pt, on the page as shown, turned by its rotation.
+    /// </summary>
+    private static PageTextBounds Visible(PageTextBounds points, (double Width, double Height) size, int rotation) =>
+        Area(points.Left / .75, points.Top / .75, points.Width / .75, points.Height / .75).Rotate(size.Width, size.Height, rotation);
+
+    // A word is selected when its centre lies in the area; the page is size.Height × 0.75 points tall.
+    private static bool Matches(PageTextBounds area, Word word, (double Width, double Height) size, int rotation)
     {
-        static IEnumerable<PdfPoint> Points(PdfPath path)
-        {
-            foreach (var subpath in path)
-                foreach (var command in subpath.Commands)
-                {
-                    IEnumerable<PdfPoint> points = command switch
-                    {
-                        PdfSubpath.Move move => [move.Location],
-                        PdfSubpath.Line line => [line.From, line.To],
-                        PdfSubpath.BezierCurve curve => [curve.StartPoint, curve.EndPoint],
-                        _ => []
-                    };
-                    foreach (var point in points)
-                        if (double.IsFinite(point.X) && double.IsFinite(point.Y)) yield return point;
-                }
-        }
-
-        var finitePoints = Points(path).ToArray();
-        if (finitePoints.Length < 2) yield break;
-        var xs = finitePoints.Select(p => p.X).OrderBy(v => v).ToList();
-        var ys = finitePoints.Select(p => p.Y).OrderBy(v => v).ToList();
-        var width = xs[^1] - xs[0]; var bodyHeight = ys[^1] - ys[0];
-        // Paths spanning more than 600 wide or 820 tall never become rules.
-        if (width > 600 || bodyHeight > 820) yield break;
-        var lineWidth = (double)path.LineWidth;
-        // Half the stroke width, clamped to 1..3; a zero or missing width counts as 1. A width of
-        // 4 gives a band of 2, so the stroke may be up to 4 thick.
-        var band = Math.Max(1, Math.Min(3, lineWidth > 0 ? lineWidth / 2 : 1));
-        // A short path counting as both goes to horizontal in the ternary below.
-        var horizontal = bodyHeight <= band * 2 && width >= GridTolerance * 2;
-        var vertical = width <= band * 2 && bodyHeight >= GridTolerance * 2;
-        if (!horizontal && !vertical) yield break;
-        var at = horizontal ? ys[0] + bodyHeight / 2 : xs[0] + width / 2;
-        yield return horizontal
-            ? new Rule(true, at, xs[0], xs[^1], height)
-            : new Rule(false, at, ys[0], ys[^1], height);
+        var centre = Visible(Area(word.BoundingBox.Centroid.X, size.Height * .75 - word.BoundingBox.Centroid.Y, 0, 0), size, rotation);
+        return area.Contains(centre.Left, centre.Top);
     }
+
+    // A grid, in top-down page points, matches when it overlaps the area.
+    private static bool Matches(PageTextBounds area, PageTextBounds grid, (double Width, double Height) size, int rotation) =>
+        area.Intersects(Visible(grid, size, rotation));
+
+    private static PositionedText ToPositioned(Word word, Page page, int rotation, (double Width, double Height) size) =>
+        new(word.Text, Visible(Area(word.BoundingBox.Left, page.Height - word.BoundingBox.Top, word.BoundingBox.Width, word.BoundingBox.Height), size, rotation));
 
     private static bool Connected(Rule a, Rule b)
     {

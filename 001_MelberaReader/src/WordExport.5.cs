@@ -15,6 +15,7 @@ using UglyToad.PdfPig.DocumentLayoutAnalysis.PageSegmenter;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 using UglyToad.PdfPig.Graphics;
 using UglyToad.PdfPig.Graphics.Colors;
+using Page = UglyToad.PdfPig.Content.Page;
 
 namespace Melbera.Reader;
 public static partial class WordExport
@@ -37,6 +38,8 @@ public static partial class WordExport
         catch (NotSupportedException) { return null; }
     }
     static void WriteXmlEntry(string name, XElement root, ref ko package) { using var s = package.zip.CreateEntry(name).Open(); new XDocument(root).Save(s); }
+    // The package WriteXmlEntry writes its part into.
+    private readonly record struct ko(ZipArchive zip);
     private static XElement BuildTable(Page page, TableGrid grid, OcrWordLayout? ocr = null)
     {
         XElement Margin(string side) => new(W + side, new XAttribute(W + "w", 0), new XAttribute(W + "type", "dxa"));

@@ -35,6 +35,9 @@ namespace Melbera.Reader
         /// </summary>
         private sealed record TableGrid(double[] X, double[] Y, Rule[] Rules, TableCell[] Cells)
         {
+            /// <summary>The outer grid lines, top-down in page points.</summary>
+            public PageTextBounds Bounds => new(X[0], Y[0], X[^1] - X[0], Y[^1] - Y[0]);
+
             /// <summary>
             /// Whether a word's centre lies strictly inside the table's outer grid
             /// lines, with the page's height turning PDF coordinates top-down.

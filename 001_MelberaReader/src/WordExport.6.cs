@@ -68,7 +68,7 @@ public static partial class WordExport
             return new PdfPoint(Source.Bounds.TopLeft.X + ux * x / width + vx * y / height, Source.Bounds.TopLeft.Y + uy * x / width + vy * y / height);
         }
 
-        public (double, string, bool, PdfRectangle) Analyze(PdfRectangle rectangle)
+        public (double Density, string Color, bool Bounded, PdfRectangle InkBounds) Analyze(PdfRectangle rectangle)
         {
             byte Median(List<byte> values)
             {

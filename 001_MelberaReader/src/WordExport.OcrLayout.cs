@@ -4,6 +4,8 @@ using System.Xml.Linq;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Geometry;
+using Page = UglyToad.PdfPig.Content.Page;
+using TextRenderingMode = UglyToad.PdfPig.Core.TextRenderingMode;
 
 namespace Melbera.Reader;
 

@@ -13,6 +13,7 @@ using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Graphics;
 using UglyToad.PdfPig.Graphics.Colors;
+using Page = UglyToad.PdfPig.Content.Page;
 
 namespace Melbera.Reader;
 
@@ -25,6 +26,8 @@ public static partial class WordExport
         PdfPath[] paths = page.Paths.Where(path => IsVectorArtwork(page, path, tables)).ToArray();
         // Returns null, not an empty image, when the page has no artwork to draw.
         if (paths.Length == 0) return null;
+        // PDF y runs up from the page bottom; the drawing's y runs down from its top.
+        Point Geometry(PdfPoint point) => new(point.X, page.Height - point.Y);
         DrawingVisual visual = new();
         // 300 dpi over 72 points per inch, capped so the longer side stays within 4096 pixels. A
         // 612 by 792 point page takes 4.17 (4096 / 792 is 5.17), giving 2550 by 3300 pixels.
@@ -78,6 +81,12 @@ public static partial class WordExport
         png.Save(stream);
         return stream.ToArray();
     }
+
+    // Every filled or stroked path is drawn, except the rules and shading a table writes itself.
+    private static bool IsVectorArtwork(Page page, PdfPath path, IReadOnlyList<TableGrid> tables) =>
+        (path.IsFilled || path.IsStroked) && !tables.Any(table => table.Owns(path, page.Height));
+
+    private static Brush? Paint(IColor? color) => ToBrush(color);
 
     private static IEnumerable<string> InstalledFontNames() => Fonts.SystemFontFamilies.Select(font => font.Source);
 }

@@ -50,7 +50,7 @@ public static class PdfGraphicsRuntime
         static readonly Dictionary<string, string> Substitutes = new(StringComparer.OrdinalIgnoreCase)
         {
             ["Arial"] = "Liberation Sans", ["Helvetica"] = "Liberation Sans", ["Times New Roman"] = "Liberation Serif",
-            ["Times"] = "Liberation Serif", ["Courier New"] = "Liberation Mono", ["Courier"] = "Liberation Mono",
+            ["Times"] = "Liberation Serif", ["Courier New"] = "Liberation Mono", ["Courier"] = "Liberation Mono", ["Consolas"] = "Liberation Mono",
             ["Calibri"] = "Carlito", ["Cambria"] = "Caladea",
         };
         readonly Dictionary<string, List<(string Path, bool Bold, bool Italic)>> families = new(StringComparer.OrdinalIgnoreCase);

@@ -54,7 +54,8 @@ public static class WordImport
             if (zip.Entries.Count > 5000 || zip.Entries.Sum(e => e.Length) > 150_000_000) throw new InvalidDataException("Il documento Word supera i limiti di lettura (150 MB decompressi / 5000 elementi).");
             return new Layout(zip).Render();
         }
-        catch (InvalidDataException) { throw; }
+        // Only the messages thrown here pass unchanged; a file that is no ZIP archive gets the one below.
+        catch (InvalidDataException exception) when (exception.Source == typeof(WordImport).Assembly.GetName().Name) { throw; }
         catch (Exception exception) when (exception is not OutOfMemoryException) { throw new InvalidDataException("Impossibile leggere il documento Word. Verifica che sia valido e non protetto da password. " + exception.Message, exception); }
     }
 
