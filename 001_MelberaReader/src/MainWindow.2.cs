@@ -328,9 +328,6 @@ public partial class MainWindow
         {
             while (scrollPending && !scrollSuspended && !busy && !zoomingWithWheel && scrollLayout is not null)
             {
-                // Clear the flag before the awaits, so a request that arrives meanwhile triggers
-                // another iteration.
-                scrollPending = false;
                 RefreshPreviewScenes();
                 // Drain background neighbourhoods before foreground rendering.
                 // Every scroll ticket calls this method, so a thumb drag or wheel
@@ -348,8 +345,8 @@ public partial class MainWindow
             scrolling = false;
             // A wheel or viewport change may have arrived while this cancellable
             // pass was waiting for existing work. The operation itself cannot
-            // schedule its follow-up scroll, so always finish with one queued pass.
-            if (!scrollSuspended && !busy && !zoomingWithWheel && !navigationDisposed && scrollLayout is not null)
+            // schedule its follow-up scroll, so a pass still pending is queued here.
+            if (scrollPending && !scrollSuspended && !busy && !zoomingWithWheel && !navigationDisposed && scrollLayout is not null)
                 RequestVisiblePages();
         }
     }

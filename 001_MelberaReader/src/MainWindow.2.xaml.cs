@@ -22,8 +22,6 @@ namespace Melbera.Reader;
 
 public partial class MainWindow
 {
-    sealed record DetailRequest(int Page, int Epoch, int Revision, double Zoom, Rect Bounds, double Density);
-
     async Task OpenOcrDialogAsync()
     {
         if (ocrDialogOpen || busy || workspace.PageCount == 0 ||
@@ -159,7 +157,7 @@ public partial class MainWindow
                     ResetPageStrip();
                     ResetThumbnails();
                     selectMode = true;
-                    RememberTool(DocumentTool.Select);
+                    RememberTool(DocumentTool.SelectText);
                     await RenderAsync();
                     DocumentScroll.ScrollToHorizontalOffset(horizontal);
                     DocumentScroll.ScrollToVerticalOffset(vertical);
@@ -255,7 +253,7 @@ public partial class MainWindow
         }
         var visible = VisibleDetailBounds();
         if (visible.IsEmpty) return;
-        if (Same(displayedDetail, visible, density) || detailRunning && Same(detailRequest, visible, density))
+        if (Reusable(displayedDetail, density, visible) || detailRunning && Reusable(detailRequest, density, visible))
             return;
 
         // The margin is 96 screen pixels converted to page units (48 at zoom 2). Small scrolls
@@ -541,8 +539,6 @@ public partial class MainWindow
     }
 
     #endregion
-
-    sealed record PrefetchRequest(int Epoch, double Zoom, int Direction, int MinimumPage, int MaximumPage);
 
     void CancelPagePrefetch()
     {

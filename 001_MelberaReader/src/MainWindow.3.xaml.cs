@@ -109,6 +109,13 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// True while the request still belongs to the current view: not cancelled, and no zoom,
+    /// document or structure change has bumped viewEpoch since it was made.
+    /// </summary>
+    private bool DocumentGenerationChanged(PrefetchRequest request, CancellationToken token) =>
+        !token.IsCancellationRequested && !navigationDisposed && request.Epoch == viewEpoch;
+
     private static BitmapSource SmallPageFrame(BitmapSource source)
     {
         if (Math.Max(source.PixelWidth, source.PixelHeight) <= 960)
@@ -317,17 +324,10 @@ public partial class MainWindow
         }
         if (MessageBox.Show(this, $"Eliminare {removed.Length} pagine dal documento? Puoi annullare l’operazione prima di chiudere.", "Elimina pagine", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
-        await RunAsync(async () =>
-        {
-            await SuspendScrollAsync();
-            await workspace.DeletePagesAsync(removed);
-            // After deletion, the first removed index points at the page that followed it. It is
-            // clamped when the deleted pages were at the end.
-            await RefreshStructureAsync(removed[0]);
-        });
+        await RunAsync(() => ProcessAllSilentlyAsync(removed));
     }
 
-    private bool HandMode => lastTool == DocumentTool.PanView;
+    private bool HandMode => lastTool == DocumentTool.Pan;
 
     private void HandMode_Click(object sender, RoutedEventArgs e)
     {
@@ -337,7 +337,7 @@ public partial class MainWindow
         {
             CancelDrag(); StopEraser(); StopTable(); textMode = selectMode = false;
             pendingStamp = null; pendingCodedText = null; selectedId = null;
-            RememberTool(DocumentTool.PanView); ClearTextSelection(); DrawAdditions(); UpdateControls();
+            RememberTool(DocumentTool.Pan); ClearTextSelection(); DrawAdditions(); UpdateControls();
             StatusLabel.Text = "Mano attiva · Trascina il documento per spostarlo · H o Esc per tornare alla lettura";
         }
     }
@@ -525,6 +525,17 @@ public partial class MainWindow
                 recentFiles.Add(full);
         }
         RefreshRecentFiles();
+    }
+
+    /// <summary>
+    /// The full path of a stored or opened file (portable paths are relative to the program
+    /// folder), or null for an empty or invalid one.
+    /// </summary>
+    private static string? RecentPath(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return null;
+        try { return Path.GetFullPath(ApplicationStorage.Current.RestorePath(path)); }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { return null; }
     }
 
     private void RememberRecentFile(string path)

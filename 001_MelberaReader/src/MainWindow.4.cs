@@ -391,7 +391,7 @@ public partial class MainWindow : Window
         if (restriction is not null) { MessageBox.Show(this, restriction, "Pagina in sola lettura"); return; }
         StopEraser(); StopTable();
         pendingStamp = signature; pendingCodedText = null; selectedId = null; textMode = selectMode = false;
-        ClearTextSelection(); RememberTool(DocumentTool.Stamps); DrawAdditions(); UpdateControls();
+        ClearTextSelection(); RememberTool(DocumentTool.Signature); DrawAdditions(); UpdateControls();
         StatusLabel.Text = $"Firma «{signature.Name}» · Fai clic sulla pagina per inserirla · Esc per annullare";
     }
 
@@ -401,8 +401,7 @@ public partial class MainWindow : Window
     {
         // The copy keeps the library entry untouched. Width is in points, 72 per inch, so 144 pt
         // becomes 50.8 mm.
-        var template = item.Stamp with { };
-        template.WidthMm = item.StampWidth * 25.4 / 72;
+        var template = item.Stamp with { WidthMm = item.StampWidth * 25.4 / 72 };
         var dialog = new SignatureDialog(template) { Owner = this, Title = "Modifica questa firma nel documento" };
         if (dialog.ShowDialog() != true || dialog.Result is not { } updated) return;
         try

@@ -57,6 +57,52 @@ public partial class MainWindow : Window
     private FinalizationQuality finalizationQuality = FinalizationQuality.High;
     private Func<EmailAttachment, MailClientRegistration, Task<ComposeResult>> composeEmail =
         (attachment, client) => EmailBridge.ComposeAsync(attachment, IntPtr.Zero, client);
+    private readonly Func<LinkAddress, CancellationToken, Task<LinkCheck>>? linkChecker;
+    private readonly Action<Uri>? linkOpener;
+    private readonly string? statePath;
+    private readonly CodedTextLibrary codedTextLibrary;
+    private bool busy, syncing, syncingToolChoice, syncingToolView, showAllTools, revealActiveTool, updatingViewport;
+    private bool textMode, selectMode, selecting, dragged, tablePreviewOpen, externalLinkDialogOpen, composingEmail;
+    private bool scrolling, scrollPending, scrollSuspended, zoomingWithWheel, detailRunning, pagePrefetchRunning;
+    private bool thumbnailDragging, thumbnailPending, thumbnailRunning, thumbnailSuspended, thumbnailSyncing;
+    private bool ocrDialogOpen, ocrHintDismissed, checkingUpdates, closingRequested, allowClose;
+    private int pageIndex, linkEpoch, pageContentEpoch, thumbnailVersion, wheelEpoch;
+    private string? restriction, pendingUpdate, signingClientPath;
+    private Guid? selectedId;
+    private TextAddition? inlineDraft, dragItem, rotationPreview;
+    private Rect? tableArea;
+    private int? thumbnailDragCandidate;
+    private Point dragStart, dragPosition, panOffset, thumbnailDragStart, thumbnailDragPoint;
+    private Point? panStart, wheelPoint;
+    private double? wheelTarget;
+    private MouseButton panButton;
+    private PdfScrollLayout? scrollLayout;
+    private DetailRequest? detailRequest, displayedDetail;
+    private PrefetchRequest? pendingPagePrefetch;
+    private PageDrag? currentPageDrag;
+    private FullScreenSnapshot? fullScreen;
+    private Expander? displayedToolSection, displayedAppearanceSection, toolPanelOverride;
+    private CancellationTokenSource? ocrCancellation, pagePrefetchCancellation;
+    private OcrProgress? ocrProgress;
+    private DocumentTool lastTool;
+    private DocumentSource? documentSource;
+    private WindowsReaderRelease? availableUpdate;
+    private Border? rotationBox;
+    private System.Windows.Shapes.Line? rotationStem;
+    private DispatcherTimer? thumbnailDragTimer;
+    private ThumbnailDropAdorner? thumbnailDropAdorner;
+    private ScrollViewer? thumbnailScroll;
+    private const double MinimumZoom = .25, MaximumZoom = 4, MinimumToolsWidth = 260, RotationHandleRadius = 11;
+    /// <summary>
+    /// Pixel caps for the full-page rasters (at most 8) and for the low-resolution fallback frames
+    /// (at most 24, each under 960 px on its longer side).
+    /// </summary>
+    private const long FullPagePixelBudget = 48_000_000, FallbackPixelBudget = 12_000_000;
+    /// <summary>
+    /// Entries in the recent-files menu; thumbnails also keep at most this many images.
+    /// </summary>
+    private const int RecentFileLimit = 10;
+    private const string PageDragFormat = "Melbera.Reader.PageDrag";
 
     public MainWindow(string? statePath = null, string? codedTextPath = null,
         Func<LinkAddress, CancellationToken, Task<LinkCheck>>? linkChecker = null, Action<Uri>? linkOpener = null)
@@ -185,13 +231,13 @@ public partial class MainWindow : Window
         if (workspace.PageCount == 0) return;
         // The restriction is per page, so it is worked out again for the current page.
         restriction = workspace.EditingRestriction(pageIndex);
-        if (lastTool == DocumentTool.Table)
+        if (lastTool == DocumentTool.CopyTable)
         {
             // Table and select modes need only copy permission. The editing tools below also need
             // the page to have no restriction.
             tableMode = workspace.AllowsContentCopy;
         }
-        else if (lastTool == DocumentTool.Select)
+        else if (lastTool == DocumentTool.SelectText)
         {
             if (workspace.AllowsContentCopy)
             {
@@ -376,7 +422,7 @@ public partial class MainWindow : Window
         var created = false;
         // RunAsync catches failures, so created stays false if the copy fails and nothing is
         // opened.
-        await RunAsync(async () => created = await workspace.CreateWorkingCopyAsync(dialog.FileName));
+        await RunAsync(async () => created = await MakeWorkingCopyAsync(dialog));
         if (!created) return;
         await OpenPathAsync(dialog.FileName);
         // OpenPathAsync can stop early: busy, changes not confirmed, or a failed load. The message
@@ -512,7 +558,7 @@ public partial class MainWindow : Window
             EnsurePageStrip();
             Welcome.Visibility = Visibility.Collapsed;
             DocumentScroll.Visibility = Visibility.Visible;
-            await RenderActivePageAsync(force: true);
+            await RenderActivePageAsync(waitForRender: true);
             RefreshPreviewScenes();
         }
         finally { scrollSuspended = false; }

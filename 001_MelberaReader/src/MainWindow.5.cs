@@ -40,8 +40,6 @@ public partial class MainWindow : Window
             FocusSearch();
     }
 
-    async void RotateLeft_Click(object sender, RoutedEventArgs e) => await RotateAsync(-90, false);
-    async void RotateRight_Click(object sender, RoutedEventArgs e) => await RotateAsync(90, false);
     async void MassRotateLeft_Click(object sender, RoutedEventArgs e) => await RotateAsync(-90, true);
     async void MassRotateRight_Click(object sender, RoutedEventArgs e) => await RotateAsync(90, true);
 
@@ -183,16 +181,7 @@ public partial class MainWindow : Window
             if (ReferenceEquals(inlineEditor, editor))
                 UpdateControls();
         };
-        editor.PreviewKeyDown += (_, e) =>
-        {
-            // Only Ctrl+Enter commits. A plain Enter still reaches the text box.
-            if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
-            {
-                e.Handled = true;
-                if (CommitInlineText())
-                    TextCanvas.Focus();
-            }
-        };
+        editor.PreviewKeyDown += InlineEditor_PreviewKeyDown;
         editor.LostKeyboardFocus += (_, _) =>
         {
             // Deferred to Background priority so Keyboard.FocusedElement already names the element
@@ -218,5 +207,17 @@ public partial class MainWindow : Window
                 }
             }), DispatcherPriority.Background);
         };
+    }
+
+    void InlineEditor_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        // Only Ctrl+Enter commits. A plain Enter still reaches the text box; Esc is handled by
+        // Window_KeyDown.
+        if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
+        {
+            e.Handled = true;
+            if (CommitInlineText())
+                TextCanvas.Focus();
+        }
     }
 }

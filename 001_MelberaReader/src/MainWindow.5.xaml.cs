@@ -224,7 +224,7 @@ public partial class MainWindow : Window
             string.Equals(c.Tag?.ToString(), style.Color, StringComparison.OrdinalIgnoreCase));
         syncing = false;
     }
-    private (string font, double size, string color) ReadStyle()
+    private (string Font, double Size, string Color) ReadStyle()
     {
         if (FontInput.SelectedItem is not string font) throw new InvalidOperationException("Seleziona un font installato.");
         // The size is parsed in the current culture and must be finite, from 6 to 144 points.

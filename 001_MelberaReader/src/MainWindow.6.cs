@@ -17,7 +17,7 @@ namespace Melbera.Reader;
 
 public partial class MainWindow
 {
-    async Task ScrollPositionChangedAsync()
+    async Task PrioritizeVisiblePreviewsAsync()
     {
         scrolling=true;
         // Yielding at background priority lets queued input and rendering run first, so a burst of
@@ -91,4 +91,15 @@ public partial class MainWindow
     {
         public int Left,Top,Right,Bottom;
     }
+
+    [DllImport("user32.dll")]
+    private static extern nint MonitorFromWindow(nint window,uint flags);
+
+    [DllImport("user32.dll",SetLastError=true)]
+    [return:MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetMonitorInfo(nint monitor,ref ChromeMonitorInfo info);
+
+    [DllImport("user32.dll",SetLastError=true)]
+    [return:MarshalAs(UnmanagedType.Bool)]
+    private static extern bool SetWindowPos(nint window,nint insertAfter,int x,int y,int width,int height,uint flags);
 }

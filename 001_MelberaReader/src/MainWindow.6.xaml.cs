@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     private int viewEpoch;
     private bool navigationDisposed;
     private double textInsertionAngle;
-    private (TextAddition Item, Size BoxSize, Size GlyphSize, RotationGesture Gesture)? rotationDrag;
+    private (TextAddition Item, Size Raw, Size Bounds, RotationGesture Gesture)? rotationDrag;
     private Border? rotationHandle;
     private Size rotationHandleRaw;
     private StampDefinition? pendingStamp;
@@ -109,22 +109,16 @@ public partial class MainWindow : Window
         ApplyStyle();
         await RunAsync(async () =>
         {
-            await SuspendScrollAsync();
-            var restricted = await workspace.SaveFinalizedAsync(destination);
+            await FinalizeDocumentAsync(destination);
+            var restricted = !workspace.AllowsContentCopy;
             selectedId = null;
             ClearPageDetails();
             ClearTextSelection();
             DrawAdditions();
             UpdateControls();
-            LoadExternalAction(workspace.DocumentJavaScriptAction);
             StatusLabel.Text = restricted
                 ? "Documento finalizzato e salvato · copia e modifica disabilitate"
                 : "Documento finalizzato e salvato · nessun testo modificabile";
-            // History is refreshed only when the saved result still permits editing.
-            if (!restricted)
-            {
-                await RefreshHistoryAsync();
-            }
         });
     }
 
@@ -237,7 +231,7 @@ public partial class MainWindow : Window
         pendingStamp = null;
         ClearTextSelection();
         SyncTextAngle(textInsertionAngle);
-        RememberTool(textMode ? DocumentTool.Text : DocumentTool.Read);
+        RememberTool(textMode ? DocumentTool.Text : DocumentTool.Reading);
         DrawAdditions();
         UpdateControls();
         StatusLabel.Text = textMode ? "Fai clic su un punto vuoto per inserire testo · Esc per uscire" : "Modalità lettura";
@@ -265,7 +259,7 @@ public partial class MainWindow : Window
         pendingCodedText = null;
         selectedId = null;
         ClearTextSelection();
-        RememberTool(selectMode ? DocumentTool.Select : DocumentTool.Read);
+        RememberTool(selectMode ? DocumentTool.SelectText : DocumentTool.Reading);
         if (selectMode)
         {
             await RunAsync(LoadWordsAsync);
@@ -819,10 +813,11 @@ public partial class MainWindow : Window
         {
             await SuspendScrollAsync();
             using var raster = await PdfRasterDocument.OpenAsync(workspace.BuildOutput());
-            // The wait cursor is cleared before the native print dialog opens.
+            // The wait cursor is cleared before the print preview opens.
             Mouse.OverrideCursor = null;
-            using var print = NativePrintSession.Start(this, raster, Path.GetFileName(CurrentDocumentPath), pageIndex);
-            var printed = await print.Completion;
+            var print = new PrintPreviewWindow(raster, Path.GetFileName(CurrentDocumentPath), pageIndex) { Owner = this };
+            print.ShowDialog();
+            var printed = print.Printed;
             StatusLabel.Text = printed ? "Documento inviato alla stampante" : "Stampa annullata";
         });
     }

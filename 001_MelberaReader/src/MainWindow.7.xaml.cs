@@ -188,7 +188,7 @@ public partial class MainWindow : Window
         // it then clears every tool and selection.
         if (e.Key == Key.Escape)
         {
-            RememberTool(DocumentTool.None);
+            RememberTool(DocumentTool.Reading);
             CancelDrag();
             StopEraser();
             StopTable();

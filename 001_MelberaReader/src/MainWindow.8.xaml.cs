@@ -53,6 +53,16 @@ public partial class MainWindow : Window
         double MinHeight,
         WindowChrome? Chrome);
 
+    /// <summary>
+    /// WPF has no grab cursors: the pointing hand marks hand mode and the move arrows a pan in
+    /// progress.
+    /// </summary>
+    private static class HandCursors
+    {
+        public static readonly System.Windows.Input.Cursor Open = System.Windows.Input.Cursors.Hand,
+            Closed = System.Windows.Input.Cursors.ScrollAll;
+    }
+
     private sealed record PagePreview(
         Grid Surface,
         System.Windows.Controls.Image Image,

@@ -156,7 +156,7 @@ public partial class MainWindow {
         var enabled = !tableMode;
         CancelDrag(); StopEraser(); StopTable(); tableMode = enabled;
         textMode = selectMode = false; pendingStamp = null; pendingCodedText = null; selectedId = null; ClearTextSelection();
-        RememberTool(enabled ? DocumentTool.Table : DocumentTool.Reading); DrawAdditions(); UpdateControls();
+        RememberTool(enabled ? DocumentTool.CopyTable : DocumentTool.Reading); DrawAdditions(); UpdateControls();
         if (enabled) TextCanvas.Focus();
         StatusLabel.Text = enabled ? "Copia tabella · Trascina attorno alla tabella e rilascia il mouse per aprire l’anteprima" : "Modalità lettura";
     }
@@ -217,7 +217,7 @@ public partial class MainWindow {
         tablePreviewOpen = true;
         try {
             TableText? result = null;
-            await RunCoreAsync(async () => {
+            await RunAsync(async () => {
                 StatusLabel.Text = "Riconoscimento della tabella…";
                 result = await workspace.ReadTableAsync(pageIndex, area);
             });

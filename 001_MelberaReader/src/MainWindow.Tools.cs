@@ -12,14 +12,14 @@ public partial class MainWindow {
     /// shown.
     /// </summary>
     private Expander? ToolSection(DocumentTool tool) => tool switch {
-        DocumentTool.Hand => HandExpander,
+        DocumentTool.Pan => HandExpander,
         DocumentTool.Text => TextExpander,
         DocumentTool.Eraser => EraserExpander,
         DocumentTool.CodedText => CodedTextsExpander,
         DocumentTool.Stamp => StampsExpander,
         DocumentTool.Signature => SignaturesExpander,
-        DocumentTool.Select => SelectExpander,
-        DocumentTool.Table => TableExpander,
+        DocumentTool.SelectText => SelectExpander,
+        DocumentTool.CopyTable => TableExpander,
         _ => null
     };
 

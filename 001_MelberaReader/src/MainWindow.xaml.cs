@@ -74,21 +74,21 @@ public partial class MainWindow : Window
         DocumentToolsMenu.Items.Add(ContextItem("reading", "Lettura", ReadingMode_Click, !busy, ReadingLinks, "Icon.Document"));
         DocumentToolsMenu.Items.Add(ContextItem("hand", "Mano · Sposta documento", HandMode_Click, editable, HandMode, "Icon.Hand"));
         DocumentToolsMenu.Items.Add(ContextItem("select", "Seleziona testo PDF", SelectMode_Click, editable && workspace.AllowsContentCopy, selectMode, "Icon.Select"));
-        DocumentToolsMenu.Items.Add(ContextItem("table", "Copia tabella…", (_, _) => _ = CopyTableAreaAsync(), editable && workspace.AllowsContentCopy, tableMode, "Icon.Table"));
+        DocumentToolsMenu.Items.Add(ContextItem("table", "Copia tabella…", TableModeMenu_Click, editable && workspace.AllowsContentCopy, tableMode, "Icon.Table"));
         DocumentToolsMenu.Items.Add(ContextItem("ocr", "Riconosci testo (OCR)…", OcrTool_Click, editable && workspace.AllowsContentCopy && restriction is null, false, "Icon.Select"));
-        var text = ContextItem("text", "Testo", isIcon: "Icon.Text"); text.Items.Add(ContextItem("insert-text", "Inserisci testo", TextMode_Click, content, textMode && pendingCodedText is null)); text.Items.Add(ContextItem("text-options", "Font, dimensione e colore…", (_, _) => _ = ConfigureTextTool(), !busy)); DocumentToolsMenu.Items.Add(text);
+        var text = ContextItem("text", "Testo", isIcon: "Icon.Text"); text.Items.Add(ContextItem("insert-text", "Inserisci testo", TextMode_Click, content, textMode && pendingCodedText is null)); text.Items.Add(ContextItem("text-options", "Font, dimensione e colore…", TextToolsMenu_Click, !busy)); DocumentToolsMenu.Items.Add(text);
         var codes = ContextItem("coded", "Testi codificati", isIcon: "Icon.Codes"); foreach (var item in codedTextLibrary.Items) { var value = item; codes.Items.Add(ContextItem("coded-" + value.Id, value.Code, (_, _) => PrepareCodedText(value.Text), content, pendingCodedText == value.Text)); }
         if (codedTextLibrary.Items.Count == 0) codes.Items.Add(ContextItem("no-texts", "Nessun testo memorizzato", isEnabled: false));
-        codes.Items.Add(new Separator()); codes.Items.Add(ContextItem("coded-options", "Gestisci testi codificati…", (_, _) => _ = ConfigureCodedTexts(), true)); DocumentToolsMenu.Items.Add(codes);
-        DocumentToolsMenu.Items.Add(AnnotationToolsItem(false));
-        DocumentToolsMenu.Items.Add(AnnotationToolsItem(true));
+        codes.Items.Add(new Separator()); codes.Items.Add(ContextItem("coded-options", "Gestisci testi codificati…", CodedTextsMenu_Click, true)); DocumentToolsMenu.Items.Add(codes);
+        DocumentToolsMenu.Items.Add(LibraryContextMenu(false, content));
+        DocumentToolsMenu.Items.Add(LibraryContextMenu(true, content));
         var eraser = ContextItem("eraser", "Gomma", isIcon: "Icon.Eraser"); eraser.Items.Add(ContextItem("eraser-mode", "Seleziona area da cancellare", EraserMode_Click, content, eraserMode)); eraser.Items.Add(ContextItem("eraser-apply", "Cancella area selezionata", ApplyEraser_Click, ApplyEraserButton.IsEnabled)); eraser.Items.Add(ContextItem("eraser-clear", "Annulla selezione area", ClearEraser_Click, ClearEraserButton.IsEnabled)); DocumentToolsMenu.Items.Add(eraser);
         var rotation = ContextItem("rotation", "Rotazione", isIcon: "Icon.Rotate"); rotation.Items.Add(ContextItem("rotate-left", "Pagina · 90° a sinistra", (_, _) => _ = RotateAsync(-90, false), content)); rotation.Items.Add(ContextItem("rotate-right", "Pagina · 90° a destra", (_, _) => _ = RotateAsync(90, false), content)); rotation.Items.Add(ContextItem("rotate-all-left", "Tutte le pagine · 90° a sinistra", (_, _) => _ = RotateAsync(-90, true), content)); rotation.Items.Add(ContextItem("rotate-all-right", "Tutte le pagine · 90° a destra", (_, _) => _ = RotateAsync(90, true), content)); DocumentToolsMenu.Items.Add(rotation);
-        var pages = ContextItem("pages", "Pagine", isIcon: "Icon.Pages"); pages.Items.Add(ContextItem("pages-blank", "Inserisci pagine vuote", AddBlankPages_Click, AddBlankPagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-import", "Aggiungi pagine da PDF…", ImportPages_Click, ImportPagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-delete", "Elimina pagine…", DeletePages_Click, DeletePagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-options", "Posizione e numero di pagine…", (_, _) => _ = ConfigurePageFormatAsync(), true)); DocumentToolsMenu.Items.Add(pages);
+        var pages = ContextItem("pages", "Pagine", isIcon: "Icon.Pages"); pages.Items.Add(ContextItem("pages-blank", "Inserisci pagine vuote", AddBlankPages_Click, AddBlankPagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-import", "Aggiungi pagine da PDF…", ImportPages_Click, ImportPagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-delete", "Elimina pagine…", DeletePages_Click, DeletePagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-options", "Posizione e numero di pagine…", PagesMenu_Click, true)); DocumentToolsMenu.Items.Add(pages);
         DocumentToolsMenu.Items.Add(ContextItem("electronic-signature", "Firma elettronica…", ElectronicSignature_Click, ElectronicSignatureButton.IsEnabled, false, "Icon.Certificate")); DocumentToolsMenu.Items.Add(new Separator());
         // InputGestureText only shows the shortcut text; it does not bind the key.
         var edit = ContextItem("edit", "Modifica", isIcon: "Icon.Undo"); edit.Items.Add(ContextItem("undo", "Annulla", Undo_Click, UndoButton.IsEnabled)); ((MenuItem)edit.Items[^1]).InputGestureText = "Ctrl+Z"; edit.Items.Add(ContextItem("redo", "Ripeti", Redo_Click, RedoButton.IsEnabled)); ((MenuItem)edit.Items[^1]).InputGestureText = "Ctrl+Y"; edit.Items.Add(new Separator()); edit.Items.Add(ContextItem("copy-table", "Anteprima e copia tabella…", CopyTable_Click, CopyTableButton.IsEnabled)); edit.Items.Add(ContextItem("copy-text", "Copia testo selezionato", CopyText_Click, CopyTextButton.IsEnabled)); edit.Items.Add(ContextItem("edit-object", "Modifica oggetto selezionato…", EditText_Click, EditTextButton.IsEnabled)); edit.Items.Add(ContextItem("delete-object", "Elimina oggetto selezionato", DeleteText_Click, DeleteTextButton.IsEnabled)); DocumentToolsMenu.Items.Add(edit);
-        var view = ContextItem("view", "Visualizzazione", isIcon: "Icon.Pages"); view.Items.Add(ContextItem("fullscreen", IsFullScreen ? "Esci dallo schermo intero" : "Schermo intero", FullScreen_Click, isChecked: IsFullScreen)); ((MenuItem)view.Items[^1]).InputGestureText = "F11"; view.Items.Add(ContextItem("zoom-in", "Aumenta zoom", ZoomIn_Click, editable)); view.Items.Add(ContextItem("zoom-out", "Riduci zoom", ZoomOut_Click, editable)); view.Items.Add(ContextItem("fit", "Adatta alla larghezza", Fit_Click, editable)); view.Items.Add(ContextItem("search", "Cerca nel documento…", (_, _) => _ = SearchDocumentAsync(), editable && workspace.AllowsContentCopy)); view.Items.Add(ContextItem("tools-panel", "Pannello strumenti", ToggleTools_Click, true, !IsFullScreen && ToolsPanel.Visibility == Visibility.Visible)); view.Items.Add(ContextItem("thumbnails-panel", "Miniature", ToggleThumbnails_Click, true, !IsFullScreen && ThumbnailsPanel.Visibility == Visibility.Visible)); DocumentToolsMenu.Items.Add(view);
+        var view = ContextItem("view", "Visualizzazione", isIcon: "Icon.Pages"); view.Items.Add(ContextItem("fullscreen", IsFullScreen ? "Esci dallo schermo intero" : "Schermo intero", FullScreen_Click, isChecked: IsFullScreen)); ((MenuItem)view.Items[^1]).InputGestureText = "F11"; view.Items.Add(ContextItem("zoom-in", "Aumenta zoom", ZoomIn_Click, editable)); view.Items.Add(ContextItem("zoom-out", "Riduci zoom", ZoomOut_Click, editable)); view.Items.Add(ContextItem("fit", "Adatta alla larghezza", Fit_Click, editable)); view.Items.Add(ContextItem("search", "Cerca nel documento…", SearchMenu_Click, editable && workspace.AllowsContentCopy)); view.Items.Add(ContextItem("tools-panel", "Pannello strumenti", ToggleTools_Click, true, !IsFullScreen && ToolsPanel.Visibility == Visibility.Visible)); view.Items.Add(ContextItem("thumbnails-panel", "Miniature", ToggleThumbnails_Click, true, !IsFullScreen && ThumbnailsPanel.Visibility == Visibility.Visible)); DocumentToolsMenu.Items.Add(view);
         var file = ContextItem("document", "Documento", isIcon: "Icon.Document"); file.Items.Add(ContextItem("open", "Apri…", Open_Click, true)); file.Items.Add(ContextItem("save", "Salva", Save_Click, SaveButton.IsEnabled)); file.Items.Add(ContextItem("save-copy", "Salva una copia…", Copy_Click, CopyButton.IsEnabled)); file.Items.Add(ContextItem("finalize", "Salva e Finalizza…", Finalize_Click, FinalizeButton.IsEnabled)); file.Items.Add(ContextItem("working-copy", "Crea copia di lavoro…", WorkingCopy_Click, WorkingCopyMenuItem.IsEnabled)); file.Items.Add(ContextItem("print", "Stampa / Anteprima…", Print_Click, PrintButton.IsEnabled)); file.Items.Add(ContextItem("email", "Invia via email…", Email_Click, EmailMenuItem.IsEnabled)); DocumentToolsMenu.Items.Add(file);
         var export = ContextItem("export", "Esporta");
         var word = ContextItem("Word", "Word · testo e tabelle modificabili…", Export_Click, editable && workspace.AllowsContentCopy);
@@ -105,6 +105,19 @@ public partial class MainWindow : Window
         export.Items.Add(archive);
         export.Items.Add(ContextItem("Standard", "Da PDF/A a PDF standard…", ExportArchive_Click, editable && workspace.AllowsContentCopy));
         file.Items.Add(export);
+    }
+
+    /// <summary>
+    /// A menu entry whose Tag is its key (ExportArchive_Click reads profiles back from it). The
+    /// isIcon key names a Geometry resource, drawn as the item's icon.
+    /// </summary>
+    private MenuItem ContextItem(string key, string header, RoutedEventHandler? click = null, bool isEnabled = true, bool isChecked = false, string? isIcon = null)
+    {
+        var item = new MenuItem { Header = header, Tag = key, IsEnabled = isEnabled, IsChecked = isChecked };
+        if (click is not null) item.Click += click;
+        if (isIcon is not null && TryFindResource(isIcon) is Geometry icon)
+            item.Icon = new System.Windows.Shapes.Path { Data = icon, Width = 16, Height = 16, Stretch = Stretch.Uniform, Stroke = (Brush)FindResource("Fluent.Text"), StrokeThickness = 1.2 };
+        return item;
     }
 
     private async void ElectronicSignature_Click(object sender, RoutedEventArgs e)
@@ -172,7 +185,7 @@ public partial class MainWindow : Window
         if (busy || workspace.PageCount == 0 || restriction is not null || !CommitInlineText()) return;
         // The toggle is read before CancelDrag and StopTable, so the resets they do cannot change
         // which way it goes.
-        var enabled = !eraserMode; CancelDrag(); StopTable(); eraserMode = enabled; RememberTool(enabled ? DocumentTool.Eraser : DocumentTool.None); textMode = selectMode = false; pendingStamp = null; pendingCodedText = null; selectedId = null; ClearTextSelection(); DrawAdditions(); UpdateControls(); if (enabled) TextCanvas.Focus();
+        var enabled = !eraserMode; CancelDrag(); StopTable(); eraserMode = enabled; RememberTool(enabled ? DocumentTool.Eraser : DocumentTool.Reading); textMode = selectMode = false; pendingStamp = null; pendingCodedText = null; selectedId = null; ClearTextSelection(); DrawAdditions(); UpdateControls(); if (enabled) TextCanvas.Focus();
         StatusLabel.Text = enabled ? "Gomma · Trascina sulla pagina, poi premi Canc o Cancella area · Esc per uscire" : "Modalità lettura";
     }
 
@@ -263,6 +276,6 @@ public partial class MainWindow : Window
         // becomes a hyphen.
         var dialog = new SaveFileDialog { Title = "Esporta " + label, Filter = "Documento PDF|*.pdf", DefaultExt = ".pdf", AddExtension = true, OverwritePrompt = true, InitialDirectory = System.IO.Path.GetDirectoryName(CurrentDocumentPath), FileName = System.IO.Path.GetFileNameWithoutExtension(CurrentDocumentPath) + " - " + label.Replace('/', '-') + ".pdf" };
         // dialog.FileName is read inside the lambda after the dialog has closed.
-        if (dialog.ShowDialog(this) != true) return; await RunAsync(() => ExportArchiveAsync(profile, dialog.FileName));
+        if (dialog.ShowDialog(this) != true) return; await RunAsync(() => ExportArchiveCopyAsync(label, dialog, profile));
     }
 }
