@@ -13,7 +13,6 @@ public sealed class UpdateDialog : Window
 {
     private readonly CheckBox automatic;
     private readonly CancellationTokenSource cancellation = new();
-    private bool closed;
 
     public bool AutomaticChecks => automatic.IsChecked == true;
     public string? Download { get; private set; }
@@ -49,13 +48,13 @@ public sealed class UpdateDialog : Window
                 try
                 {
                     var path = await client.DownloadAsync(release, new Progress<double>(value => progress.Value = value), cancellation.Token);
-                    if (closed) return;
+                    if (cancellation.IsCancellationRequested) return;
                     Download = path;
                     DialogResult = true;
                 }
                 catch (Exception ex)
                 {
-                    if (closed) return;
+                    if (cancellation.IsCancellationRequested) return;
                     status.Foreground = Brushes.Firebrick;
                     status.Text = ex is OperationCanceledException ? "Download interrotto o scaduto. Riprova." : "Download non riuscito: " + ex.Message;
                     progress.Visibility = Visibility.Collapsed; install.IsEnabled = true;
@@ -65,6 +64,6 @@ public sealed class UpdateDialog : Window
         }
         panel.Children.Add(actions);
         LinkDialogChrome.Apply(this, "Aggiornamenti", panel);
-        Closed += (_, _) => { closed = true; cancellation.Cancel(); };
+        Closed += (_, _) => cancellation.Cancel();
     }
 }

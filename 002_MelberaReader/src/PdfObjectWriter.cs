@@ -46,8 +46,7 @@ public static class PdfObjectWriter
     /// </summary>
     public static XMatrix VisiblePageTransform(PdfPage page, (double Width, double Height) rasterBasis, double pageHeightPt)
     {
-        // Reading CropBox where there is none would store an empty one.
-        var box = page.Elements.ContainsKey("/CropBox") ? page.CropBox : page.MediaBox;
+        var box = page.EffectiveCropBoxReadOnly;
         int angle = (page.Rotate % 360 + 360) % 360;
         // Shown points per box unit, 1 unless the renderer scaled the page.
         double k = (angle is 90 or 270 ? box.Height : box.Width) / (rasterBasis.Width * 72 / 96), h = pageHeightPt;
