@@ -30,7 +30,7 @@ public partial class MainWindow
             while(scrollPending&&!scrollSuspended&&!busy&&!zoomingWithWheel&&!navigationDisposed)
             {
                 scrollPending=false;
-                var selectionPage=inlineDraft?.Page??Selected?.Page??(tableArea.HasValue?tablePage:(int?)null);
+                var selectionPage=inlineDraft?.Page??Selected?.Page??(tableArea.HasValue?tablePage:selectionStart>=0?pageIndex:(int?)null);
                 bool selectionVisible=selectionPage is int visiblePage&&scrollLayout.VisiblePages(ViewTop,ViewHeight).Contains(visiblePage);
                 // The current page stays put during drags and selections, or while the selected
                 // item's page is still on screen.
