@@ -164,7 +164,7 @@ public partial class MainWindow : Window
             {
                 ComposeResult.Cancelled => "Composizione email annullata · Il documento è invariato",
                 ComposeResult.DraftOpened => $"Bozza con PDF aperta in {client.Name} · Alcuni client la mostrano come messaggio da modificare",
-                ComposeResult.ComposerOpened => $"Nuova email con PDF aperta in {client.Name} · Completa destinatari e invio nel client di posta",
+                ComposeResult.ComposerOpened or ComposeResult.NotesComposed => $"Nuova email con PDF aperta in {client.Name} · Completa destinatari e invio nel client di posta",
                 _ => $"Composizione in {client.Name} terminata · Il documento è invariato"
             };
         }
