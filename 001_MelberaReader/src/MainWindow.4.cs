@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         section.IsExpanded = true; UpdateToolPanel();
         // Deferred to Loaded priority so the expanded section has been laid out before its offset
         // is measured.
-        Dispatcher.BeginInvoke(() => { section.BringIntoView(); ToolsScroll.ScrollToVerticalOffset(section.TranslatePoint(new Point(), ToolsPanel).Y); DocumentScroll.Focus(); }, System.Windows.Threading.DispatcherPriority.Loaded);
+        Dispatcher.BeginInvoke(() => { section.BringIntoView(); ToolsScroll.ScrollToVerticalOffset(section.TranslatePoint(new Point(), ToolsPanel).Y); if (inlineEditor is null) DocumentScroll.Focus(); }, System.Windows.Threading.DispatcherPriority.Loaded);
     }
     /// <summary>
     /// Non-finite values use the fallback, and finite ones are clamped. For example, Finite(NaN,
