@@ -233,8 +233,8 @@ public static class WordImport
         {
             var result = new List<Token>();
             var paragraphStyle = defaults.Apply(Properties(Val(paragraph.Element(W + "pPr"), "pStyle"), "rPr"));
-            // Runs inside deleted revisions are skipped.
-            foreach (var run in paragraph.Descendants(W + "r").Where(r => !r.Ancestors(W + "del").Any()))
+            // Runs inside deleted revisions and text boxes are skipped.
+            foreach (var run in paragraph.Descendants(W + "r").Where(r => !r.Ancestors(W + "del").Any() && !r.Ancestors(W + "txbxContent").Any()))
             {
                 var raw = run.Element(W + "rPr");
                 if (raw?.Element(W + "vanish") is { } vanish && (string?)vanish.Attribute(W + "val") is not ("0" or "false")) continue;
@@ -418,12 +418,13 @@ public static class WordImport
                 }
             }
             y += Math.Clamp(Twips(spacing, "after", 0), 0, 144);
-            // A paragraph-level sectPr ends its section. The size and margins for what follows
-            // come from the next sectPr after this paragraph. Section runs before Page so the new
-            // page already uses them, and only "continuous" stays on the same page.
-            if (direct?.Element(W + "sectPr") is { } section)
+            // A paragraph-level sectPr ends its section. The size, margins and break type for what
+            // follows come from the next sectPr after this paragraph. Section runs before Page so
+            // the new page already uses them, and only "continuous" stays on the same page.
+            if (direct?.Element(W + "sectPr") is not null)
             {
-                Section(paragraph.ElementsAfterSelf().SelectMany(e => e.DescendantsAndSelf(W + "sectPr")).FirstOrDefault());
+                var section = paragraph.ElementsAfterSelf().SelectMany(e => e.DescendantsAndSelf(W + "sectPr")).FirstOrDefault();
+                Section(section);
                 if (Val(section, "type") != "continuous") Page();
             }
         }

@@ -47,6 +47,29 @@ public class WordImportTests
         finally { File.Delete(path); }
     }
 
+    /// <summary>The text box is stored twice, as a shape and as its fallback; the second section starts without a page break.</summary>
+    [Fact]
+    public void DocxLeavesTextBoxesOutAndKeepsAContinuousSectionOnThePage()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"melbera-{Guid.NewGuid():N}.docx");
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            writer.Write("""
+                <w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main" xmlns:mc="http://schemas.openxmlformats.org/markup-compatibility/2006"
+                  xmlns:wps="http://schemas.microsoft.com/office/word/2010/wordprocessingShape" xmlns:v="urn:schemas-microsoft-com:vml"><w:body>
+                <w:p><w:r><w:t xml:space="preserve">Prima </w:t></w:r><w:r><mc:AlternateContent>
+                  <mc:Choice Requires="wps"><w:drawing><wps:wsp><wps:txbx><w:txbxContent><w:p><w:r><w:t>Casella</w:t></w:r></w:p></w:txbxContent></wps:txbx></wps:wsp></w:drawing></mc:Choice>
+                  <mc:Fallback><w:pict><v:shape><v:textbox><w:txbxContent><w:p><w:r><w:t>Casella</w:t></w:r></w:p></w:txbxContent></v:textbox></v:shape></w:pict></mc:Fallback>
+                </mc:AlternateContent></w:r><w:r><w:t>Dopo</w:t></w:r></w:p>
+                <w:p><w:pPr><w:sectPr/></w:pPr></w:p>
+                <w:p><w:r><w:t>Seguito</w:t></w:r></w:p>
+                <w:sectPr><w:type w:val="continuous"/></w:sectPr>
+                </w:body></w:document>
+                """);
+        try { Assert.Equal(["Prima Dopo Seguito"], Pages(Word(path))); }
+        finally { File.Delete(path); }
+    }
+
     /// <summary>compressed.doc is sample.doc (from LibreOffice) with its first two paragraphs moved to a code page 1252 piece.</summary>
     [Theory]
     [InlineData("sample.doc")]
