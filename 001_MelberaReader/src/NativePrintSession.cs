@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 
 namespace Melbera.Reader;
@@ -17,10 +18,12 @@ public sealed class NativePrintSession : IDisposable
     /// </summary>
     private static readonly CompletionCallback Callback = Completed;
     /// <summary>
-    /// Normal handle to this instance, passed to native code as the callback context and freed in
-    /// Dispose.
+    /// Number of this instance, passed to native code as the callback context and removed from
+    /// Sessions in Dispose. Numbers are never reused, so a late callback finds no session.
     /// </summary>
-    private GCHandle callbackHandle;
+    private nint callbackContext;
+    private static readonly ConcurrentDictionary<nint, NativePrintSession> Sessions = new();
+    private static long lastContext;
     private nint handle;
     private System.Windows.Window? owner;
     /// <summary>
@@ -60,12 +63,13 @@ public sealed class NativePrintSession : IDisposable
         if (currentPage < 0 || currentPage >= document.PageCount)
             throw new ArgumentOutOfRangeException(nameof(currentPage));
         var session = new NativePrintSession();
-        session.callbackHandle = GCHandle.Alloc(session);
+        session.callbackContext = (nint)Interlocked.Increment(ref lastContext);
+        Sessions[session.callbackContext] = session;
         try
         {
-            // A failing HRESULT throws here; the catch then frees the GCHandle and ends any
+            // A failing HRESULT throws here; the catch then removes the context and ends any
             // half-made session.
-            Marshal.ThrowExceptionForHR(Begin(new System.Windows.Interop.WindowInteropHelper(owner).EnsureHandle(), document.NativePointer, title, (uint)currentPage, Callback, GCHandle.ToIntPtr(session.callbackHandle), out session.handle));
+            Marshal.ThrowExceptionForHR(Begin(new System.Windows.Interop.WindowInteropHelper(owner).EnsureHandle(), document.NativePointer, title, (uint)currentPage, Callback, session.callbackContext, out session.handle));
             session.owner = owner;
             owner.Closed += session.OwnerClosed;
             // Keeps the document alive until the native call has used its pointer.
@@ -86,9 +90,8 @@ public sealed class NativePrintSession : IDisposable
     {
         try
         {
-            // After Dispose the handle is freed, so a late callback can reach this line with an
-            // invalid context; any resulting throw is caught below.
-            if (GCHandle.FromIntPtr(context).Target is not NativePrintSession session) return;
+            // After Dispose the context is removed, so a late callback returns here.
+            if (!Sessions.TryGetValue(context, out var session)) return;
             // A negative error is an HRESULT and becomes the inner exception; status 2 fails
             // without one, status 1 means printed, anything else means not printed.
             if (error < 0 || status == 2)
@@ -124,7 +127,7 @@ public sealed class NativePrintSession : IDisposable
             End(handle);
             handle = IntPtr.Zero;
         }
-        if (callbackHandle.IsAllocated) callbackHandle.Free();
+        Sessions.TryRemove(callbackContext, out _);
         // TrySetResult leaves a result already set by the callback untouched.
         completion.TrySetResult(false);
     }

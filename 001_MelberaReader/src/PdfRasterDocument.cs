@@ -480,9 +480,9 @@ public sealed class PdfRasterDocument : IDisposable
     {
         if (disposed) return;
         // Set before disposing the stream, so renders still waiting on the gate throw once they
-        // get it.
+        // get it. The stream is disposed only once the gate is free, never under a running render.
         disposed = true;
-        stream.Dispose();
+        renderGate.WaitAsync().ContinueWith(_ => stream.Dispose(), TaskScheduler.Default);
     }
 
     /// <summary>

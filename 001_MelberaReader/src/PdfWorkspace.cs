@@ -757,17 +757,20 @@ public sealed class PdfWorkspace : IDisposable
         try
         {
             if (words.TryGetValue(index, out var ready)) return RotateWords(index, ready);
-            var size = SourceRaster(index).PageSize(pageMap[index].Page);
+            // The page and revision are taken now: pages may be moved or deleted while the words
+            // are extracted, and words of an older structure are not cached.
+            var reference = pageMap[index]; int revision = StructureRevision;
+            var size = SourceRaster(index).PageSize(reference.Page);
             // PdfPig words use PDF coordinates, in points. Viewport/search
             // rectangles use WPF pixels, so scale while extracting.
             var extracted = await Task.Run(() =>
             {
                 var document = SourceText(index);
                 // PdfPig page numbers start at 1.
-                var page = document.GetPage(pageMap[index].Page + 1);
-                if (PdfText.HasOcr(page)) ocrPages.TryAdd(pageMap[index], 0);
+                var page = document.GetPage(reference.Page + 1);
+                if (PdfText.HasOcr(page)) ocrPages.TryAdd(reference, 0);
                 if (page.Letters.Count == 0 && page.NumberOfImages > 0)
-                    scanPages.TryAdd(pageMap[index], 0);
+                    scanPages.TryAdd(reference, 0);
                 double scaleX = size.Width / page.Width, scaleY = size.Height / page.Height;
                 return PdfText.Words(page).Where(w => !string.IsNullOrWhiteSpace(w.Text)).Select(w =>
                 {
@@ -780,7 +783,7 @@ public sealed class PdfWorkspace : IDisposable
                     return new PdfWord(w.Text, new Rect(left * scaleX, (page.Height - top) * scaleY, Math.Max(1, (right - left) * scaleX), Math.Max(1, (top - bottom) * scaleY)));
                 }).ToArray();
             });
-            words[index] = extracted;
+            if (revision == StructureRevision) words[index] = extracted;
             return RotateWords(index, extracted);
         }
         finally { textExtractionGate.Release(); }

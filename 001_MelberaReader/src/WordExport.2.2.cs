@@ -215,7 +215,7 @@ public static partial class WordExport
                 if (Math.Abs(line.From.Y - line.To.Y) <= .1)
                     yield return new(Math.Min(line.From.X, line.To.X), Math.Max(line.From.X, line.To.X), (height - (line.From.Y + line.To.Y) / 2), true);
                 else if (Math.Abs(line.From.X - line.To.X) <= .1)
-                    yield return new(Math.Min(line.From.Y, line.To.Y), Math.Max(line.From.Y, line.To.Y), (line.From.X + line.To.X) / 2, false);
+                    yield return new(height - Math.Max(line.From.Y, line.To.Y), height - Math.Min(line.From.Y, line.To.Y), (line.From.X + line.To.X) / 2, false);
             }
         }
     }

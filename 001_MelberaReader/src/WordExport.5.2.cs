@@ -47,7 +47,7 @@ public static partial class WordExport
         /// Samples a ring two pixels outside the box, about 100 points per side, so the text inside
         /// does not count as background.
         /// </summary>
-        private (byte Blue, byte Green, byte Red, bool Dark) Background(PixelBox box)
+        private (byte Blue, byte Green, byte Red, bool Plain) Background(PixelBox box)
         {
             List<int> samples = new();
             int inset = 2;
@@ -79,14 +79,14 @@ public static partial class WordExport
         private PdfPoint PagePoint(double x, double y) => new(
             Source.Bounds.TopLeft.X + ux * x / width + vx * y / height,
             Source.Bounds.TopLeft.Y + uy * x / width + vy * y / height);
-        public (double Ink, string Color, bool Shaded, PdfRectangle Tight) Analyze(PdfRectangle rectangle)
+        public (double Ink, string Color, bool Plain, PdfRectangle Tight) Analyze(PdfRectangle rectangle)
         {
             // Turns two page units into pixels. For example, a width of 2480 with |u| = 612 gives
             // ceil(8.1) = 9 pixels of padding.
             int ocrPadding = (int)Math.Ceiling(2 * width / Math.Max(1.0,
                 Math.Sqrt(ux * ux + uy * uy)));
             PixelBox box = Box(rectangle, ocrPadding);
-            (byte Blue, byte Green, byte Red, bool Dark) background = Background(box);
+            (byte Blue, byte Green, byte Red, bool Plain) background = Background(box);
             // A pixel counts as ink only if it is mostly opaque and its channel sum is at least
             // 150 below the background's.
             bool ForegroundAt(int i) => pixels[i + 3] >= 128
@@ -153,7 +153,7 @@ public static partial class WordExport
                 Math.Min(topLeft.X, bottomRight.X), Math.Min(topLeft.Y, bottomRight.Y),
                 Math.Max(topLeft.X, bottomRight.X), Math.Max(topLeft.Y, bottomRight.Y));
             // Ink is the fraction of the tight box that is foreground, from 0 to 1.
-            return ((double)total / Math.Max(1, (right - left + 1) * (band.Bottom - band.Top + 1)), color, background.Dark, tight);
+            return ((double)total / Math.Max(1, (right - left + 1) * (band.Bottom - band.Top + 1)), color, background.Plain, tight);
         }
         public void Erase(PdfRectangle rectangle)
         {
