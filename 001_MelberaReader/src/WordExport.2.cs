@@ -259,8 +259,7 @@ public static partial class WordExport
             new XElement(W + "color", new XAttribute(W + "val", Color(first))));
         if (Bold(first)) properties.Add(new XElement(W + "b"));
         if (Italic(first)) properties.Add(new XElement(W + "i"));
-        // Characters that XML cannot hold, such as the control codes of unmapped glyphs, are dropped.
-        var text = string.Concat(letters.SelectMany(item => item.Value.EnumerateRunes()).Where(rune => rune.Value is 9 or 10 or 13 or (>= 0x20 and < 0xFFFE) or > 0xFFFF));
+        var text = XmlText(string.Concat(letters.Select(item => item.Value)));
         // xml:space="preserve" keeps the trailing space, which would otherwise be dropped.
         return new XElement(W + "r", properties, new XElement(W + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), text + (space ? " " : "")));
     }

@@ -239,8 +239,7 @@ public static partial class WordExport {
         if (Italic(first)) properties.Add(new XElement(W + "i"));
         return new XElement(W + "r", properties,
             new XElement(W + "t", new XAttribute(XNamespace.Xml + "space", "preserve"),
-                // Characters that XML cannot hold, such as the control codes of unmapped glyphs, are dropped.
-                string.Concat(letters.SelectMany(item => item.Value.EnumerateRunes()).Where(rune => rune.Value is 9 or 10 or 13 or (>= 0x20 and < 0xFFFE) or > 0xFFFF)) + (space ? " " : "")));
+                XmlText(string.Concat(letters.Select(item => item.Value))) + (space ? " " : "")));
     }
     /// <summary>
     /// Word uses 20 twips per point; the ±31680 clamp is ±1584 pt, or 22 inches.

@@ -157,7 +157,7 @@ public static partial class WordExport {
                     new XElement(W + "fitText", new XAttribute(W + "val", Twips(slot)), new XAttribute(W + "id", style.Id)));
                 if (style.Bold) run.Add(new XElement(W + "b"));
                 paragraph.Add(new XElement(W + "r", run, new XElement(W + "t",
-                    new XAttribute(XNamespace.Xml + "space", "preserve"), string.Concat(word.Text.EnumerateRunes().Where(rune => rune.Value is 9 or 10 or 13 or (>= 0x20 and < 0xFFFE) or > 0xFFFF)))));
+                    new XAttribute(XNamespace.Xml + "space", "preserve"), XmlText(word.Text))));
             }
         }
 

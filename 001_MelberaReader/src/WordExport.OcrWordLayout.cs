@@ -218,7 +218,7 @@ public static partial class WordExport
                     new XElement(W + "fitText", new XAttribute(W + "val", Twips(width)), new XAttribute(W + "id", style.Id)));
                 if (style.Bold) properties.Add(new XElement(W + "b"));
                 paragraph.Add(new XElement(W + "r", properties, new XElement(W + "t", new XAttribute(XNamespace.Xml + "space",
-                    "preserve"), string.Concat(word.Text.EnumerateRunes().Where(rune => rune.Value is 9 or 10 or 13 or (>= 0x20 and < 0xFFFE) or > 0xFFFF)))));
+                    "preserve"), XmlText(word.Text))));
             }
         }
 

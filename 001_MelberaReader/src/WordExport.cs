@@ -89,4 +89,7 @@ public static partial class WordExport
     private static Brush? Paint(IColor? color) => ToBrush(color);
 
     private static IEnumerable<string> InstalledFontNames() => Fonts.SystemFontFamilies.Select(font => font.Source);
+
+    // Characters that XML cannot hold, such as the control codes of unmapped glyphs, are dropped.
+    private static string XmlText(string text) => string.Concat(text.EnumerateRunes().Where(rune => rune.Value is 9 or 10 or 13 or (>= 0x20 and < 0xFFFE) or > 0xFFFF));
 }
