@@ -60,7 +60,7 @@ public static class TextDocuments
                     {
                         // Breaks the page when a 14-point line would cross the 42-point bottom
                         // margin.
-                        if (y + 14 > pdf!.Pages[^1].Height.Point - 42) Page();
+                        if (y + 14 > pdf.Pages[^1].Height.Point - 42) Page();
                         int remaining = boundaries.Length - boundaryIndex;
                         int take = remaining;
                         if (remaining > 0)
@@ -72,7 +72,7 @@ public static class TextDocuments
                             {
                                 int middle = (low + high) / 2;
                                 int nextBoundary = boundaryIndex + middle < boundaries.Length ? boundaries[boundaryIndex + middle] : sourceLine.Length;
-                                if (graphics!.MeasureString(sourceLine[boundaries[boundaryIndex]..nextBoundary], font).Width <= pdf!.Pages[^1].Width.Point - 84) { take = middle; low = middle + 1; }
+                                if (graphics!.MeasureString(sourceLine[boundaries[boundaryIndex]..nextBoundary], font).Width <= pdf.Pages[^1].Width.Point - 84) { take = middle; low = middle + 1; }
                                 else high = middle - 1;
                             }
                             int endBoundary = boundaryIndex + take < boundaries.Length ? boundaries[boundaryIndex + take] : sourceLine.Length;

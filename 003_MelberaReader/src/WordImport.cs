@@ -144,7 +144,7 @@ public static class WordImport
 
     private sealed class Layout(ZipArchive zip)
     {
-        private ZipArchive? zip = zip;
+        private readonly ZipArchive zip = zip;
         private readonly PdfDocument pdf = new();
         private XGraphics? graphics;
         private readonly Dictionary<string, XElement> styles = new();
@@ -159,8 +159,8 @@ public static class WordImport
         {
             try
             {
-                var body = ReadXml(zip!, "word/document.xml")?.Element(W + "body") ?? throw new InvalidDataException("DOCX non valido: manca il corpo del documento.");
-                var stylesXml = ReadXml(zip!, "word/styles.xml");
+                var body = ReadXml(zip, "word/document.xml")?.Element(W + "body") ?? throw new InvalidDataException("DOCX non valido: manca il corpo del documento.");
+                var stylesXml = ReadXml(zip, "word/styles.xml");
                 if (stylesXml is not null)
                 {
                     defaults = defaults.Apply(stylesXml.Element(W + "docDefaults")?.Element(W + "rPrDefault")?.Element(W + "rPr"));
@@ -170,7 +170,7 @@ public static class WordImport
                     // through it. A duplicate styleId keeps the last one.
                     if (normal is not null) defaults = defaults.Apply(Properties((string?)normal.Attribute(W + "styleId"), "rPr"));
                 }
-                foreach (var relationship in ReadXml(zip!, "word/_rels/document.xml.rels")?.Elements() ?? [])
+                foreach (var relationship in ReadXml(zip, "word/_rels/document.xml.rels")?.Elements() ?? [])
                 {
                     var target = (string?)relationship.Attribute("Target"); var id = (string?)relationship.Attribute("Id");
                     if (id is null || target is null || (string?)relationship.Attribute("TargetMode") == "External" || ((string?)relationship.Attribute("Type"))?.EndsWith("/image", StringComparison.Ordinal) != true) continue;
@@ -245,12 +245,12 @@ public static class WordImport
                 {
                     if (item.Name == W + "t") result.Add(new(item.Value, style));
                     else if (item.Name == W + "tab") result.Add(new("    ", style));
-                    else if (item.Name is var break_ && (break_ == W + "br" || break_ == W + "cr")) result.Add(new("", style, true, (string?)item.Attribute(W + "type") == "page"));
-                    else if (item.Name is var draw && (draw == W + "drawing" || draw == W + "pict"))
+                    else if (item.Name == W + "br" || item.Name == W + "cr") result.Add(new("", style, true, (string?)item.Attribute(W + "type") == "page"));
+                    else if (item.Name == W + "drawing" || item.Name == W + "pict")
                     {
                         var relationship = (string?)item.Descendants().FirstOrDefault(e => e.Name.LocalName == "blip")?.Attribute(R + "embed")
                             ?? (string?)item.Descendants().FirstOrDefault(e => e.Name.LocalName.Equals("imagedata", StringComparison.OrdinalIgnoreCase))?.Attribute(R + "id");
-                        if (relationship is not null && images.TryGetValue(relationship, out var part) && zip!.GetEntry(part) is { } entry)
+                        if (relationship is not null && images.TryGetValue(relationship, out var part) && zip.GetEntry(part) is { } entry)
                         {
                             // The size is checked before the image is copied into memory.
                             if (entry.Length > 30_000_000) throw new InvalidDataException("Un’immagine nel documento Word supera il limite di 30 MB.");
@@ -475,7 +475,7 @@ public static class WordImport
             // 136, 186.
             var xs = new List<double> { originX }; foreach (var value in grid) xs.Add(xs[^1] + value);
             var ys = new List<double> { originY }; foreach (var row in rows) ys.Add(ys[^1] + Math.Clamp(Twips(row.Element(W + "trPr")?.Element(W + "trHeight"), "val", 14), .5, 2000));
-            var vertical = new List<GridCell[]>();
+            var cellRows = new List<GridCell[]>();
             foreach (var row in rows)
             {
                 var cells = new List<GridCell>(); int column = 0;
@@ -486,17 +486,17 @@ public static class WordImport
                     // flowing layout.
                     if (column + span > grid.Length) return false; cells.Add(new(cell, column, span)); column += span;
                 }
-                if (column != grid.Length) return false; vertical.Add([.. cells]);
+                if (column != grid.Length) return false; cellRows.Add([.. cells]);
             }
             // Pass 0 paints fills and borders for every cell and pass 1 draws text, so a later
             // cell's fill can never cover text already drawn. Inside this loop, left and right are
             // the cell edges and hide the page margins.
-            for (int pass = 0; pass < 2; pass++) for (int row = 0; row < vertical.Count; row++) foreach (var cell in vertical[row])
+            for (int pass = 0; pass < 2; pass++) for (int row = 0; row < cellRows.Count; row++) foreach (var cell in cellRows[row])
             {
-                var p = cell.Element.Element(W + "tcPr"); var left = xs[cell.Column]; var right = xs[cell.Column + cell.Span];
+                var cellProperties = cell.Element.Element(W + "tcPr"); var left = xs[cell.Column]; var right = xs[cell.Column + cell.Span];
                 void Border(string side, double x1, double y1, double x2, double y2)
                 {
-                    var border = p?.Element(W + "tcBorders")?.Element(W + side); var kind = (string?)border?.Attribute(W + "val");
+                    var border = cellProperties?.Element(W + "tcBorders")?.Element(W + side); var kind = (string?)border?.Attribute(W + "val");
                     if (border is null || kind is "nil" or "none") return;
                     var color = (string?)border.Attribute(W + "color"); if (color is null || !Regex.IsMatch(color, "^[0-9A-Fa-f]{6}$")) color = "000000";
                     // Border sz is in eighths of a point: sz=4 gives 0.5 pt, clamped to 0.1..12.
@@ -506,18 +506,18 @@ public static class WordImport
                 }
                 if (pass == 0)
                 {
-                    var fill = (string?)p?.Element(W + "shd")?.Attribute(W + "fill");
+                    var fill = (string?)cellProperties?.Element(W + "shd")?.Attribute(W + "fill");
                     if (fill is not null && Regex.IsMatch(fill, "^[0-9A-Fa-f]{6}$")) graphics!.DrawRectangle(new XSolidBrush(XColor.FromArgb(Convert.ToInt32("FF" + fill, 16))), left, ys[row], right - left, ys[row + 1] - ys[row]);
                     Border("top", left, ys[row], right, ys[row]); Border("bottom", left, ys[row + 1], right, ys[row + 1]); Border("left", left, ys[row], left, ys[row + 1]); Border("right", right, ys[row], right, ys[row + 1]);
                 }
-                else if (p?.Element(W + "vMerge") is var merge && (merge is null || (string?)merge.Attribute(W + "val") == "restart"))
+                else if (cellProperties?.Element(W + "vMerge") is var merge && (merge is null || (string?)merge.Attribute(W + "val") == "restart"))
                 {
                     // Only a restart cell, or a cell without vMerge, draws text. A restart extends
                     // downward through following rows whose cell has the same column and span and
                     // whose vMerge is not a new restart. The clip then spans all the merged rows.
-                    int last = row; if (merge is not null) while (last + 1 < vertical.Count && vertical[last + 1].FirstOrDefault(c => c.Column == cell.Column && c.Span == cell.Span)?.Element.Element(W + "tcPr")?.Element(W + "vMerge") is { } next && (string?)next.Attribute(W + "val") != "restart") last++;
+                    int last = row; if (merge is not null) while (last + 1 < cellRows.Count && cellRows[last + 1].FirstOrDefault(c => c.Column == cell.Column && c.Span == cell.Span)?.Element.Element(W + "tcPr")?.Element(W + "vMerge") is { } next && (string?)next.Attribute(W + "val") != "restart") last++;
                     var saved = graphics!.Save(); graphics.IntersectClip(new XRect(left, ys[row], right - left, ys[last + 1] - ys[row]));
-                    double cy = ys[row] + Math.Clamp(Twips(p?.Element(W + "tcMar")?.Element(W + "top"), "w", 0), 0, 144);
+                    double cy = ys[row] + Math.Clamp(Twips(cellProperties?.Element(W + "tcMar")?.Element(W + "top"), "w", 0), 0, 144);
                     foreach (var paragraph in cell.Element.Elements(W + "p"))
                     {
                         var paragraphProperties = paragraph.Element(W + "pPr"); var spacing = paragraphProperties?.Element(W + "spacing"); cy += Math.Clamp(Twips(spacing, "before", 0), 0, 2000);
