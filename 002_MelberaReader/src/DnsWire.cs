@@ -72,7 +72,7 @@ internal static class DnsWire
         if (!queriedName.Equals(domain, StringComparison.OrdinalIgnoreCase) || Word(data, offset) != type || Word(data, offset + 2) != 1) throw new InvalidDataException("Risposta DNS riferita a un altro dominio.");
         offset += 4;
         int answers = Word(data, 6), authority = Word(data, 8), extra = Word(data, 10);
-        var addresses = new List<(string Name, IPAddress Address)>(); var cnames = new List<(string Owner, string Target)>(); bool local = false, extended = false;
+        var addresses = new List<(string Name, IPAddress Address)>(); var cnames = new List<(string Owner, string Target)>(); bool blocked = false, extendedError = false;
         int records = answers + authority + extra;
         for (int index = 0; index < records; index++)
         {
@@ -95,8 +95,8 @@ internal static class DnsWire
                     {
                         if (size < 2) throw new InvalidDataException();
                         var errorCode = Word(data, pos);
-                        extended = true;
-                        if (errorCode is >= 15 and <= 18) local = true;
+                        extendedError = true;
+                        if (errorCode is >= 15 and <= 18) blocked = true;
                     }
                     pos += size;
                 }
@@ -118,8 +118,8 @@ internal static class DnsWire
         if (offset != data.Length) throw new InvalidDataException();
         int code = Word(data, 2) & 15;
         // For Quad9 only, an NXDOMAIN with empty answer and authority sections counts as a block.
-        if (local || (quad9 && code == 3 && answers == 0 && authority == 0)) return new LinkCheck(LinkVerdict.Blocked, "Dominio bloccato dal servizio scelto.");
-        if (code != 0 || extended) return new LinkCheck(LinkVerdict.Unavailable, "Verifica DNS non completata.");
+        if (blocked || (quad9 && code == 3 && answers == 0 && authority == 0)) return new LinkCheck(LinkVerdict.Blocked, "Dominio bloccato dal servizio scelto.");
+        if (code != 0 || extendedError) return new LinkCheck(LinkVerdict.Unavailable, "Verifica DNS non completata.");
         var owners = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { domain };
         // Running as many passes as there are CNAMEs follows chains listed in any order. For
         // example, with A→B listed after B→C, the second pass reaches C.

@@ -72,24 +72,24 @@ public static class LinkSafety
         if (value == "localhost" || value.EndsWith(".localhost", StringComparison.Ordinal)) return true;
         if (!System.Net.IPAddress.TryParse(value.Trim('[', ']'), out var ip)) return false;
         if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
-        byte[] b = ip.GetAddressBytes();
+        byte[] bytes = ip.GetAddressBytes();
         if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-            return b[0] is 0 or 10 or 127 or >= 224
-                || (b[0] == 100 && (b[1] & 0xC0) == 64)
-                || (b[0] == 169 && b[1] == 254)
-                || (b[0] == 172 && (b[1] & 0xF0) == 16)
-                || (b[0] == 192 && b[1] == 0 && b[2] is 0 or 2)
-                || (b[0] == 192 && b[1] == 168)
-                || (b[0] == 198 && (b[1] & 0xFE) == 18)
-                || (b[0] == 198 && b[1] == 51 && b[2] == 100)
-                || (b[0] == 203 && b[1] == 0 && b[2] == 113);
+            return bytes[0] is 0 or 10 or 127 or >= 224
+                || (bytes[0] == 100 && (bytes[1] & 0xC0) == 64)
+                || (bytes[0] == 169 && bytes[1] == 254)
+                || (bytes[0] == 172 && (bytes[1] & 0xF0) == 16)
+                || (bytes[0] == 192 && bytes[1] == 0 && bytes[2] is 0 or 2)
+                || (bytes[0] == 192 && bytes[1] == 168)
+                || (bytes[0] == 198 && (bytes[1] & 0xFE) == 18)
+                || (bytes[0] == 198 && bytes[1] == 51 && bytes[2] == 100)
+                || (bytes[0] == 203 && bytes[1] == 0 && bytes[2] == 113);
         // IPv6: unspecified, loopback, unique local, link-local, site-local, multicast,
         // documentation and the NAT64/6to4 forms that wrap an IPv4 address.
         if (ip.Equals(System.Net.IPAddress.IPv6None) || ip.Equals(System.Net.IPAddress.IPv6Loopback)) return true;
-        if ((b[0] & 0xFE) == 0xFC || b[0] == 0xFF || (b[0] == 0xFE && (b[1] & 0x80) == 0x80)) return true;
-        if (b[0] == 0x20 && b[1] == 0x01 && b[2] == 0x0D && b[3] == 0xB8) return true;
-        if (b[0] == 0x20 && b[1] == 0x02) return IsLocalHost(new System.Net.IPAddress(b.AsSpan(2, 4)).ToString());
-        if (b[0] == 0x00 && b[1] == 0x64 && b[2] == 0xFF && b[3] == 0x9B) return IsLocalHost(new System.Net.IPAddress(b.AsSpan(12, 4)).ToString());
+        if ((bytes[0] & 0xFE) == 0xFC || bytes[0] == 0xFF || (bytes[0] == 0xFE && (bytes[1] & 0x80) == 0x80)) return true;
+        if (bytes[0] == 0x20 && bytes[1] == 0x01 && bytes[2] == 0x0D && bytes[3] == 0xB8) return true;
+        if (bytes[0] == 0x20 && bytes[1] == 0x02) return IsLocalHost(new System.Net.IPAddress(bytes.AsSpan(2, 4)).ToString());
+        if (bytes[0] == 0x00 && bytes[1] == 0x64 && bytes[2] == 0xFF && bytes[3] == 0x9B) return IsLocalHost(new System.Net.IPAddress(bytes.AsSpan(12, 4)).ToString());
         return false;
     }
 

@@ -4,10 +4,10 @@ namespace Melbera.Reader
     {
         public double AngleAt(double original, double x, double y)
         {
-            const double minimum = 9;
+            const double minimumSquaredDistance = 9;
             // Ignores moves within 3 units of the start point or of the centre, where the angle
             // would jump on tiny motions; 9 is the squared distance.
-            if ((x - StartX) * (x - StartX) + (y - StartY) * (y - StartY) < minimum || (x - CenterX) * (x - CenterX) + (y - CenterY) * (y - CenterY) < minimum) return original;
+            if ((x - StartX) * (x - StartX) + (y - StartY) * (y - StartY) < minimumSquaredDistance || (x - CenterX) * (x - CenterX) + (y - CenterY) * (y - CenterY) < minimumSquaredDistance) return original;
             var start = Math.Atan2(StartY - CenterY, StartX - CenterX);
             var current = Math.Atan2(y - CenterY, x - CenterX);
             // Keeps the change in [-180, 180], so a drag from 170° to -170° counts as +20°, not

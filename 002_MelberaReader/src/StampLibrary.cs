@@ -164,12 +164,10 @@ public sealed record TableText(string[][] Rows, bool HasGrid)
     public string ToClipboardHtml()
     {
         string body = HtmlFragment();
-        System.Text.Encoding encoding = System.Text.Encoding.UTF8;
         const string Template = "Version:1.0\r\nStartHTML:{0:0000000000}\r\nEndHTML:{1:0000000000}\r\nStartFragment:{2:0000000000}\r\nEndFragment:{3:0000000000}\r\n";
         // Every offset is printed as ten zero-padded digits, so the header's byte length is the
         // same whatever numbers fill it; measuring it with zeros gives the real length.
-        var headerLength = encoding.GetByteCount(string.Format(System.Globalization.CultureInfo.InvariantCulture, Template, 0, 0, 0, 0));
-        int htmlStart = headerLength;
+        int htmlStart = System.Text.Encoding.UTF8.GetByteCount(string.Format(System.Globalization.CultureInfo.InvariantCulture, Template, 0, 0, 0, 0));
         // The offsets count UTF-8 bytes, not chars, so text such as "€" or accented letters in the
         // cells does not shift them; this prefix must match the one returned below exactly.
         int fragmentStart = htmlStart + System.Text.Encoding.UTF8.GetByteCount("<html><head><meta charset=\"utf-8\"></head><body><!--StartFragment-->");

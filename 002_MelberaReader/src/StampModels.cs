@@ -34,13 +34,13 @@ namespace Melbera.Reader
         {
             get
             {
-                var text = string.Join(" ", new []{PostalCode, City, string.IsNullOrWhiteSpace(Province) ? "" : "(" + Province + ")"}.Where(s => !string.IsNullOrWhiteSpace(s)));
+                var cityLine = string.Join(" ", new []{PostalCode, City, string.IsNullOrWhiteSpace(Province) ? "" : "(" + Province + ")"}.Where(s => !string.IsNullOrWhiteSpace(s)));
                 // When the tax code equals the VAT number, ignoring case, it is printed once on a
                 // combined line. Otherwise the non-empty parts are joined with " - ".
                 var taxLine = !string.IsNullOrWhiteSpace(TaxCode) && string.Equals(TaxCode, VatNumber, StringComparison.OrdinalIgnoreCase) ? "Cod. Fisc. e P. IVA " + TaxCode : string.Join(" - ", new[]{string.IsNullOrWhiteSpace(TaxCode)?"":"C.F. "+TaxCode,string.IsNullOrWhiteSpace(VatNumber)?"":"P. IVA "+VatNumber}.Where(s=>s.Length>0));
                 // The first four lines are kept even when empty, so the first line is always
                 // Company. Contact lines appear only when they have a value.
-                return new[]{Company,Address,text,taxLine}.Concat((from contact in new[]{("Email",Email),("PEC",Pec),("Codice SDI",SdiCode),("Tel.",Phone)} where !string.IsNullOrWhiteSpace(contact.Item2) select contact.Item1+": "+contact.Item2.Trim())).ToArray();
+                return new[]{Company,Address,cityLine,taxLine}.Concat((from contact in new[]{("Email",Email),("PEC",Pec),("Codice SDI",SdiCode),("Tel.",Phone)} where !string.IsNullOrWhiteSpace(contact.Item2) select contact.Item1+": "+contact.Item2.Trim())).ToArray();
             }
         }
 
