@@ -2,6 +2,7 @@ namespace Melbera.Reader;
 
 /// <summary>
 /// Outcome of composing a message; an unset value reads as Closed.
+/// Numeric values are explicit, so reordering members keeps existing values unchanged.
 /// </summary>
 public enum ComposeResult
 {

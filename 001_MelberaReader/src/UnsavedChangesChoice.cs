@@ -1,7 +1,8 @@
 namespace Melbera.Reader;
 
 /// <summary>
-/// Choice when closing with unsaved changes; an unset value means Cancel.
+/// Choice when closing with unsaved changes.
+/// Cancel is zero, so a default value means nothing was saved or discarded.
 /// </summary>
 public enum UnsavedChangesChoice
 {
