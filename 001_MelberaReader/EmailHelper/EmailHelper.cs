@@ -35,11 +35,11 @@ internal static class EmailHelper
         if (!NativeLibrary.TryLoad(provider, out var library)) return MapiFailure;
         var unicode = NativeLibrary.TryGetExport(library, "MAPISendMailW", out var send);
         if (!unicode && !NativeLibrary.TryGetExport(library, "MAPISendMail", out send)) return MapiNotSupported;
-        Func<string, nint> text = unicode ? Marshal.StringToHGlobalUni : Marshal.StringToHGlobalAnsi;
+        Func<string, nint> toNativeString = unicode ? Marshal.StringToHGlobalUni : Marshal.StringToHGlobalAnsi;
         // The process ends right after the call, which frees these blocks.
         var file = Marshal.AllocHGlobal(Marshal.SizeOf<MapiFileDesc>());
-        Marshal.StructureToPtr(new MapiFileDesc { Position = uint.MaxValue, PathName = text(attachment), FileName = text(Path.GetFileName(attachment)) }, file, false);
-        var message = new MapiMessage { Subject = text(subject), FileCount = 1, Files = file };
+        Marshal.StructureToPtr(new MapiFileDesc { Position = uint.MaxValue, PathName = toNativeString(attachment), FileName = toNativeString(Path.GetFileName(attachment)) }, file, false);
+        var message = new MapiMessage { Subject = toNativeString(subject), FileCount = 1, Files = file };
         return (int)Marshal.GetDelegateForFunctionPointer<MapiSendMail>(send)(0, owner, ref message, MapiLogonUi | MapiDialog, 0);
     }
 

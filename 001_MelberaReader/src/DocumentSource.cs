@@ -13,7 +13,7 @@ public sealed class DocumentSource : IDisposable
     /// </summary>
     public bool IsConverted => this.directory is not null;
     public string? ReadingNotice => Path.GetExtension(this.OriginalPath).ToLowerInvariant() is ".doc" or ".docx"
-        ? "Word · Layout semplificato: alcuni elementi complessi non sono supportati · L’originale è conservato"
+        ? WordImport.ReadingNotice
         : null;
 
     private DocumentSource(string original, string pdf, string? directory = null)

@@ -81,9 +81,9 @@ public sealed class ElectronicSignatureDialog : Window
         form.Children.Add(links);
         foreach (var (label, url) in new[] { ("Guida InfoCert", ElectronicSigning.HelpUrl), ("Download ufficiale", ElectronicSigning.DownloadUrl) })
         {
-            var b = new Button { Content = label };
-            links.Children.Add(b);
-            b.Click += (_, _) => { try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch (Exception ex) { status.Text = ex.Message; } };
+            var linkButton = new Button { Content = label };
+            links.Children.Add(linkButton);
+            linkButton.Click += (_, _) => { try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch (Exception ex) { status.Text = ex.Message; } };
         }
         Label("3 · Riapri il PDF firmato", true);
         Label("Terminata la firma, apri il PDF prodotto da InfoCert. MELBERA lo visualizza in sola lettura quando rileva una firma digitale. Per verificarne validità e certificato usa Verifica in InfoCert.", false);

@@ -51,8 +51,7 @@ public static class EmailBridge
         // relative name (CWD path-hijack), a UNC/remote DLL, or an arbitrary directory.
         if (!Path.IsPathFullyQualified(dll) || dll.StartsWith(@"\\", StringComparison.Ordinal) || !File.Exists(dll))
             return 26; // treated as "unavailable" -> .eml fallback / clear error
-        var architecture = MailClientResolver.HelperArchitecture(dll);
-        return await RunHelperAsync(architecture, "--provider", dll, attachment, owner);
+        return await RunHelperAsync(MailClientResolver.HelperArchitecture(dll), "--provider", dll, attachment, owner);
     }
 
     /// <summary>

@@ -182,11 +182,11 @@ public static class MailClientResolver
         if (stream.Length < 64 || reader.ReadUInt16() != 0x5A4D) throw new InvalidDataException("Il componente di posta non è una DLL Windows valida.");
         // Offset 60 holds the file offset of the PE header.
         stream.Position = 60;
-        var header = reader.ReadInt32();
+        var peHeaderOffset = reader.ReadInt32();
         // The header offset must leave room for the 4-byte signature and 2-byte machine field
         // before the end of the file.
-        if (header < 64 || header > stream.Length - 6) throw new InvalidDataException("Componente di posta non valido.");
-        stream.Position = header;
+        if (peHeaderOffset < 64 || peHeaderOffset > stream.Length - 6) throw new InvalidDataException("Componente di posta non valido.");
+        stream.Position = peHeaderOffset;
         // The PE signature is followed directly by the machine type. Only 0x014C (x86) and 0x8664
         // (x64) are accepted.
         if (reader.ReadUInt32() != 0x00004550) throw new InvalidDataException("Componente di posta non valido.");

@@ -74,17 +74,17 @@ public static class OfficeConverter
             // A random value that cannot match any real password. A protected document then fails
             // with a COM error instead of showing a password prompt, and unprotected documents
             // open as usual.
-            var openName = Guid.NewGuid().ToString("N");
+            var unmatchablePassword = Guid.NewGuid().ToString("N");
             document = documents.Open(
                 FileName: source,
                 ConfirmConversions: false,
                 ReadOnly: true,
                 AddToRecentFiles: false,
-                PasswordDocument: openName,
-                PasswordTemplate: openName,
+                PasswordDocument: unmatchablePassword,
+                PasswordTemplate: unmatchablePassword,
                 Revert: false,
-                WritePasswordDocument: openName,
-                WritePasswordTemplate: openName,
+                WritePasswordDocument: unmatchablePassword,
+                WritePasswordTemplate: unmatchablePassword,
                 Visible: false,
                 OpenAndRepair: false,
                 NoEncodingDialog: true);
@@ -92,7 +92,7 @@ public static class OfficeConverter
             if (format == OfficeFormat.Pdf)
             {
                 const int wdExportFormatPDF = 17;
-                ((dynamic)document).ExportAsFixedFormat(
+                document.ExportAsFixedFormat(
                     OutputFileName: destination,
                     ExportFormat: wdExportFormatPDF,
                     OpenAfterExport: false,
@@ -101,7 +101,7 @@ public static class OfficeConverter
             }
             else
             {
-                ((dynamic)document).SaveAs2(FileName: destination, FileFormat: format == OfficeFormat.Docx ? 16 : 0, AddToRecentFiles: false);
+                document.SaveAs2(FileName: destination, FileFormat: format == OfficeFormat.Docx ? 16 : 0, AddToRecentFiles: false);
             }
 
             // An export that reports success but leaves no file or an empty file is still treated
@@ -122,7 +122,7 @@ public static class OfficeConverter
         {
             // The document is closed before Word quits, and the COM references are released only
             // after Quit, so the hidden Word process can exit.
-            try { if (document != null) ((dynamic)document).Close(SaveChanges: 0); } catch { }
+            try { if (document != null) document.Close(SaveChanges: 0); } catch { }
             try
             {
                 if (originalUpdateLinks is bool update) if (options != null) options.UpdateLinksAtOpen = update;

@@ -493,11 +493,11 @@ public sealed class PdfRasterDocument : IDisposable
     {
         // Same arithmetic as the screen path in RenderPageAsync. For 612x792 at scale 1 and 144
         // DPI: 792 * min(1.5, 3.45) * 1.5 = 1782.
-        var pdfPointsPerInch = Math.Max(1.0, GetDpiForSystem() / 96.0);
+        var dipScale = Math.Max(1.0, GetDpiForSystem() / 96.0);
         return Math.Min(4096, (int)Math.Ceiling(Math.Max(width, height) * Math.Min(
             scale * 1.5,
-            4096.0 / (Math.Max(width, height) * pdfPointsPerInch))
-            * pdfPointsPerInch));
+            4096.0 / (Math.Max(width, height) * dipScale))
+            * dipScale));
     }
 
     public Task<BitmapSource> RenderRegionAsync(
@@ -537,12 +537,12 @@ public sealed class PdfRasterDocument : IDisposable
             var output = new InMemoryRandomAccessStream();
             try
             {
-                var dpi = Math.Max(1.0, GetDpiForSystem() / 96.0);
+                var dipScale = Math.Max(1.0, GetDpiForSystem() / 96.0);
                 var options = new PdfPageRenderOptions
                 {
                     SourceRect = new Windows.Foundation.Rect(region.X, region.Y, region.Width, region.Height),
-                    DestinationWidth = (uint)Math.Max(1, Math.Ceiling(width / dpi)),
-                    DestinationHeight = (uint)Math.Max(1, Math.Ceiling(height / dpi)),
+                    DestinationWidth = (uint)Math.Max(1, Math.Ceiling(width / dipScale)),
+                    DestinationHeight = (uint)Math.Max(1, Math.Ceiling(height / dipScale)),
                     BitmapEncoderId = Windows.Graphics.Imaging.BitmapEncoder.BmpEncoderId
                 };
                 for (var attempt = 0; ; attempt++)
@@ -585,13 +585,13 @@ public sealed class PdfRasterDocument : IDisposable
                     {
                         if (native.PixelWidth == width && native.PixelHeight == height)
                             return native;
-                        var available = new WriteableBitmap(new TransformedBitmap(
+                        var scaled = new WriteableBitmap(new TransformedBitmap(
                             native,
                             new ScaleTransform(
                                 width / (double)native.PixelWidth,
                                 height / (double)native.PixelHeight)));
-                        available.Freeze();
-                        return available;
+                        scaled.Freeze();
+                        return scaled;
                     }
                     if (attempt != 0)
                     {

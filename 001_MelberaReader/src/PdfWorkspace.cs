@@ -115,8 +115,7 @@ public sealed class PdfWorkspace : IDisposable
     public async Task LoadAsync(string path)
     {
         var bytes = await File.ReadAllBytesAsync(path);
-        var loaded = await Task.Run(() => PdfEditableLayers.Prepare(bytes, ValidateData, ValidateFonts));
-        var (background, items, readOnlyReason, signed, allowsCopy, access, canCreateWorkingCopy) = loaded;
+        var (background, items, readOnlyReason, signed, allowsCopy, access, canCreateWorkingCopy) = await Task.Run(() => PdfEditableLayers.Prepare(bytes, ValidateData, ValidateFonts));
         var newRaster = await PdfRasterDocument.OpenAsync(background);
         ClearExtraSources();
         ClearAnalysis();
@@ -148,9 +147,9 @@ public sealed class PdfWorkspace : IDisposable
             throw new InvalidDataException($"Il font «{missing}» non è installato. Installa il font per modificare le caselle senza alterarne l’aspetto.");
     }
 
-    private static void ValidateData(TextAddition item, int count)
+    private static void ValidateData(TextAddition item, int pageCount)
     {
-        item.ValidateFields(count);
+        item.ValidateFields(pageCount);
         if (item.Stamp is { } definition)
             StampDefinitionRendering.Validate(definition);
     }
@@ -164,15 +163,15 @@ public sealed class PdfWorkspace : IDisposable
         // The font is built only so that PDFsharp resolves it before the item is accepted. The
         // instance is discarded.
         if (item.Stamp?.IsImage != true) _ = new XFont(item.Font, item.Size);
-        var (w, h) = PageSize(item.Page); var m = TextAdditionRendering.Measure(item);
+        var (w, h) = PageSize(item.Page); var itemSize = TextAdditionRendering.Measure(item);
         // Page sizes are WPF pixels at 96 per inch, and items use points. For example, 816 px × 72
         // / 96 = 612 pt.
         double pageWidth = w * 72 / 96d, pageHeight = h * 72 / 96d;
-        if (m.Width > pageWidth || m.Height > pageHeight)
+        if (itemSize.Width > pageWidth || itemSize.Height > pageHeight)
             throw new InvalidOperationException("L’elemento supera le dimensioni della pagina. Riduci la dimensione del testo o la larghezza del timbro.");
         // The size check above guarantees that the upper bounds are not negative, so Math.Clamp
         // cannot throw here.
-        return item with { X = Math.Clamp(item.X, 0, pageWidth - m.Width), Y = Math.Clamp(item.Y, 0, pageHeight - m.Height) };
+        return item with { X = Math.Clamp(item.X, 0, pageWidth - itemSize.Width), Y = Math.Clamp(item.Y, 0, pageHeight - itemSize.Height) };
     }
 
     /// <summary>
@@ -186,9 +185,9 @@ public sealed class PdfWorkspace : IDisposable
         public byte[] Bytes { get; } = bytes;
         public PdfRasterDocument Renderer { get; } = renderer;
         public bool Erased { get; } = erased;
-        public UglyToad.PdfPig.PdfDocument? Text;
+        public UglyToad.PdfPig.PdfDocument? TextDocument;
         public void Dispose()
-        { Renderer.Dispose(); Text?.Dispose(); }
+        { Renderer.Dispose(); TextDocument?.Dispose(); }
     }
 
     /// <summary>
@@ -279,7 +278,7 @@ public sealed class PdfWorkspace : IDisposable
     {
         if (pageMap[index].Source == 0) return textDocument ??= UglyToad.PdfPig.PdfDocument.Open(clean);
         var source = extraSources[pageMap[index].Source - 1];
-        return source.Text ??= UglyToad.PdfPig.PdfDocument.Open(source.Bytes);
+        return source.TextDocument ??= UglyToad.PdfPig.PdfDocument.Open(source.Bytes);
     }
 
     public int PageRotationAt(int index) => rotations[index];
@@ -577,7 +576,7 @@ public sealed class PdfWorkspace : IDisposable
         for (int i = 0; i < PageCount; i++)
             if (rotations[i] != 0) pdf.Pages[i].Rotate = PageRotation.Normalize(pdf.Pages[i].Rotate + rotations[i]);
         PdfObjectWriter.Append(pdf, targeted, additions, flattenObjects, PageSize, EditingRestriction,
-            item => { var bounds = TextAdditionRendering.RawMeasure(item); var point = ObjectRotation.Offset(bounds, item.Rotation); return new XPoint(point.X, point.Y); },
+            item => { var rawSize = TextAdditionRendering.RawMeasure(item); var point = ObjectRotation.Offset(rawSize, item.Rotation); return new XPoint(point.X, point.Y); },
             StampArtwork.Layout);
         using var stream=new MemoryStream();
         pdf.Save(stream,false);
@@ -774,8 +773,8 @@ public sealed class PdfWorkspace : IDisposable
                 double scaleX = size.Width / page.Width, scaleY = size.Height / page.Height;
                 return PdfText.Words(page).Where(w => !string.IsNullOrWhiteSpace(w.Text)).Select(w =>
                 {
-                    var r = w.BoundingBox;
-                    var points = new[] { r.BottomLeft, r.BottomRight, r.TopLeft, r.TopRight };
+                    var box = w.BoundingBox;
+                    var points = new[] { box.BottomLeft, box.BottomRight, box.TopLeft, box.TopRight };
                     double left = points.Min(p => p.X), right = points.Max(p => p.X), top = points.Max(p => p.Y), bottom = points.Min(p => p.Y);
                     // The PDF y axis points up and WPF y points down, so top is measured from the
                     // page height. For example, with height 792 pt shown as 1056 px, a top of 700
@@ -935,9 +934,9 @@ public sealed class PdfWorkspace : IDisposable
         var basis = angle is 90 or 270 ? new Size(size.Height, size.Width) : new Size(size.Width, size.Height);
         // The visible region is turned back with -angle into unrotated source space, then clipped
         // to the page before rendering.
-        var source = PageRotation.Bounds(visibleRegion, basis, -angle);
-        source.Intersect(new Rect(0, 0, size.Width, size.Height));
-        var result = await raster.RenderRegionAsync(reference.Page, source, pixelsPerDip);
+        var sourceRegion = PageRotation.Bounds(visibleRegion, basis, -angle);
+        sourceRegion.Intersect(new Rect(0, 0, size.Width, size.Height));
+        var result = await raster.RenderRegionAsync(reference.Page, sourceRegion, pixelsPerDip);
         if (angle == 0) return result;
         var transformed = new TransformedBitmap(result, new RotateTransform(angle)); transformed.Freeze(); return transformed;
     }
@@ -977,10 +976,9 @@ public sealed class PdfWorkspace : IDisposable
         foreach(int index in indices) if(EditingRestriction(index) is {} restriction) throw new InvalidOperationException(restriction);
         var state=Snapshot(); int revision=StructureRevision; using var output=new PdfSharp.Pdf.PdfDocument(); using var imports=new ImportedDocuments();
         OcrRecognitionEngine? engine=null;
-        var recognized=new List<int>(); int skipped=0,count=0; double confidence=0; int alreadyRecognized=0,existingText=0;
+        var recognized=new List<int>(); int skipped=0,wordCount=0; double confidence=0; int alreadyRecognized=0,existingText=0;
         try
         {
-            System.Func<OcrRecognitionEngine> start=()=>new(language);
             foreach(int index in indices)
             {
                 cancellation.ThrowIfCancellationRequested(); progress?.Invoke(recognized.Count+skipped,indices.Length);
@@ -992,7 +990,7 @@ public sealed class PdfWorkspace : IDisposable
                 report(index,"Preparazione del motore OCR…");
                 // The engine is created only when a page actually needs recognition, and it is
                 // disposed in finally.
-                if(engine is null) engine=await Task.Run(start,cancellation);
+                if(engine is null) engine=await Task.Run(()=>new OcrRecognitionEngine(language),cancellation);
                 report(index,"Preparazione dell’immagine…");
                 var source=await SourceRaster(index).RenderAtDpiAsync(pageMap[index].Page,300,6000,24_000_000);
                 BitmapSource oriented=source;
@@ -1030,7 +1028,7 @@ public sealed class PdfWorkspace : IDisposable
                     foreach(var word in writtenWords)
                     {
                         double natural=graphics.MeasureString(word.Text,font).Width; if(natural<=0) continue;
-                        var saved=graphics.Save();
+                        var graphicsState=graphics.Save();
                         graphics.TranslateTransform(word.Bounds.Left*72/96,word.Bounds.Top*72/96);
                         // Tesseract's text rotation is relative to the returned
                         // oriented image. Bounds are therefore measured as
@@ -1046,7 +1044,7 @@ public sealed class PdfWorkspace : IDisposable
                         // box.
                         graphics.ScaleTransform(unrotated.Width/natural,unrotated.Height/9);
                         graphics.DrawString(word.Text,font,brush,new XPoint(0,-3),XStringFormats.TopLeft);
-                        graphics.Restore(saved);
+                        graphics.Restore(graphicsState);
                     }
                 }
                 // XGraphics with Append adds its drawing as a new content stream at the end of the
@@ -1061,7 +1059,7 @@ public sealed class PdfWorkspace : IDisposable
                 text=Regex.Replace(text,@"(?m)^[ \t]*BT[ \t]*\r?$","BT\n3 Tr");
                 layer.Elements.Remove("/Filter");layer.Elements.Remove("/DecodeParms");
                 layer.Stream.Value=Encoding.Latin1.GetBytes(text);
-                recognized.Add(index);count+=words.Length;confidence+=result.Confidence;
+                recognized.Add(index);wordCount+=words.Length;confidence+=result.Confidence;
                 report(index,"Pagina elaborata");
             }
             cancellation.ThrowIfCancellationRequested();
@@ -1091,10 +1089,10 @@ public sealed class PdfWorkspace : IDisposable
         }
         // The confidence is averaged over recognized pages only, and is 0 when none were
         // recognized.
-        OcrSummary summary() => new(recognized.Count,skipped,count,recognized.Count==0?0:confidence/recognized.Count){ AlreadyRecognizedPages=alreadyRecognized, ExistingTextPages=existingText};
+        OcrSummary summary() => new(recognized.Count,skipped,wordCount,recognized.Count==0?0:confidence/recognized.Count){ AlreadyRecognizedPages=alreadyRecognized, ExistingTextPages=existingText};
         void report(int? page,string stage)
         {
-            var callback=detailedProgress; callback?.Invoke(new(recognized.Count+skipped,indices.Length,page is int p?p+1:null,stage));
+            detailedProgress?.Invoke(new(recognized.Count+skipped,indices.Length,page is int p?p+1:null,stage));
         }
     }
 

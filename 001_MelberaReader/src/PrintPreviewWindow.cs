@@ -72,7 +72,7 @@ public partial class PrintPreviewWindow : Window
             capabilities.OrientedPageMediaWidth ?? printDialog.PrintableAreaWidth,
             capabilities.OrientedPageMediaHeight ?? printDialog.PrintableAreaHeight);
         var area = capabilities.PageImageableArea;
-        var margins = area is null ? new Rect(0, 0, printDialog.PrintableAreaWidth, printDialog.PrintableAreaHeight)
+        var printableArea = area is null ? new Rect(0, 0, printDialog.PrintableAreaWidth, printDialog.PrintableAreaHeight)
             : new Rect(area.OriginWidth, area.OriginHeight, area.ExtentWidth, area.ExtentHeight);
         // Every check runs before any field is written, so a throw leaves the previous paper,
         // margins and range in place.
@@ -80,12 +80,12 @@ public partial class PrintPreviewWindow : Window
             || !double.IsFinite(pageSize.Height)
             || pageSize.Width <= 0
             || pageSize.Height <= 0
-            || !double.IsFinite(margins.X)
-            || !double.IsFinite(margins.Y)
-            || !double.IsFinite(margins.Width)
-            || !double.IsFinite(margins.Height)
-            || margins.Width <= 0
-            || margins.Height <= 0)
+            || !double.IsFinite(printableArea.X)
+            || !double.IsFinite(printableArea.Y)
+            || !double.IsFinite(printableArea.Width)
+            || !double.IsFinite(printableArea.Height)
+            || printableArea.Width <= 0
+            || printableArea.Height <= 0)
             throw new InvalidOperationException("La stampante non fornisce un formato carta valido.");
         // PageRange is 1-based and page indexes are 0-based.
         first = printDialog.PageRangeSelection switch
@@ -105,7 +105,7 @@ public partial class PrintPreviewWindow : Window
         // inverting.
         last = Math.Clamp(last, first, raster.PageCount - 1);
         media = pageSize;
-        printable = margins;
+        printable = printableArea;
         hasPrinter = true;
         // Converts WPF units to millimetres: 793.7 × 25.4 / 96 ≈ 210.
         PrinterLabel.Text = $"{queue.FullName} · {media.Width * 25.4 / 96:0.#} × {media.Height * 25.4 / 96:0.#} mm · Pagine PDF {first + 1}–{last + 1}";
@@ -172,8 +172,8 @@ public partial class PrintPreviewWindow : Window
     {
         if (bitmap is null) return;
         var page = raster.PageSize(renderedPage);
-        var paginator = PdfPrintPaginator.ComposePage(bitmap, new Size(page.Item1, page.Item2), media, printable);
-        PageImage.Source = new DrawingImage(((DrawingVisual)paginator.Visual).Drawing);
+        var sheet = PdfPrintPaginator.ComposePage(bitmap, new Size(page.Width, page.Height), media, printable);
+        PageImage.Source = new DrawingImage(((DrawingVisual)sheet.Visual).Drawing);
         UpdatePaperSize();
     }
 

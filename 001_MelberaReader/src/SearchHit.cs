@@ -12,9 +12,9 @@ global using global::System.Windows.Threading;
 
 namespace Melbera.Reader;
 
-/// <summary>Hit de recherche dans le document complet (page, offset depart dans la page, longueur, apercu).</summary>
+/// <summary>A search hit in the whole document (page, start offset in the page, length, preview).</summary>
 public sealed record SearchHit(int Page, int Start, int Length, string Preview,
     bool IsAddition = false, Guid? AdditionId = null);
 
-/// <summary>Mot extrait du texte d'une page PDF avec ses coordonnées dans l'espace du PDF (PdfSharp).</summary>
+/// <summary>A word taken from the text of a PDF page, with its bounds on the page.</summary>
 public sealed record PdfWord(string Text, Rect Bounds);

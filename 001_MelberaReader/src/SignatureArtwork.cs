@@ -14,8 +14,8 @@ public static class SignatureArtwork
     {
         var strokes=SignatureInk.Read(data);
         var result=new StrokeCollection();
-        var brush=(Color)ColorConverter.ConvertFromString(color);
-        foreach(var source in strokes)result.Add(new Stroke(new StylusPointCollection(source.Points.Select(p=>new StylusPoint(p.X,p.Y,p.Pressure))),new DrawingAttributes{Color=brush,Width=source.Width,Height=source.Height,FitToCurve=false,IgnorePressure=false}));
+        var inkColor=(Color)ColorConverter.ConvertFromString(color);
+        foreach(var source in strokes)result.Add(new Stroke(new StylusPointCollection(source.Points.Select(p=>new StylusPoint(p.X,p.Y,p.Pressure))),new DrawingAttributes{Color=inkColor,Width=source.Width,Height=source.Height,FitToCurve=false,IgnorePressure=false}));
         return result;
     }
     public static void ValidateSource(StampDefinition value)
@@ -39,7 +39,7 @@ public static class SignatureArtwork
             // renders at 816 px, a 3208-wide one at 1604 px.
             double scale=Math.Min(2,1600d/Math.Max(bounds.Width,bounds.Height));
             var visual=new DrawingVisual();
-            using(var cx=visual.RenderOpen()){cx.PushTransform(new ScaleTransform(scale,scale));cx.PushTransform(new TranslateTransform(-bounds.X,-bounds.Y));strokes.Draw(cx);}
+            using(var context=visual.RenderOpen()){context.PushTransform(new ScaleTransform(scale,scale));context.PushTransform(new TranslateTransform(-bounds.X,-bounds.Y));strokes.Draw(context);}
             // At least one pixel on each side, even for a zero-size bound.
             var rendered=new RenderTargetBitmap(Math.Max(1,(int)Math.Ceiling(bounds.Width*scale)),Math.Max(1,(int)Math.Ceiling(bounds.Height*scale)),96,96,PixelFormats.Pbgra32);
             rendered.Render(visual);rendered.Freeze();image=rendered;
@@ -52,7 +52,7 @@ public static class SignatureArtwork
             // If any pixel is already translucent, the existing alpha is taken as the signature
             // shape and left unchanged.
             bool preserveAlpha=Enumerable.Range(0,pixels.Length/4).Any(i=>pixels[i*4+3]<255);
-            var brush=(Color)ColorConverter.ConvertFromString(value.Color);bool visible=false;
+            var inkColor=(Color)ColorConverter.ConvertFromString(value.Color);bool visible=false;
             for(int i=0;i<pixels.Length;i+=4)
             {
                 // BGRA order, so blue, green and red get weights .114, .587 and .299: white gives
@@ -63,7 +63,7 @@ public static class SignatureArtwork
                 if(!preserveAlpha)pixels[i+3]=(byte)Math.Round(pixels[i+3]*darkness/255);
                 visible|=pixels[i+3]>16;
                 // Every pixel takes the ink colour, so only alpha carries the signature.
-                pixels[i]=brush.B;pixels[i+1]=brush.G;pixels[i+2]=brush.R;
+                pixels[i]=inkColor.B;pixels[i+1]=inkColor.G;pixels[i+2]=inkColor.R;
             }
             if(!visible)throw new InvalidDataException("L’immagine non contiene una firma visibile. Importa una firma scura su fondo bianco o trasparente.");
             image=BitmapSource.Create(source.PixelWidth,source.PixelHeight,96,96,PixelFormats.Bgra32,null,pixels,source.PixelWidth*4);

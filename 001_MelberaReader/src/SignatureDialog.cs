@@ -64,9 +64,9 @@ public sealed class SignatureDialog : Window
     }
     private StampDefinition Read()
     {
-        if (!double.TryParse(width.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out double mm)) throw new InvalidOperationException("Inserisci la larghezza in millimetri.");
+        if (!double.TryParse(width.Text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out double widthMm)) throw new InvalidOperationException("Inserisci la larghezza in millimetri.");
         if (Ink(color.Text.Trim()) is null) throw new InvalidOperationException("Inserisci il colore nel formato #RRGGBB.");
-        var value = original with { Name = name.Text.Trim(), WidthMm = mm, Color = color.Text.Trim() };
+        var value = original with { Name = name.Text.Trim(), WidthMm = widthMm, Color = color.Text.Trim() };
         if (pad.Strokes.Count > 0) value = value with { SignatureInk = SignatureArtwork.EncodeInk(pad.Strokes), SignatureSourcePng = null! };
         else if (source is not null) value = value with { SignatureInk = null!, SignatureSourcePng = source };
         else throw new InvalidOperationException("Disegna la firma o importa un’immagine.");

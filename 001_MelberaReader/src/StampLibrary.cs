@@ -58,12 +58,12 @@ public sealed class StampManagerDialog : Window
     private void Edit(StampDefinition? stamp)
     {
         if(library.IsSignatureLibrary){
-            SignatureDialog dialog=new(stamp){Owner=this};
-            if(dialog.ShowDialog()==true&&dialog.Result is {} result){library.Upsert(result);Refresh(result.Id);}
+            SignatureDialog signatureDialog=new(stamp){Owner=this};
+            if(signatureDialog.ShowDialog()==true&&signatureDialog.Result is {} signature){library.Upsert(signature);Refresh(signature.Id);}
             return;
         }
-        StampDialog dialog1=new(stamp){Owner=this};
-        if(dialog1.ShowDialog()==true&&dialog1.Result is {} result1){library.Upsert(result1);Refresh(result1.Id);}
+        StampDialog stampDialog=new(stamp){Owner=this};
+        if(stampDialog.ShowDialog()==true&&stampDialog.Result is {} editedStamp){library.Upsert(editedStamp);Refresh(editedStamp.Id);}
     }
     private void Import()
     {   OpenFileDialog dialog=new(){Filter=library.IsSignatureLibrary?"Firme MELBERA e immagini|*.nexorasign;*.json;*.png;*.jpg;*.jpeg|Firme MELBERA|*.nexorasign;*.json|Immagini|*.png;*.jpg;*.jpeg":"Timbri MELBERA e immagini|*.nexorastamp;*.json;*.png;*.jpg;*.jpeg|Timbri MELBERA|*.nexorastamp;*.json|Immagini|*.png;*.jpg;*.jpeg",Title=library.IsSignatureLibrary?"Importa firme":"Importa timbri"};
@@ -81,10 +81,10 @@ public sealed class StartupSplash:Window
 {
     public StartupSplash()
     {
-        Title="MELBERA READER";Width=460;Height=280;ResizeMode=System.Windows.ResizeMode.NoResize;WindowStyle=WindowStyle.None;WindowStartupLocation=WindowStartupLocation.CenterScreen;ShowInTaskbar=false;Background=new SolidColorBrush(System.Windows.Media.Color.FromRgb(16,32,60));
+        Title=AppInfo.Title;Width=460;Height=280;ResizeMode=System.Windows.ResizeMode.NoResize;WindowStyle=WindowStyle.None;WindowStartupLocation=WindowStartupLocation.CenterScreen;ShowInTaskbar=false;Background=new SolidColorBrush(System.Windows.Media.Color.FromRgb(16,32,60));
         StackPanel content=new(){VerticalAlignment=VerticalAlignment.Center,HorizontalAlignment=System.Windows.HorizontalAlignment.Center};
         content.Children.Add(new System.Windows.Controls.Image{Source=new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Melbera.Reader;component/Assets/Logo256.png")),Width=88,Height=88,Margin=new(0,0,0,18)});
-        content.Children.Add(new TextBlock{Text="MELBERA READER",FontSize=27,FontWeight=FontWeights.Bold,Foreground=Brushes.White,HorizontalAlignment=System.Windows.HorizontalAlignment.Center});
+        content.Children.Add(new TextBlock{Text=AppInfo.Title,FontSize=27,FontWeight=FontWeights.Bold,Foreground=Brushes.White,HorizontalAlignment=System.Windows.HorizontalAlignment.Center});
         content.Children.Add(new TextBlock{Text=AppInfo.ReleaseLabel,FontSize=14,Foreground=Brushes.LightSteelBlue,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,Margin=new(0,10,0,0)});
         Content=new Border{Background=Background,Child=content};
     }

@@ -87,7 +87,7 @@ public sealed class TableCopyDialog : Window
             }
             catch (Exception error)
             {
-                MessageBox.Show(this, "Copia non riuscita: " + error.Message, "MELBERA READER",
+                MessageBox.Show(this, "Copia non riuscita: " + error.Message, AppInfo.Title,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         };
