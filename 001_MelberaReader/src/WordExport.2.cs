@@ -36,19 +36,19 @@ public static partial class WordExport
                 // relationship Id suffix and the cNvPr id, so it must be unique across the
                 // document.
                 var number = ++nextMedia;
-                var markerFile = $"image{number}";
-                using (var stream = zip.CreateEntry($"word/media/{markerFile}.png").Open())
+                var mediaId = $"image{number}";
+                using (var stream = zip.CreateEntry($"word/media/{mediaId}.png").Open())
                     stream.Write(artwork);
                 relationships.Add(new XElement(relationships.Name.Namespace + "Relationship",
-                    new XAttribute("Id", markerFile), new XAttribute("Type", R.NamespaceName + "/image"),
-                    new XAttribute("Target", $"media/{markerFile}.png")));
+                    new XAttribute("Id", mediaId), new XAttribute("Type", R.NamespaceName + "/image"),
+                    new XAttribute("Target", $"media/{mediaId}.png")));
                 // A point is 12700 EMU, so a 612pt width becomes 7,772,400.
                 var width = (long)Math.Round(page.Width * 12700d);
                 var height = (long)Math.Round(page.Height * 12700d);
                 var drawing = new XElement(P + "pic",
                     new XElement(P + "nvPicPr", new XElement(P + "cNvPr", new XAttribute("id", number),
                         new XAttribute("name", "Disegni della pagina")), new XElement(P + "cNvPicPr")),
-                    new XElement(P + "blipFill", new XElement(A + "blip", new XAttribute(R + "embed", markerFile)),
+                    new XElement(P + "blipFill", new XElement(A + "blip", new XAttribute(R + "embed", mediaId)),
                         new XElement(A + "stretch", new XElement(A + "fillRect"))),
                     new XElement(P + "spPr", new XElement(A + "xfrm", new XElement(A + "off", new XAttribute("x", 0), new XAttribute("y", 0)),
                         new XElement(A + "ext", new XAttribute("cx", width), new XAttribute("cy", height))),
@@ -136,44 +136,44 @@ public static partial class WordExport
             foreach (var image in images)
             {
                 var format = "png";
-                var cleaned = ocr?.CleanImage(image, tables, page.Height);
-                var cleanedImage = cleaned is not null;
-                if (cleaned is null && !image.TryGetPng(out cleaned))
+                var imageData = ocr?.CleanImage(image, tables, page.Height);
+                var isCleanedScan = imageData is not null;
+                if (imageData is null && !image.TryGetPng(out imageData))
                 {
-                    cleaned = image.RawMemory.ToArray();
+                    imageData = image.RawMemory.ToArray();
                     // Only raw bytes that start with the JPEG start-of-image marker can be
                     // embedded unconverted. Any other image aborts the whole export.
-                    if (cleaned.Length < 2 || cleaned[0] != 0xff || cleaned[1] != 0xd8)
+                    if (imageData.Length < 2 || imageData[0] != 0xff || imageData[1] != 0xd8)
                         throw new InvalidOperationException("Una delle immagini PDF non è convertibile in Word. Usa Esporta Adobe PDF per conservarne l’aspetto completo.");
                     format = "jpg";
                 }
 
                 var number = ++nextMedia;
-                var markerFile = $"image{number}";
-                using (var stream = zip.CreateEntry($"word/media/{markerFile}.{format}").Open())
-                    stream.Write(cleaned);
+                var mediaId = $"image{number}";
+                using (var stream = zip.CreateEntry($"word/media/{mediaId}.{format}").Open())
+                    stream.Write(imageData);
                 relationships.Add(new XElement(relationships.Name.Namespace + "Relationship",
-                    new XAttribute("Id", markerFile), new XAttribute("Type", R.NamespaceName + "/image"),
-                    new XAttribute("Target", $"media/{markerFile}.{format}")));
+                    new XAttribute("Id", mediaId), new XAttribute("Type", R.NamespaceName + "/image"),
+                    new XAttribute("Target", $"media/{mediaId}.{format}")));
                 // The extent is kept at 1pt or more so a degenerate image still has a nonzero
                 // size.
                 var width = Math.Max(1.0, image.Bounds.Width);
                 var height = Math.Max(1.0, image.Bounds.Height);
                 var cx = (long)(width * 12700);
                 var cy = (long)(height * 12700);
-                var topSlopeX = image.Bounds.TopRight.X - image.Bounds.TopLeft.X;
-                var topSlopeY = image.Bounds.TopRight.Y - image.Bounds.TopLeft.Y;
-                var leftSlopeX = image.Bounds.BottomLeft.X - image.Bounds.TopLeft.X;
-                var leftSlopeY = image.Bounds.BottomLeft.Y - image.Bounds.TopLeft.Y;
+                var topEdgeX = image.Bounds.TopRight.X - image.Bounds.TopLeft.X;
+                var topEdgeY = image.Bounds.TopRight.Y - image.Bounds.TopLeft.Y;
+                var leftEdgeX = image.Bounds.BottomLeft.X - image.Bounds.TopLeft.X;
+                var leftEdgeY = image.Bounds.BottomLeft.Y - image.Bounds.TopLeft.Y;
                 // This is the cross product of the top-edge and left-edge vectors in the PDF's
                 // y-up space. An upright image, with top (100,0) and left (0,-100), gives -10000,
                 // so there is no flip. A positive value means the image is mirrored vertically.
-                var flipV = topSlopeX * leftSlopeY - topSlopeY * leftSlopeX > 0;
+                var flipV = topEdgeX * leftEdgeY - topEdgeY * leftEdgeX > 0;
                 // The rot attribute is in 60,000ths of a degree, so a Rotation of 90 becomes
                 // -5,400,000 after the sign change.
                 var picture = new XElement(P + "pic",
-                    new XElement(P + "nvPicPr", new XElement(P + "cNvPr", new XAttribute("id", number), new XAttribute("name", markerFile)), new XElement(P + "cNvPicPr")),
-                    new XElement(P + "blipFill", new XElement(A + "blip", new XAttribute(R + "embed", markerFile)), new XElement(A + "stretch", new XElement(A + "fillRect"))),
+                    new XElement(P + "nvPicPr", new XElement(P + "cNvPr", new XAttribute("id", number), new XAttribute("name", mediaId)), new XElement(P + "cNvPicPr")),
+                    new XElement(P + "blipFill", new XElement(A + "blip", new XAttribute(R + "embed", mediaId)), new XElement(A + "stretch", new XElement(A + "fillRect"))),
                     new XElement(P + "spPr", new XElement(A + "xfrm", new XAttribute("rot", (int)Math.Round(-image.Bounds.Rotation * 60000)), new XAttribute("flipV", flipV ? 1 : 0),
                         new XElement(A + "off", new XAttribute("x", 0), new XAttribute("y", 0)), new XElement(A + "ext", new XAttribute("cx", cx), new XAttribute("cy", cy))),
                         new XElement(A + "prstGeom", new XAttribute("prst", "rect"), new XElement(A + "avLst"))));
@@ -184,7 +184,7 @@ public static partial class WordExport
                 var inTable = tables.Any(table => image.Bounds.Centroid.X >= table.X[0] && image.Bounds.Centroid.X <= table.X[^1] &&
                     page.Height - image.Bounds.Centroid.Y >= table.Y[0] && page.Height - image.Bounds.Centroid.Y <= table.Y[^1]);
                 body.Add(AnchorParagraph(Anchor(number, x, y, cx, cy,
-                    new XElement(A + "graphic", new XElement(A + "graphicData", new XAttribute("uri", P.NamespaceName), picture)), cleanedImage || !inTable)));
+                    new XElement(A + "graphic", new XElement(A + "graphicData", new XAttribute("uri", P.NamespaceName), picture)), isCleanedScan || !inTable)));
             }
 
             var section = Section(page.Width, page.Height);

@@ -96,7 +96,7 @@ public static partial class WordExport
                         cells[FindCell(index + columns)] = FindCell(index);
                 }
 
-            var table = new List<TableCell>();
+            var tableCells = new List<TableCell>();
             var rectangular = true;
             foreach (var cellGroup in Enumerable.Range(0, cells.Length).GroupBy(FindCell))
             {
@@ -120,17 +120,17 @@ public static partial class WordExport
                             word.BoundingBox.Centroid.X <= x[c + cs] &&
                             page.Height - word.BoundingBox.Centroid.Y >= y[r] &&
                             page.Height - word.BoundingBox.Centroid.Y <= y[r + rs]).ToArray();
-                table.Add(new TableCell(r, c, rs, cs, contents));
+                tableCells.Add(new TableCell(r, c, rs, cs, contents));
             }
             // A single outlined text frame inside a paragraph is prose, not a
             // data table, so require at least two populated cells.
             if (!rectangular ||
-                table.Count(cell => cell.Words.Length > 0) < 2 ||
-                table.Any(cell => cell.Words.Select(word => word.Text)
+                tableCells.Count(cell => cell.Words.Length > 0) < 2 ||
+                tableCells.Any(cell => cell.Words.Select(word => word.Text)
                                       .SequenceEqual(new[] { "Order", "Number" }))) continue;
-            var tableGrid = new TableGrid(x, y, rules, table.ToArray());
+            var tableGrid = new TableGrid(x, y, rules, tableCells.ToArray());
             // Duplicate direct/thumbnail drawings should show once in reflow.
-            if (!result.Any(other => Similar(tableGrid, other))) result.Add(tableGrid);
+            if (!result.Any(other => Overlaps(tableGrid, other))) result.Add(tableGrid);
         }
 
         FindUnruledTables(
@@ -222,16 +222,16 @@ public static partial class WordExport
             var baselines = Enumerable.Range(start, end - start).Select(
                 row => page.Height - lines[row].SelectMany(w => w.Letters)
                                                 .Average(l => l.StartBaseLine.Y)).ToArray();
-            var size = Enumerable.Range(start, end - start)
+            var sizes = Enumerable.Range(start, end - start)
                 .Select(row => lines[row].SelectMany(w => w.Letters)
                                           .Max(l => l.PointSize)).ToArray();
             var ys = new double[end - start + 1];
             // 0.95 × size approximates the text top and 0.3 × size the descent. With baselines 100
             // and 114 at size 10, the boundary is (100 + 114 − 9.5) / 2 = 102.25.
-            ys[0] = baselines[0] - size[0] * 0.95d - 3d;
+            ys[0] = baselines[0] - sizes[0] * 0.95d - 3d;
             for (var row = 1; row < baselines.Length; row++)
-                ys[row] = (baselines[row - 1] + baselines[row] - size[row] * 0.95d) / 2d;
-            ys[^1] = baselines[^1] + size[^1] * 0.3d + 3d;
+                ys[row] = (baselines[row - 1] + baselines[row] - sizes[row] * 0.95d) / 2d;
+            ys[^1] = baselines[^1] + sizes[^1] * 0.3d + 3d;
             if (xs[0] < 0 || ys[0] < 0 || xs[^1] > page.Width || ys[^1] > page.Height ||
                 xs.Zip(xs.Skip(1)).Any(pair => pair.Second - pair.First < 8) ||
                 tables.Any(table => xs[0] < table.X[^1] && xs[^1] > table.X[0] &&
@@ -284,14 +284,14 @@ public static partial class WordExport
         {
             // Filled rules take the fill colour and stroked rules the stroke colour. Either one
             // overrides InkColor.
-            var colors = rule.FilledWidth == null
+            var pathColor = rule.FilledWidth == null
                 ? rule.Path?.StrokeColor
                 : rule.Path?.FillColor;
-            if (colors != null)
+            if (pathColor != null)
             {
                 // Channels scale from 0–1 to two hex digits. (1, 0.5, 0) gives FF8000, since 127.5
                 // rounds to even 128.
-                var (red, green, blue) = colors.ToRGBValues();
+                var (red, green, blue) = pathColor.ToRGBValues();
                 color = string.Concat(new[] { red, green, blue }.Select(
                     value => ((int)Math.Clamp(
                         Math.Round(value * 255), 0, 255)).ToString("X2")));
@@ -318,7 +318,7 @@ public static partial class WordExport
     /// Grids that overlap are one table drawn twice, or not quite on top of itself; the words
     /// they share then show once, in the first.
     /// </summary>
-    private static bool Similar(TableGrid table, TableGrid other) =>
+    private static bool Overlaps(TableGrid table, TableGrid other) =>
         table.X[0] < other.X[^1] && table.X[^1] > other.X[0] && table.Y[0] < other.Y[^1] && table.Y[^1] > other.Y[0];
 
     /// <summary>

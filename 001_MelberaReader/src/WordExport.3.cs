@@ -40,9 +40,9 @@ public static partial class WordExport
 
     private static XElement SectionBreak(XElement section)
     {
-        var pp = TinyParagraphProperties();
-        pp.Add(section);
-        return new XElement(W + "p", pp);
+        var paragraphProperties = TinyParagraphProperties();
+        paragraphProperties.Add(section);
+        return new XElement(W + "p", paragraphProperties);
     }
 
     private static XElement AnchorParagraph(XElement anchor) =>
@@ -87,7 +87,7 @@ public static partial class WordExport
         using var zip = ZipFile.Open(destination, ZipArchiveMode.Create);
         var body = new XElement(W + "body");
         XNamespace rels = "http://schemas.openxmlformats.org/package/2006/relationships";
-        var rel = new XElement(rels + "Relationships");
+        var relationships = new XElement(rels + "Relationships");
 
         for (var index = 0; index < pageCount; index++)
         {
@@ -95,7 +95,6 @@ public static partial class WordExport
             var (sourceWidth, sourceHeight) = pageSize(index);
             // 96 units per inch against 72 points per inch; a 816 × 1056 page becomes 612 × 792
             // points.
-            const double PointsPerDip = 0.75;
             var width = sourceWidth * PointsPerDip;
             var height = sourceHeight * PointsPerDip;
             var section = Section(width, height);
@@ -110,7 +109,7 @@ public static partial class WordExport
             }
             // The relationship Id must equal the blip's embed value below, which is why both use
             // the page name.
-            rel.Add(new XElement(rels + "Relationship",
+            relationships.Add(new XElement(rels + "Relationship",
                 new XAttribute("Id", name), new XAttribute("Type", R.NamespaceName + "/image"),
                 new XAttribute("Target", "media/" + name + ".png")));
             // 12,700 EMU per point, so 612 points gives 7,772,400 EMU.
@@ -130,17 +129,17 @@ public static partial class WordExport
             body.Add(index == pageCount - 1 ? section : SectionBreak(section));
         }
 
-        XNamespace ct = "http://schemas.openxmlformats.org/package/2006/content-types";
-        void ss(string path, XElement e) { using var s = zip.CreateEntry(path).Open(); e.Save(s); }
+        XNamespace contentTypes = "http://schemas.openxmlformats.org/package/2006/content-types";
+        void WritePart(string path, XElement part) { using var stream = zip.CreateEntry(path).Open(); part.Save(stream); }
         // The settings relationship joins the page relationships in the same rels part, so it is
         // added after the loop.
-        rel.Add(new XElement(rels + "Relationship", new XAttribute("Id", "settings"), new XAttribute("Type", R.NamespaceName + "/settings"), new XAttribute("Target", "settings.xml")));
-        ss("[Content_Types].xml", new XElement(ct + "Types", new XElement(ct + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")), new XElement(ct + "Default", new XAttribute("Extension", "png"), new XAttribute("ContentType", "image/png")), new XElement(ct + "Override", new XAttribute("PartName", "/word/document.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml")), new XElement(ct + "Override", new XAttribute("PartName", "/word/settings.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.wordprocessingml.settings+xml"))));
-        ss("_rels/.rels", new XElement(rels + "Relationships", new XElement(rels + "Relationship", new XAttribute("Id", "document"), new XAttribute("Type", R.NamespaceName + "/officeDocument"), new XAttribute("Target", "word/document.xml"))));
-        ss("word/document.xml", new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), new XAttribute(XNamespace.Xmlns + "r", R), new XAttribute(XNamespace.Xmlns + "a", A), new XAttribute(XNamespace.Xmlns + "pic", P), new XAttribute(XNamespace.Xmlns + "wp", D), body));
-        ss("word/_rels/document.xml.rels", rel);
+        relationships.Add(new XElement(rels + "Relationship", new XAttribute("Id", "settings"), new XAttribute("Type", R.NamespaceName + "/settings"), new XAttribute("Target", "settings.xml")));
+        WritePart("[Content_Types].xml", new XElement(contentTypes + "Types", new XElement(contentTypes + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")), new XElement(contentTypes + "Default", new XAttribute("Extension", "png"), new XAttribute("ContentType", "image/png")), new XElement(contentTypes + "Override", new XAttribute("PartName", "/word/document.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml")), new XElement(contentTypes + "Override", new XAttribute("PartName", "/word/settings.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.wordprocessingml.settings+xml"))));
+        WritePart("_rels/.rels", new XElement(rels + "Relationships", new XElement(rels + "Relationship", new XAttribute("Id", "document"), new XAttribute("Type", R.NamespaceName + "/officeDocument"), new XAttribute("Target", "word/document.xml"))));
+        WritePart("word/document.xml", new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), new XAttribute(XNamespace.Xmlns + "r", R), new XAttribute(XNamespace.Xmlns + "a", A), new XAttribute(XNamespace.Xmlns + "pic", P), new XAttribute(XNamespace.Xmlns + "wp", D), body));
+        WritePart("word/_rels/document.xml.rels", relationships);
         // Keeps Word from recompressing the 300-dpi page images.
-        ss("word/settings.xml", new XElement(W + "settings", new XElement(W + "doNotAutoCompressPictures")));
+        WritePart("word/settings.xml", new XElement(W + "settings", new XElement(W + "doNotAutoCompressPictures")));
     }
 
     // Reads the text of a page region as a table: a ruled grid found on the
@@ -158,14 +157,14 @@ public static partial class WordExport
         var grid = FindTables(page, allWords).FirstOrDefault(g => Matches(area, g.Bounds, visibleSize, rotation));
         if (grid is null) return TableText.Infer(selected.Select(w => ToPositioned(w, page, rotation, visibleSize)), 16);
 
-        var rows = Enumerable.Range(0, grid.Y.Length - 1)
-            .SelectMany(row => FindRows(grid.X, grid.Y[row], grid.Y[row + 1], allWords)).ToArray();
-        var xs = Coordinates(rows.SelectMany(b => new[] { b.Left, b.Right }));
-        var ys = Coordinates(rows.SelectMany(b => new[] { b.Top, b.Bottom }));
-        // A column or row survives only if some row box covers it by more than the tolerance,
+        var occupiedCells = Enumerable.Range(0, grid.Y.Length - 1)
+            .SelectMany(row => OccupiedCells(grid.X, grid.Y[row], grid.Y[row + 1], allWords)).ToArray();
+        var xs = Coordinates(occupiedCells.SelectMany(b => new[] { b.Left, b.Right }));
+        var ys = Coordinates(occupiedCells.SelectMany(b => new[] { b.Top, b.Bottom }));
+        // A column or row survives only if some cell box covers it by more than the tolerance,
         // dropping slivers between nearly coincident edges.
-        var cols = Enumerable.Range(0, xs.Length - 1).Where(c => rows.Any(row => row.Left < xs[c+1] - GridTolerance && row.Right > xs[c] + GridTolerance)).ToArray();
-        var visibleRows = Enumerable.Range(0, ys.Length - 1).Where(r => rows.Any(row => row.Top < ys[r+1] - GridTolerance && row.Bottom > ys[r] + GridTolerance)).ToArray();
+        var cols = Enumerable.Range(0, xs.Length - 1).Where(c => occupiedCells.Any(cell => cell.Left < xs[c+1] - GridTolerance && cell.Right > xs[c] + GridTolerance)).ToArray();
+        var visibleRows = Enumerable.Range(0, ys.Length - 1).Where(r => occupiedCells.Any(cell => cell.Top < ys[r+1] - GridTolerance && cell.Bottom > ys[r] + GridTolerance)).ToArray();
         if (visibleRows.Length == 0 || cols.Length == 0) return new TableText([], true);
 
         var data = visibleRows.Select(_ => new string[cols.Length]).ToArray();
@@ -185,7 +184,7 @@ public static partial class WordExport
         return new TableText(data, true);
 
         // The boxes of the row's grid cells, between top and bottom, that hold a word's centre.
-        IEnumerable<PageTextBounds> FindRows(double[] x, double top, double bottom, Word[] words) =>
+        IEnumerable<PageTextBounds> OccupiedCells(double[] x, double top, double bottom, Word[] words) =>
             Enumerable.Range(0, x.Length - 1).Where(c => words.Any(w => w.BoundingBox.Centroid.X >= x[c] && w.BoundingBox.Centroid.X <= x[c + 1] &&
                 page.Height - w.BoundingBox.Centroid.Y >= top && page.Height - w.BoundingBox.Centroid.Y <= bottom))
             .Select(c => Area(x[c], top, x[c + 1] - x[c], bottom - top));
@@ -198,12 +197,12 @@ public static partial class WordExport
     /// pt, on the page as shown, turned by its rotation.
     /// </summary>
     private static PageTextBounds Visible(PageTextBounds points, (double Width, double Height) size, int rotation) =>
-        Area(points.Left / .75, points.Top / .75, points.Width / .75, points.Height / .75).Rotate(size.Width, size.Height, rotation);
+        Area(points.Left / PointsPerDip, points.Top / PointsPerDip, points.Width / PointsPerDip, points.Height / PointsPerDip).Rotate(size.Width, size.Height, rotation);
 
     // A word is selected when its centre lies in the area; the page is size.Height × 0.75 points tall.
     private static bool Matches(PageTextBounds area, Word word, (double Width, double Height) size, int rotation)
     {
-        var centre = Visible(Area(word.BoundingBox.Centroid.X, size.Height * .75 - word.BoundingBox.Centroid.Y, 0, 0), size, rotation);
+        var centre = Visible(Area(word.BoundingBox.Centroid.X, size.Height * PointsPerDip - word.BoundingBox.Centroid.Y, 0, 0), size, rotation);
         return area.Contains(centre.Left, centre.Top);
     }
 

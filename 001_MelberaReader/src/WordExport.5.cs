@@ -30,16 +30,16 @@ public static partial class WordExport
         if (color is null) return null;
         try
         {
-            var c = color.ToRGBValues();
+            var rgb = color.ToRGBValues();
             // Components are scaled from 0–1 to bytes and clamped. Colour spaces that cannot
             // convert give no brush.
-            return new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)Math.Clamp(Math.Round(c.Item1 * 255), 0, 255), (byte)Math.Clamp(Math.Round(c.Item2 * 255), 0, 255), (byte)Math.Clamp(Math.Round(c.Item3 * 255), 0, 255)));
+            return new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)Math.Clamp(Math.Round(rgb.Item1 * 255), 0, 255), (byte)Math.Clamp(Math.Round(rgb.Item2 * 255), 0, 255), (byte)Math.Clamp(Math.Round(rgb.Item3 * 255), 0, 255)));
         }
         catch (NotSupportedException) { return null; }
     }
-    static void WriteXmlEntry(string name, XElement root, ref ko package) { using var s = package.zip.CreateEntry(name).Open(); new XDocument(root).Save(s); }
+    static void WriteXmlEntry(string name, XElement root, ref ZipPackage package) { using var s = package.Archive.CreateEntry(name).Open(); new XDocument(root).Save(s); }
     // The package WriteXmlEntry writes its part into.
-    private readonly record struct ko(ZipArchive zip);
+    private readonly record struct ZipPackage(ZipArchive Archive);
     private static XElement BuildTable(Page page, TableGrid grid, OcrWordLayout? ocr = null)
     {
         XElement Margin(string side) => new(W + side, new XAttribute(W + "w", 0), new XAttribute(W + "type", "dxa"));
@@ -50,7 +50,7 @@ public static partial class WordExport
                 new XElement(W + "tblW", new XAttribute(W + "w", Twips(grid.X[^1]) - Twips(grid.X[0])), new XAttribute(W + "type", "dxa")), new XElement(W + "tblInd", new XAttribute(W + "w", 0), new XAttribute(W + "type", "dxa")),
                 new XElement(W + "tblLayout", new XAttribute(W + "type", "fixed")), new XElement(W + "tblCellMar", Margin("top"), Margin("left"), Margin("bottom"), Margin("right"))),
             new XElement(W + "tblGrid", Enumerable.Range(0, grid.X.Length - 1).Select(i => new XElement(W + "gridCol", new XAttribute(W + "w", Twips(grid.X[i + 1]) - Twips(grid.X[i]))))));
-        var vectors = page.Paths.Where(path => path.IsFilled && grid.Owns(path, page.Height)).Select(path => (path, bounds: path.GetBoundingRectangle())).Where(item => item.bounds is not null).ToArray();
+        var filledPaths = page.Paths.Where(path => path.IsFilled && grid.Owns(path, page.Height)).Select(path => (path, bounds: path.GetBoundingRectangle())).Where(item => item.bounds is not null).ToArray();
         for (var row = 0; row < grid.Y.Length - 1; row++)
         {
             var tr = new XElement(W + "tr", new XElement(W + "trPr", new XElement(W + "cantSplit"), new XElement(W + "trHeight", new XAttribute(W + "val", Twips(grid.Y[row + 1]) - Twips(grid.Y[row])), new XAttribute(W + "hRule", "exact"))));
@@ -66,7 +66,7 @@ public static partial class WordExport
                 // The smallest filled path containing the cell centre wins, so an inner cell fill
                 // beats a larger background behind it. Grid Y runs down from the page top, hence
                 // the flip to PDF coordinates. With no match the default tuple yields a null fill.
-                var fill = vectors.Where(item => item.bounds!.Value.Left <= (x + right) / 2 && item.bounds.Value.Right >= (x + right) / 2 && item.bounds.Value.Bottom <= page.Height - (top + bottom) / 2 && item.bounds.Value.Top >= page.Height - (top + bottom) / 2).OrderBy(item => item.bounds!.Value.Area).FirstOrDefault().path?.FillColor;
+                var fill = filledPaths.Where(item => item.bounds!.Value.Left <= (x + right) / 2 && item.bounds.Value.Right >= (x + right) / 2 && item.bounds.Value.Bottom <= page.Height - (top + bottom) / 2 && item.bounds.Value.Top >= page.Height - (top + bottom) / 2).OrderBy(item => item.bounds!.Value.Area).FirstOrDefault().path?.FillColor;
                 if (fill is not null)
                 {
                     // The fill becomes RRGGBB hex, so (1, 0.5, 0) gives FF8000. Colours that
@@ -93,14 +93,14 @@ public static partial class WordExport
                     {
                         // The line top is estimated as baseline minus 0.95 times the size. A
                         // baseline 100 from the top at size 10 gives 90.5.
-                        var size = ocr is null ? line.SelectMany(word => word.Letters).Max(letter => letter.PointSize) : line.Max(ocr.Size); var top2 = (ocr is null ? page.Height - line.SelectMany(word => word.Letters).Average(letter => letter.StartBaseLine.Y) : ocr.BaselineFromTop(line, page.Height)) - size * .95;
+                        var size = ocr is null ? line.SelectMany(word => word.Letters).Max(letter => letter.PointSize) : line.Max(ocr.Size); var lineTop = (ocr is null ? page.Height - line.SelectMany(word => word.Letters).Average(letter => letter.StartBaseLine.Y) : ocr.BaselineFromTop(line, page.Height)) - size * .95;
                         // Spacing before is the gap from where the previous line ended. The font
                         // size is in half-points, so 10.5 becomes 21.
-                        var para = new XElement(W + "p", new XElement(W + "pPr", new XElement(W + "spacing", new XAttribute(W + "before", Twips(Math.Max(0, top2 - before))), new XAttribute(W + "after", 0), new XAttribute(W + "line", Twips(size * 1.2)), new XAttribute(W + "lineRule", "exact")), new XElement(W + "ind", new XAttribute(W + "left", Twips(Math.Max(0, line.Min(word => word.BoundingBox.Left) - x)))), new XElement(W + "rPr", new XElement(W + "sz", new XAttribute(W + "val", (int)Math.Round(size * 2))))));
+                        var para = new XElement(W + "p", new XElement(W + "pPr", new XElement(W + "spacing", new XAttribute(W + "before", Twips(Math.Max(0, lineTop - before))), new XAttribute(W + "after", 0), new XAttribute(W + "line", Twips(size * 1.2)), new XAttribute(W + "lineRule", "exact")), new XElement(W + "ind", new XAttribute(W + "left", Twips(Math.Max(0, line.Min(word => word.BoundingBox.Left) - x)))), new XElement(W + "rPr", new XElement(W + "sz", new XAttribute(W + "val", (int)Math.Round(size * 2))))));
                         if (ocr is null) AppendWords(para, line); else ocr.AppendWords(para, line);
                         // Each line advances the running position by its exact line height of 1.2
                         // times the size.
-                        tc.Add(para); before = Math.Max(before, top2) + size * 1.2;
+                        tc.Add(para); before = Math.Max(before, lineTop) + size * 1.2;
                     }
                 }
                 // A cell needs at least one paragraph, so empty and continuation cells get a
@@ -115,16 +115,16 @@ public static partial class WordExport
     {
         public bool Keep(Word word) => !graphics.Contains(word);
         public IEnumerable<Rule> Rules(Page page) => images.Values.SelectMany(image => image.Rules(page.Height));
-        public double Size(Word word) => styles.TryGetValue(word, out var a) ? a.Size : word.Letters.Max(l => l.PointSize);
+        public double Size(Word word) => styles.TryGetValue(word, out var style) ? style.Size : word.Letters.Max(l => l.PointSize);
         /// <summary>
         /// Words with stored styles use the ink top plus the top-to-baseline distance. Other words
         /// fall back to the average letter baseline.
         /// </summary>
-        public double BaselineFromTop(IEnumerable<Word> words, double pageHeight) => Median(words.Select(word => styles.TryGetValue(word, out var a) ? pageHeight - a.InkBounds.Top + a.TopToBaseline : pageHeight - word.Letters.Average(l => l.StartBaseLine.Y)));
+        public double BaselineFromTop(IEnumerable<Word> words, double pageHeight) => Median(words.Select(word => styles.TryGetValue(word, out var style) ? pageHeight - style.InkBounds.Top + style.TopToBaseline : pageHeight - word.Letters.Average(l => l.StartBaseLine.Y)));
         /// <summary>
         /// An even count takes the lower middle value, so [1,2,3,4] gives 2. An empty set gives 0.
         /// </summary>
-        private static double Median(IEnumerable<double> values) { var v = values.Order().ToArray(); return v.Length == 0 ? 0 : v[(v.Length - 1) / 2]; }
+        private static double Median(IEnumerable<double> values) { var sorted = values.Order().ToArray(); return sorted.Length == 0 ? 0 : sorted[(sorted.Length - 1) / 2]; }
     }
 
     private static (double Width, double Height, double Advance, double TopToBaseline, double Density) MeasureInk(string value, double size, bool bold = false, bool measureDensity = false)
@@ -173,7 +173,7 @@ public static partial class WordExport
     /// Only currency signs, signs, brackets, digits, separators and percent are allowed, and at
     /// least one digit must be present, so "()" alone is not numeric.
     /// </summary>
-    internal static bool IsNumericCell(Word[] cell) => System.Text.RegularExpressions.Regex.IsMatch(string.Join(" ", cell.Select(w => w.Text)), @"^[\s€$£+\-()\d.,%]+$") && cell.Any(w => w.Text.Any(char.IsDigit));
+    internal static bool IsNumericCell(Word[] cell) => Regex.IsMatch(string.Join(" ", cell.Select(w => w.Text)), @"^[\s€$£+\-()\d.,%]+$") && cell.Any(w => w.Text.Any(char.IsDigit));
     /// <summary>
     /// Keys drop non-alphanumerics and are uppercased, so "Times New Roman" maps to TIMESNEWROMAN.
     /// The first installed name wins for each key.

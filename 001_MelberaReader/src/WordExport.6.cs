@@ -35,7 +35,7 @@ public static partial class WordExport
         /// side. The background counts as plain when it is very light or when under 30% of samples
         /// differ from the median by more than 120.
         /// </summary>
-        private (byte, byte, byte, bool) Background(PixelBox box)
+        private (byte Blue, byte Green, byte Red, bool Plain) Background(PixelBox box)
         {
             var samples = new List<int>();
             int margin = 2;
@@ -83,10 +83,10 @@ public static partial class WordExport
             // 2480 / 612 gives 9 px. Math.Max keeps a zero-length axis from dividing by zero.
             int padding = (int)Math.Ceiling(2 * width / Math.Max(1d, Math.Sqrt(ux * ux + uy * uy)));
             PixelBox search = Box(rectangle, padding);
-            (byte, byte, byte, bool) background = Background(search);
+            (byte Blue, byte Green, byte Red, bool Plain) background = Background(search);
 
             bool IsInk(int i) => pixels[i + 3] >= 128
-                && background.Item1 + background.Item2 + background.Item3 - pixels[i] - pixels[i + 1] - pixels[i + 2] >= 150;
+                && background.Blue + background.Green + background.Red - pixels[i] - pixels[i + 1] - pixels[i + 2] >= 150;
 
             var rows = new List<(int Top, int Bottom)>();
             int start = -1;
@@ -173,22 +173,22 @@ public static partial class WordExport
                 : new PdfRectangle(Math.Min(bottomLeft.X, topRight.X), Math.Min(bottomLeft.Y, topRight.Y), Math.Max(bottomLeft.X, topRight.X), Math.Max(bottomLeft.Y, topRight.Y));
             // With no ink, the area term goes non-positive and Math.Max turns it into 1, so the
             // density is 0.
-            return ((double)count / Math.Max(1, (right - left + 1) * (line.Bottom - line.Top + 1)), color, background.Item4, bounds);
+            return ((double)count / Math.Max(1, (right - left + 1) * (line.Bottom - line.Top + 1)), color, background.Plain, bounds);
         }
 
         public void Erase(PdfRectangle rectangle)
         {
             PixelBox box = Box(rectangle, 2);
-            (byte, byte, byte, bool) background = Background(box);
+            (byte Blue, byte Green, byte Red, bool Plain) background = Background(box);
             for (int y = box.Y; y < box.Y + box.Height; y++)
             {
                 for (int x = box.X; x < box.X + box.Width; x++)
                 {
                     int i = (y * width + x) * 4;
                     // Alpha is left as it is; only the colour channels are overwritten.
-                    pixels[i] = background.Item1;
-                    pixels[i + 1] = background.Item2;
-                    pixels[i + 2] = background.Item3;
+                    pixels[i] = background.Blue;
+                    pixels[i + 1] = background.Green;
+                    pixels[i + 2] = background.Red;
                 }
             }
         }

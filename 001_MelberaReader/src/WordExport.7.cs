@@ -10,7 +10,7 @@ public static partial class WordExport
     /// <summary>
     /// Yields horizontal and vertical rules, in top-down page coordinates, from one path.
     /// </summary>
-    private static IEnumerable<Rule> PathRules(PdfPath path, double height)
+    private static IEnumerable<Rule> PathRules(PdfPath path, double pageHeight)
     {
         foreach (var subpath in path)
         {
@@ -47,11 +47,11 @@ public static partial class WordExport
                 if (Math.Abs(a.Y - b.Y) <= 0.35 && Math.Abs(a.X - b.X) >= 3)
                 {
                     // Flips Y to top-down: height 792 with a line at Y 100 gives 692.
-                    yield return new Rule(true, height - (a.Y + b.Y) / 2, Math.Min(a.X, b.X), Math.Max(a.X, b.X), path, null, null);
+                    yield return new Rule(true, pageHeight - (a.Y + b.Y) / 2, Math.Min(a.X, b.X), Math.Max(a.X, b.X), path, null, null);
                 }
                 else if (Math.Abs(a.X - b.X) <= 0.35 && Math.Abs(a.Y - b.Y) >= 3)
                 {
-                    yield return new Rule(false, (a.X + b.X) / 2, height - Math.Max(a.Y, b.Y), height - Math.Min(a.Y, b.Y), path, null, null);
+                    yield return new Rule(false, (a.X + b.X) / 2, pageHeight - Math.Max(a.Y, b.Y), pageHeight - Math.Min(a.Y, b.Y), path, null, null);
                 }
             }
         }

@@ -42,24 +42,24 @@ public static partial class WordExport {
             foreach (var word in selected) {
                 var image = layout.images.Values.FirstOrDefault(candidate => candidate.Source.Bounds.Contains(word.BoundingBox.Centroid));
                 if (image is null) continue;
-                var render = image.Analyze(word.BoundingBox);
+                var analysis = image.Analyze(word.BoundingBox);
                 var measured = MeasureInk(word.Text, 12, false, true);
-                if (measured.Item2 < 0.1 || measured.Item1 < 0.1) continue;
-                var expectedDensity = measured.Item5;
+                if (measured.Height < 0.1 || measured.Width < 0.1) continue;
+                var expectedDensity = measured.Density;
                 // Words with no bounded ink or too little ink count as graphics, not text. With an
                 // expected density of 0.3 the threshold is min(0.07, 0.105) = 0.07.
-                if (!render.Bounded || render.Density < Math.Min(0.07, expectedDensity * 0.35)) { layout.graphics.Add(word); continue; }
+                if (!analysis.Bounded || analysis.Density < Math.Min(0.07, expectedDensity * 0.35)) { layout.graphics.Add(word); continue; }
                 // Scales the 12-point reference measurement to the scanned ink height; for
                 // example, ink 8 high against a reference of 6 gives 16 pt, clamped to 3–96.
-                var capital = Math.Clamp(render.InkBounds.Height * 12 / measured.Item2, 3, 96);
-                layout.styles[word] = new Appearance { Size = capital, TopToBaseline = 0, Color = render.Color, Bold = render.Density > expectedDensity * 1.45, Id = nextId++, Density = render.Density, ExpectedDensity = expectedDensity, InkBounds = render.InkBounds };
+                var inkSize = Math.Clamp(analysis.InkBounds.Height * 12 / measured.Height, 3, 96);
+                layout.styles[word] = new Appearance { Size = inkSize, TopToBaseline = 0, Color = analysis.Color, Bold = analysis.Density > expectedDensity * 1.45, Id = nextId++, Density = analysis.Density, ExpectedDensity = expectedDensity, InkBounds = analysis.InkBounds };
             }
             var median = Median(layout.styles.Values.Select(style => style.Size));
             foreach (var word in layout.styles.Keys.ToArray()) {
                 var style = layout.styles[word];
                 var thin = style.Density < 0.22 && style.Density < style.ExpectedDensity * 0.65;
                 var glyphDrawn = style.Size > median * 1.8 && style.Density < style.ExpectedDensity * 0.65;
-                var glyphSmall = style.Size < median * 0.65 && word.BoundingBox.Width > MeasureInk(word.Text, style.Size, false, false).Item3 * 1.8;
+                var glyphSmall = style.Size < median * 0.65 && word.BoundingBox.Width > MeasureInk(word.Text, style.Size, false, false).Advance * 1.8;
                 if (!thin && !glyphDrawn && !glyphSmall) continue;
                 layout.graphics.Add(word);
                 layout.styles.Remove(word);
@@ -91,10 +91,10 @@ public static partial class WordExport {
                 }
             }
             foreach (var line in lines) {
-                foreach (var letter in line.Where(word =>
+                foreach (var speck in line.Where(word =>
                     word.Text.Length <= 3 && line.Count <= 3 &&
                     layout.styles[word].Size < median * .7).ToArray()) {
-                    layout.graphics.Add(letter); layout.styles.Remove(letter);
+                    layout.graphics.Add(speck); layout.styles.Remove(speck);
                 }
                 // Words moved to graphics must leave the line, or the style lookups below would
                 // throw.
@@ -112,7 +112,7 @@ public static partial class WordExport {
                     style.Size = size; style.Bold = bold;
                     // Recomputed after the line's size and bold are final, because both change the
                     // measured ink.
-                    style.TopToBaseline = MeasureInk(word.Text, size, style.Bold, false).Item4;
+                    style.TopToBaseline = MeasureInk(word.Text, size, style.Bold, false).TopToBaseline;
                 }
             }
             return layout;

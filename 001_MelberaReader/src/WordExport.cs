@@ -20,6 +20,7 @@ namespace Melbera.Reader;
 public static partial class WordExport
 {
     private const double GridTolerance = 1.1;
+    private const double PointsPerDip = 0.75;
 
     private static byte[] VectorArtwork(Page page, IReadOnlyList<TableGrid> tables)
     {
@@ -27,7 +28,7 @@ public static partial class WordExport
         // Returns null, not an empty image, when the page has no artwork to draw.
         if (paths.Length == 0) return null;
         // PDF y runs up from the page bottom; the drawing's y runs down from its top.
-        Point Geometry(PdfPoint point) => new(point.X, page.Height - point.Y);
+        Point ToDrawingPoint(PdfPoint point) => new(point.X, page.Height - point.Y);
         DrawingVisual visual = new();
         // 300 dpi over 72 points per inch, capped so the longer side stays within 4096 pixels. A
         // 612 by 792 point page takes 4.17 (4096 / 792 is 5.17), giving 2550 by 3300 pixels.
@@ -48,15 +49,15 @@ public static partial class WordExport
                         {
                             // Lines, curves or closes arriving before any Move have no figure and
                             // are dropped.
-                            figure = new PathFigure { StartPoint = Geometry(move.Location), IsFilled = path.IsFilled };
+                            figure = new PathFigure { StartPoint = ToDrawingPoint(move.Location), IsFilled = path.IsFilled };
                             geometry.Figures.Add(figure);
                         }
                         else if (command is PdfSubpath.Line line && figure != null)
-                            figure.Segments.Add(new LineSegment(Geometry(line.To), true));
+                            figure.Segments.Add(new LineSegment(ToDrawingPoint(line.To), true));
                         else if (command is PdfSubpath.CubicBezierCurve curve && figure != null)
-                            figure.Segments.Add(new BezierSegment(Geometry(curve.FirstControlPoint), Geometry(curve.SecondControlPoint), Geometry(curve.EndPoint), true));
+                            figure.Segments.Add(new BezierSegment(ToDrawingPoint(curve.FirstControlPoint), ToDrawingPoint(curve.SecondControlPoint), ToDrawingPoint(curve.EndPoint), true));
                         else if (command is PdfSubpath.QuadraticBezierCurve quad && figure != null)
-                            figure.Segments.Add(new QuadraticBezierSegment(Geometry(quad.ControlPoint), Geometry(quad.EndPoint), true));
+                            figure.Segments.Add(new QuadraticBezierSegment(ToDrawingPoint(quad.ControlPoint), ToDrawingPoint(quad.EndPoint), true));
                         else if (command is PdfSubpath.Close && figure != null)
                             figure.IsClosed = true;
                     }
