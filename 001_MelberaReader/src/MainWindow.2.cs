@@ -168,7 +168,7 @@ public partial class MainWindow
         PositionPage(PageSurface, page);
         // Keep the current image only if its tag says it already shows this page, so no previous
         // page's raster lingers.
-        PageImage.Source = CachedPageFrame(page) ?? (Equals(PageImage.Tag, page) ? (ImageSource?)PageImage.Source : null);
+        PageImage.Source = CachedPageFrame(page) ?? (Equals(PageImage.Tag, page) ? PageImage.Source : null);
         PageImage.Tag = page;
         restriction = workspace.EditingRestriction(page);
         DrawAdditions();
@@ -283,10 +283,10 @@ public partial class MainWindow
         // previewed pages are never dropped, so the count can stay above 24.
         while (pageLinks.Count > 24)
         {
-            var staleLink = pageLinks.Keys.Where(k => k != pageIndex && !previews.ContainsKey(k))
+            var staleLinkPages = pageLinks.Keys.Where(k => k != pageIndex && !previews.ContainsKey(k))
                 .OrderByDescending(k => Math.Abs(k - pageIndex)).ToArray();
-            if (staleLink.Length == 0) break;
-            pageLinks.Remove(staleLink[0]);
+            if (staleLinkPages.Length == 0) break;
+            pageLinks.Remove(staleLinkPages[0]);
         }
         // At most 8 rasters within the pixel budget. The long product and sum cannot overflow int;
         // eviction stops when only active or previewed pages remain.
@@ -465,8 +465,8 @@ public partial class MainWindow
         scrollSuspended = true;
         try
         {
-            var viewportExtent = viewportPoint ?? new Point(DocumentScroll.ActualWidth / 2, DocumentScroll.ActualHeight / 2);
-            var pagesPoint = DocumentScroll.TranslatePoint(viewportExtent, DocumentPages);
+            var viewportAnchor = viewportPoint ?? new Point(DocumentScroll.ActualWidth / 2, DocumentScroll.ActualHeight / 2);
+            var pagesPoint = DocumentScroll.TranslatePoint(viewportAnchor, DocumentPages);
             var anchorPage = scrollLayout!.PageAt(pagesPoint.Y);
             var oldAnchor = scrollLayout.PageBounds(anchorPage);
             // The anchor is stored in unzoomed units from the page origin. A point 300 px into the
@@ -481,8 +481,8 @@ public partial class MainWindow
             var afterPages = DocumentPages.TranslatePoint(new Point(newAnchor.X + anchorX * zoom, newAnchor.Y + anchorY * zoom), DocumentScroll);
             // Shift the offsets by how far the anchor moved in viewport coordinates, so the point
             // under the pointer stays put.
-            DocumentScroll.ScrollToHorizontalOffset(DocumentScroll.HorizontalOffset + afterPages.X - viewportExtent.X);
-            DocumentScroll.ScrollToVerticalOffset(DocumentScroll.VerticalOffset + afterPages.Y - viewportExtent.Y);
+            DocumentScroll.ScrollToHorizontalOffset(DocumentScroll.HorizontalOffset + afterPages.X - viewportAnchor.X);
+            DocumentScroll.ScrollToVerticalOffset(DocumentScroll.VerticalOffset + afterPages.Y - viewportAnchor.Y);
             DocumentScroll.UpdateLayout();
             RefreshPreviewScenes(); UpdateViewportControls();
         }

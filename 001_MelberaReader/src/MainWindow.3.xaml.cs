@@ -39,11 +39,11 @@ public partial class MainWindow
                     await Task.Delay(140, token);
                     await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
                     // Waits in 25 ms steps while detailRunning holds, and leaves early once
-                    // DocumentGenerationChanged(request, token) turns false. The check below then
+                    // IsPrefetchCurrent(request, token) turns false. The check below then
                     // skips a request that is no longer current.
-                    while (DocumentGenerationChanged(request, token) && detailRunning)
+                    while (IsPrefetchCurrent(request, token) && detailRunning)
                         await Task.Delay(25, token);
-                    if (!DocumentGenerationChanged(request, token))
+                    if (!IsPrefetchCurrent(request, token))
                         continue;
 
                     // A positive Direction means moving forward, so the leading edge is the last
@@ -62,10 +62,10 @@ public partial class MainWindow
                     var retained = new HashSet<int>();
                     foreach (var page in pages)
                     {
-                        if (!DocumentGenerationChanged(request, token))
+                        if (!IsPrefetchCurrent(request, token))
                             break;
                         await EnsurePagePreviewAsync(page, request.Epoch, token);
-                        if (!DocumentGenerationChanged(request, token))
+                        if (!IsPrefetchCurrent(request, token))
                             break;
                         if (MakeRoomForPrefetch(page, PageDisplayPixels(page, request.Zoom), retained))
                         {
@@ -81,7 +81,7 @@ public partial class MainWindow
                     // fallback cache.
                     foreach (var page in forward.Concat(backward).Where(page => page >= 0 && page < workspace.PageCount))
                     {
-                        if (!DocumentGenerationChanged(request, token))
+                        if (!IsPrefetchCurrent(request, token))
                             break;
                         await EnsurePagePreviewAsync(page, request.Epoch, token);
                     }
@@ -113,7 +113,7 @@ public partial class MainWindow
     /// True while the request still belongs to the current view: not cancelled, and no zoom,
     /// document or structure change has bumped viewEpoch since it was made.
     /// </summary>
-    private bool DocumentGenerationChanged(PrefetchRequest request, CancellationToken token) =>
+    private bool IsPrefetchCurrent(PrefetchRequest request, CancellationToken token) =>
         !token.IsCancellationRequested && !navigationDisposed && request.Epoch == viewEpoch;
 
     private static BitmapSource SmallPageFrame(BitmapSource source)
@@ -324,7 +324,7 @@ public partial class MainWindow
         }
         if (MessageBox.Show(this, $"Eliminare {removed.Length} pagine dal documento? Puoi annullare l’operazione prima di chiudere.", "Elimina pagine", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
-        await RunAsync(() => ProcessAllSilentlyAsync(removed));
+        await RunAsync(() => DeletePagesAsync(removed));
     }
 
     private bool HandMode => lastTool == DocumentTool.Pan;

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Keyed by page and generation, so a page can be queued again after its content changes.
     /// </summary>
-    private readonly HashSet<(int Page, int Generation)> queuedLinkPages = new();
+    private readonly HashSet<(int Epoch, int Page)> queuedLinkPages = new();
     private Task linkLoadingTask = Task.CompletedTask;
     private LinkSecuritySettings linkSecurity = new();
     private readonly Dictionary<int, PagePreview> previews = new();
@@ -99,9 +99,10 @@ public partial class MainWindow : Window
     /// </summary>
     private const long FullPagePixelBudget = 48_000_000, FallbackPixelBudget = 12_000_000;
     /// <summary>
-    /// Entries in the recent-files menu; thumbnails also keep at most this many images.
+    /// Entries in the recent-files menu.
     /// </summary>
     private const int RecentFileLimit = 10;
+    private const int ThumbnailImageLimit = 10;
     private const string PageDragFormat = "Melbera.Reader.PageDrag";
 
     public MainWindow(string? statePath = null, string? codedTextPath = null,
@@ -492,7 +493,7 @@ public partial class MainWindow : Window
     }
 
     private void ShowError(Exception ex) => MessageBox.Show(
-        this, ex.Message, "MELBERA READER", MessageBoxButton.OK, MessageBoxImage.Warning);
+        this, ex.Message, AppInfo.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
 
     private Task RunAsync(Func<Task> action) => RunCoreAsync(action, waitForAnalysis: true);
 

@@ -10,7 +10,7 @@ namespace Melbera.Reader;
 
 public partial class MainWindow : Window
 {
-    private async System.Threading.Tasks.Task ProcessAllSilentlyAsync(int[] removed)
+    private async System.Threading.Tasks.Task DeletePagesAsync(int[] removed)
     {
         await SuspendScrollAsync();
         workspace.DeletePages(removed);
@@ -19,9 +19,9 @@ public partial class MainWindow : Window
         await RefreshStructureAsync(pageIndex - removed.Count(i => i < pageIndex));
     }
 
-    void TableModeMenu_Click(object s, RoutedEventArgs e)
+    void TableModeMenu_Click(object sender, RoutedEventArgs e)
     {
-        TableMode_Click(s, e);
+        TableMode_Click(sender, e);
         // The panel is revealed only when the click turned table mode on.
         if (tableMode)
             RevealTool(TableExpander);

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         var stampDefinition = item.Stamp;
         if (stampDefinition is null)
         {
-            var visualText = new TextBlock
+            visual = new TextBlock
             {
                 Text = item.Text,
                 FontFamily = new FontFamily(item.Font),
@@ -35,7 +35,6 @@ public partial class MainWindow : Window
                 LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                 IsHitTestVisible = false
             };
-            visual = visualText;
         }
         else
         {
@@ -43,19 +42,17 @@ public partial class MainWindow : Window
                 item.Font, item.Color), IsHitTestVisible = false };
             var visualSize = TextAdditionRendering.RawMeasure(item);
             stampImage.Width = visualSize.Width * Scale;
-            visualSize = TextAdditionRendering.RawMeasure(item);
             stampImage.Height = visualSize.Height * Scale;
             // Fill forces the artwork to the measured size even if its own aspect ratio differs.
             stampImage.Stretch = Stretch.Fill;
             visual = stampImage;
         }
-        var rotated = visual;
         // LayoutTransform makes the Border grow to the rotated bounds, so the selection outline
         // encloses the turned content.
-        rotated.LayoutTransform = new RotateTransform(item.Rotation);
+        visual.LayoutTransform = new RotateTransform(item.Rotation);
         var box = new Border
         {
-            Child = rotated,
+            Child = visual,
             IsHitTestVisible = !HandMode && !eraserMode && !tableMode && !selectMode,
             Background = Brushes.Transparent,
             BorderBrush = selectedId == item.Id ? Brushes.RoyalBlue : Brushes.Transparent,
@@ -140,8 +137,8 @@ public partial class MainWindow : Window
         DeleteTextButton.IsEnabled = (hasSelection || inlineDraft is not null) && restriction is null && !busy;
         // While the inline editor is open, undo and redo follow its own text history instead of
         // the workspace history.
-        UndoButton.IsEnabled = (((TextBoxBase?)inlineEditor)?.CanUndo ?? workspace.CanUndo) && !busy;
-        RedoButton.IsEnabled = (((TextBoxBase?)inlineEditor)?.CanRedo ?? workspace.CanRedo) && !busy;
+        UndoButton.IsEnabled = (inlineEditor?.CanUndo ?? workspace.CanUndo) && !busy;
+        RedoButton.IsEnabled = (inlineEditor?.CanRedo ?? workspace.CanRedo) && !busy;
         PlaceCodedTextButton.IsEnabled = hasDocument && !busy && restriction is null && CodedTextChoice.SelectedItem is CodedText;
         CaptureCodedTextButton.IsEnabled = !busy && !string.IsNullOrWhiteSpace(inlineDraft?.Text ?? (Selected?.Stamp is null ? Selected?.Text : null));
         DeleteCodedTextButton.IsEnabled = !busy && CodedTextChoice.SelectedItem is CodedText;
@@ -196,7 +193,7 @@ public partial class MainWindow : Window
             // The bullet marks unsaved changes, including an uncommitted inline edit.
             var title = Path.GetFileName(CurrentDocumentPath) + (workspace.IsDirty || uncommittedEdit ? " •" : "");
             DocumentTitle.Text = title;
-            Title = $"{title} — MELBERA READER";
+            Title = $"{title} — {AppInfo.Title}";
         }
         UpdateToolPanel();
     }
@@ -291,12 +288,12 @@ public partial class MainWindow : Window
     private async void Open_Click(object sender, RoutedEventArgs e)
     {
         if (busy) return;
-        var d = new OpenFileDialog
+        var dialog = new OpenFileDialog
         {
             Filter = "Documenti supportati|*.pdf;*.doc;*.docx;*.txt|Documenti PDF|*.pdf|Documenti Microsoft Word|*.doc;*.docx|Testo|*.txt",
             Title = "Apri documento"
         };
-        if (d.ShowDialog(this) == true) await OpenPathAsync(d.FileName);
+        if (dialog.ShowDialog(this) == true) await OpenPathAsync(dialog.FileName);
     }
     private async Task<bool> SaveAsync(bool copy)
     {
@@ -324,7 +321,7 @@ public partial class MainWindow : Window
         if (!string.Equals(Path.GetExtension(target), ".pdf", StringComparison.OrdinalIgnoreCase))
         {
             MessageBox.Show(this, "Salva le modifiche in un file .pdf. Per Word o TXT usa Esporta.",
-                "MELBERA READER");
+                AppInfo.Title);
             return false;
         }
         // This stays false unless workspace.SaveAsync returned, so callers see false when saving

@@ -49,17 +49,17 @@ public partial class MainWindow
                 {
                     // A newer scroll, a zoom or an epoch change abandons the remaining previews.
                     if(scrollPending||scrollSuspended||busy||zoomingWithWheel||navigationDisposed||epoch!=viewEpoch)break;
-                    var preview=CachedPageFrame(index)??await EnsurePagePreviewAsync(index,epoch);
-                    ShowPageFrame(index,preview);
+                    var frame=CachedPageFrame(index)??await EnsurePagePreviewAsync(index,epoch);
+                    ShowPageFrame(index,frame);
                 }
                 if(scrollPending||scrollSuspended||busy||zoomingWithWheel||navigationDisposed||epoch!=viewEpoch)continue;
                 // The sharp render is applied only if the page and epoch are unchanged after the
                 // await.
-                if(await PageBitmapAsync(current,epoch) is {} bmp&&current==pageIndex&&epoch==viewEpoch)PageImage.Source=bmp;
+                if(await PageBitmapAsync(current,epoch) is {} bitmap&&current==pageIndex&&epoch==viewEpoch)PageImage.Source=bitmap;
                 foreach(var index in previews.Keys.ToArray())
                 {
                     if(scrollPending||scrollSuspended||busy||zoomingWithWheel||navigationDisposed)break;
-                    if(await PageBitmapAsync(index,viewEpoch) is {} preview&&previews.TryGetValue(index,out var panel))panel.Image.Source=preview;
+                    if(await PageBitmapAsync(index,viewEpoch) is {} raster&&previews.TryGetValue(index,out var preview))preview.Image.Source=raster;
                 }
                 TrimPageCache();
                 RequestPageDetails();
@@ -78,16 +78,16 @@ public partial class MainWindow
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct ChromeMonitorInfo
+    private struct MonitorInfo
     {
         public int Size;
-        public ChromeRect Monitor;
-        public ChromeRect Work;
+        public NativeRect Monitor;
+        public NativeRect Work;
         public uint Flags;
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct ChromeRect
+    private struct NativeRect
     {
         public int Left,Top,Right,Bottom;
     }
@@ -97,7 +97,7 @@ public partial class MainWindow
 
     [DllImport("user32.dll",SetLastError=true)]
     [return:MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetMonitorInfo(nint monitor,ref ChromeMonitorInfo info);
+    private static extern bool GetMonitorInfo(nint monitor,ref MonitorInfo info);
 
     [DllImport("user32.dll",SetLastError=true)]
     [return:MarshalAs(UnmanagedType.Bool)]

@@ -41,11 +41,11 @@ public partial class MainWindow : Window
         }
 
         ApplyStyle();
-        var quality = new FinalizationQualityDialog(Enumerable.Range(0, workspace.PageCount).Select(workspace.PageSize), finalizationQuality)
+        var qualityDialog = new FinalizationQualityDialog(Enumerable.Range(0, workspace.PageCount).Select(workspace.PageSize), finalizationQuality)
         {
             Owner = this
         };
-        if (quality.ShowDialog() != true)
+        if (qualityDialog.ShowDialog() != true)
         {
             return;
         }
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         var currentPath = CurrentDocumentPath;
         var dialog = new SaveFileDialog
         {
-            Title = $"Salva e Finalizza · {quality.Quality.Dpi} DPI",
+            Title = $"Salva e Finalizza · {qualityDialog.Quality.Dpi} DPI",
             Filter = "Documenti PDF (*.pdf)|*.pdf",
             DefaultExt = ".pdf",
             AddExtension = true,
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
 
         if (!Path.GetExtension(dialog.FileName).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
         {
-            MessageBox.Show(this, "Scegli un file .pdf per salvare il documento finalizzato.", "MELBERA READER");
+            MessageBox.Show(this, "Scegli un file .pdf per salvare il documento finalizzato.", AppInfo.Title);
             return;
         }
 
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
 
         // The chosen quality is remembered only once the destination is confirmed, so cancelling
         // any dialog keeps the previous setting.
-        finalizationQuality = quality.Quality;
+        finalizationQuality = qualityDialog.Quality;
         await SaveFinalizedAsync(dialog.FileName);
     }
 
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
         {
             // Fits the page width, less a 75-pixel margin. A 1275-wide viewport and an 816-wide
             // page give 1200 / 816 ≈ 1.47.
-            await ZoomAsync((DocumentScroll.ActualWidth - 75) / workspace.PageSize(pageIndex).Item1);
+            await ZoomAsync((DocumentScroll.ActualWidth - 75) / workspace.PageSize(pageIndex).Width);
         }
     }
 
@@ -471,14 +471,14 @@ public partial class MainWindow : Window
         }
         dragged = true;
         var size = TextAdditionRendering.Measure(dragItem);
-        var page = workspace.PageSize(pageIndex);
+        var pageSize = workspace.PageSize(pageIndex);
         // Page sizes are in 96-per-inch units and item coordinates are in points, hence 72/96: a
         // page 816 wide allows X up to 612 minus the box width. Math.Max(0, …) keeps the upper
         // bound from dropping below the lower one for boxes larger than the page, which Math.Clamp
         // would reject with an exception.
         dragPosition = new Point(
-            Math.Clamp(dragItem.X + dx / Scale, 0, Math.Max(0, page.Item1 * 72 / 96 - size.Width)),
-            Math.Clamp(dragItem.Y + dy / Scale, 0, Math.Max(0, page.Item2 * 72 / 96 - size.Height)));
+            Math.Clamp(dragItem.X + dx / Scale, 0, Math.Max(0, pageSize.Width * 72 / 96 - size.Width)),
+            Math.Clamp(dragItem.Y + dy / Scale, 0, Math.Max(0, pageSize.Height * 72 / 96 - size.Height)));
         var box = TextCanvas.Children.OfType<Border>().FirstOrDefault(b => Equals(b.Tag, dragItem.Id));
         if (box is not null)
         {
@@ -815,10 +815,9 @@ public partial class MainWindow : Window
             using var raster = await PdfRasterDocument.OpenAsync(workspace.BuildOutput());
             // The wait cursor is cleared before the print preview opens.
             Mouse.OverrideCursor = null;
-            var print = new PrintPreviewWindow(raster, Path.GetFileName(CurrentDocumentPath), pageIndex) { Owner = this };
-            print.ShowDialog();
-            var printed = print.Printed;
-            StatusLabel.Text = printed ? "Documento inviato alla stampante" : "Stampa annullata";
+            var printPreview = new PrintPreviewWindow(raster, Path.GetFileName(CurrentDocumentPath), pageIndex) { Owner = this };
+            printPreview.ShowDialog();
+            StatusLabel.Text = printPreview.Printed ? "Documento inviato alla stampante" : "Stampa annullata";
         });
     }
 

@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, $"Impossibile salvare la disposizione della finestra: {ex.Message}", "MELBERA READER");
+                MessageBox.Show(this, $"Impossibile salvare la disposizione della finestra: {ex.Message}", AppInfo.Title);
             }
             var installer = pendingUpdate;
             if (installer is not null)

@@ -39,11 +39,11 @@ public partial class MainWindow : Window
     /// needed 2.0 a stored 1.98 still counts.
     /// </summary>
     private bool Reusable(DetailRequest? value, double density, Rect visible) => value is not null && value.Page == pageIndex && value.Epoch == viewEpoch && value.Revision == workspace.StructureRevision && value.Density >= density * .99 && value.Bounds.Contains(visible);
-    private bool ChoseThumbnail(MenuItem item) => Equals(item.Tag, displayedToolSection?.Name);
+    private bool IsActiveToolItem(MenuItem item) => Equals(item.Tag, displayedToolSection?.Name);
     /// <summary>
     /// The name must refer to an Expander in this window.
     /// </summary>
-    private bool Open(string name) => ((Expander)FindName(name)).IsExpanded;
+    private bool IsSectionExpanded(string name) => ((Expander)FindName(name)).IsExpanded;
 
     private sealed record FullScreenSnapshot(
         ClientState Layout,

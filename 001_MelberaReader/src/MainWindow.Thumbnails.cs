@@ -90,8 +90,8 @@ public partial class MainWindow {
                 var version = thumbnailVersion;
                 var firstVisible = Math.Clamp((int)Math.Floor(thumbnailScroll?.VerticalOffset ?? 0), 0, thumbnailItems.Count - 1);
                 // Without a known viewport, 4 rows are assumed. One extra row covers a partly
-                // visible item. The total is capped at RecentFileLimit.
-                var visibleCount = Math.Clamp((int)Math.Ceiling(thumbnailScroll?.ViewportHeight ?? 4) + 1, 1, RecentFileLimit);
+                // visible item. The total is capped at ThumbnailImageLimit.
+                var visibleCount = Math.Clamp((int)Math.Ceiling(thumbnailScroll?.ViewportHeight ?? 4) + 1, 1, ThumbnailImageLimit);
                 var visible = Enumerable.Range(firstVisible, Math.Min(visibleCount, thumbnailItems.Count - firstVisible)).ToHashSet();
                 foreach (var index in visible) {
                     // Checked before each page, so a new request, suspension or list change
@@ -99,17 +99,17 @@ public partial class MainWindow {
                     if (busy || thumbnailSuspended || thumbnailPending || navigationDisposed || version != thumbnailVersion) break;
                     var item = thumbnailItems[index];
                     if (item.Image is not null) continue;
-                    var page = await workspace.RenderAsync(index, 0.16);
+                    var raster = await workspace.RenderAsync(index, 0.16);
                     // The list may have been rebuilt during the await, so the version is rechecked
                     // before writing.
                     if (version != thumbnailVersion || navigationDisposed) break;
                     var size = workspace.PageSize(index);
-                    item.Image = DrawThumbnail(page, new Size(size.Width, size.Height),
+                    item.Image = DrawThumbnail(raster, new Size(size.Width, size.Height),
                         workspace.Additions.Where(a => a.Page == index));
                 }
-                // Keeps at most RecentFileLimit images in total. With a limit of 10 and 5 visible,
+                // Keeps at most ThumbnailImageLimit images in total. With a limit of 10 and 5 visible,
                 // the first 5 off-screen images in list order stay and the rest are cleared.
-                foreach (var item in thumbnailItems.Where(t => t.Image is not null && !visible.Contains(t.Page)).Skip(Math.Max(0, RecentFileLimit - visible.Count)))
+                foreach (var item in thumbnailItems.Where(t => t.Image is not null && !visible.Contains(t.Page)).Skip(Math.Max(0, ThumbnailImageLimit - visible.Count)))
                     item.Image = null;
             }
         } catch (Exception error) {
@@ -120,12 +120,12 @@ public partial class MainWindow {
         }
     }
 
-    private static BitmapSource DrawThumbnail(BitmapSource background, Size page, IEnumerable<TextAddition> additions) {
+    private static BitmapSource DrawThumbnail(BitmapSource background, Size pageSize, IEnumerable<TextAddition> additions) {
         // Fits the page inside 130×164 while keeping its aspect ratio. A 595×842 page gives scale
         // ≈ 0.195 and a 116×164 image.
-        var scale = Math.Min(130 / page.Width, 164 / page.Height);
-        var width = Math.Max(1, (int)Math.Ceiling(page.Width * scale));
-        var height = Math.Max(1, (int)Math.Ceiling(page.Height * scale));
+        var scale = Math.Min(130 / pageSize.Width, 164 / pageSize.Height);
+        var width = Math.Max(1, (int)Math.Ceiling(pageSize.Width * scale));
+        var height = Math.Max(1, (int)Math.Ceiling(pageSize.Height * scale));
         DrawingVisual visual = new();
         using (var context = visual.RenderOpen()) {
             context.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, height));

@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using PdfPoint = System.Windows.Point;
 
 #pragma warning disable IL2026, IL2075, IL3050
 
@@ -69,53 +68,53 @@ public partial class MainWindow : Window
     private void BuildDocumentContextMenu()
     {
         // Viewing tools need only an open document. Content edits also need no restriction.
-        var editable = workspace.PageCount > 0 && !busy; var content = editable && restriction is null;
+        var documentReady = workspace.PageCount > 0 && !busy; var contentEditable = documentReady && restriction is null;
         DocumentToolsMenu.Items.Clear();
         DocumentToolsMenu.Items.Add(ContextItem("reading", "Lettura", ReadingMode_Click, !busy, ReadingLinks, "Icon.Document"));
-        DocumentToolsMenu.Items.Add(ContextItem("hand", "Mano · Sposta documento", HandMode_Click, editable, HandMode, "Icon.Hand"));
-        DocumentToolsMenu.Items.Add(ContextItem("select", "Seleziona testo PDF", SelectMode_Click, editable && workspace.AllowsContentCopy, selectMode, "Icon.Select"));
-        DocumentToolsMenu.Items.Add(ContextItem("table", "Copia tabella…", TableModeMenu_Click, editable && workspace.AllowsContentCopy, tableMode, "Icon.Table"));
-        DocumentToolsMenu.Items.Add(ContextItem("ocr", "Riconosci testo (OCR)…", OcrTool_Click, editable && workspace.AllowsContentCopy && restriction is null, false, "Icon.Select"));
-        var text = ContextItem("text", "Testo", isIcon: "Icon.Text"); text.Items.Add(ContextItem("insert-text", "Inserisci testo", TextMode_Click, content, textMode && pendingCodedText is null)); text.Items.Add(ContextItem("text-options", "Font, dimensione e colore…", TextToolsMenu_Click, !busy)); DocumentToolsMenu.Items.Add(text);
-        var codes = ContextItem("coded", "Testi codificati", isIcon: "Icon.Codes"); foreach (var item in codedTextLibrary.Items) { var value = item; codes.Items.Add(ContextItem("coded-" + value.Id, value.Code, (_, _) => PrepareCodedText(value.Text), content, pendingCodedText == value.Text)); }
+        DocumentToolsMenu.Items.Add(ContextItem("hand", "Mano · Sposta documento", HandMode_Click, documentReady, HandMode, "Icon.Hand"));
+        DocumentToolsMenu.Items.Add(ContextItem("select", "Seleziona testo PDF", SelectMode_Click, documentReady && workspace.AllowsContentCopy, selectMode, "Icon.Select"));
+        DocumentToolsMenu.Items.Add(ContextItem("table", "Copia tabella…", TableModeMenu_Click, documentReady && workspace.AllowsContentCopy, tableMode, "Icon.Table"));
+        DocumentToolsMenu.Items.Add(ContextItem("ocr", "Riconosci testo (OCR)…", OcrTool_Click, documentReady && workspace.AllowsContentCopy && restriction is null, false, "Icon.Select"));
+        var text = ContextItem("text", "Testo", iconKey: "Icon.Text"); text.Items.Add(ContextItem("insert-text", "Inserisci testo", TextMode_Click, contentEditable, textMode && pendingCodedText is null)); text.Items.Add(ContextItem("text-options", "Font, dimensione e colore…", TextToolsMenu_Click, !busy)); DocumentToolsMenu.Items.Add(text);
+        var codes = ContextItem("coded", "Testi codificati", iconKey: "Icon.Codes"); foreach (var item in codedTextLibrary.Items) { codes.Items.Add(ContextItem("coded-" + item.Id, item.Code, (_, _) => PrepareCodedText(item.Text), contentEditable, pendingCodedText == item.Text)); }
         if (codedTextLibrary.Items.Count == 0) codes.Items.Add(ContextItem("no-texts", "Nessun testo memorizzato", isEnabled: false));
         codes.Items.Add(new Separator()); codes.Items.Add(ContextItem("coded-options", "Gestisci testi codificati…", CodedTextsMenu_Click, true)); DocumentToolsMenu.Items.Add(codes);
-        DocumentToolsMenu.Items.Add(LibraryContextMenu(false, content));
-        DocumentToolsMenu.Items.Add(LibraryContextMenu(true, content));
-        var eraser = ContextItem("eraser", "Gomma", isIcon: "Icon.Eraser"); eraser.Items.Add(ContextItem("eraser-mode", "Seleziona area da cancellare", EraserMode_Click, content, eraserMode)); eraser.Items.Add(ContextItem("eraser-apply", "Cancella area selezionata", ApplyEraser_Click, ApplyEraserButton.IsEnabled)); eraser.Items.Add(ContextItem("eraser-clear", "Annulla selezione area", ClearEraser_Click, ClearEraserButton.IsEnabled)); DocumentToolsMenu.Items.Add(eraser);
-        var rotation = ContextItem("rotation", "Rotazione", isIcon: "Icon.Rotate"); rotation.Items.Add(ContextItem("rotate-left", "Pagina · 90° a sinistra", (_, _) => _ = RotateAsync(-90, false), content)); rotation.Items.Add(ContextItem("rotate-right", "Pagina · 90° a destra", (_, _) => _ = RotateAsync(90, false), content)); rotation.Items.Add(ContextItem("rotate-all-left", "Tutte le pagine · 90° a sinistra", (_, _) => _ = RotateAsync(-90, true), content)); rotation.Items.Add(ContextItem("rotate-all-right", "Tutte le pagine · 90° a destra", (_, _) => _ = RotateAsync(90, true), content)); DocumentToolsMenu.Items.Add(rotation);
-        var pages = ContextItem("pages", "Pagine", isIcon: "Icon.Pages"); pages.Items.Add(ContextItem("pages-blank", "Inserisci pagine vuote", AddBlankPages_Click, AddBlankPagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-import", "Aggiungi pagine da PDF…", ImportPages_Click, ImportPagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-delete", "Elimina pagine…", DeletePages_Click, DeletePagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-options", "Posizione e numero di pagine…", PagesMenu_Click, true)); DocumentToolsMenu.Items.Add(pages);
+        DocumentToolsMenu.Items.Add(LibraryContextMenu(false, contentEditable));
+        DocumentToolsMenu.Items.Add(LibraryContextMenu(true, contentEditable));
+        var eraser = ContextItem("eraser", "Gomma", iconKey: "Icon.Eraser"); eraser.Items.Add(ContextItem("eraser-mode", "Seleziona area da cancellare", EraserMode_Click, contentEditable, eraserMode)); eraser.Items.Add(ContextItem("eraser-apply", "Cancella area selezionata", ApplyEraser_Click, ApplyEraserButton.IsEnabled)); eraser.Items.Add(ContextItem("eraser-clear", "Annulla selezione area", ClearEraser_Click, ClearEraserButton.IsEnabled)); DocumentToolsMenu.Items.Add(eraser);
+        var rotation = ContextItem("rotation", "Rotazione", iconKey: "Icon.Rotate"); rotation.Items.Add(ContextItem("rotate-left", "Pagina · 90° a sinistra", (_, _) => _ = RotateAsync(-90, false), contentEditable)); rotation.Items.Add(ContextItem("rotate-right", "Pagina · 90° a destra", (_, _) => _ = RotateAsync(90, false), contentEditable)); rotation.Items.Add(ContextItem("rotate-all-left", "Tutte le pagine · 90° a sinistra", (_, _) => _ = RotateAsync(-90, true), contentEditable)); rotation.Items.Add(ContextItem("rotate-all-right", "Tutte le pagine · 90° a destra", (_, _) => _ = RotateAsync(90, true), contentEditable)); DocumentToolsMenu.Items.Add(rotation);
+        var pages = ContextItem("pages", "Pagine", iconKey: "Icon.Pages"); pages.Items.Add(ContextItem("pages-blank", "Inserisci pagine vuote", AddBlankPages_Click, AddBlankPagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-import", "Aggiungi pagine da PDF…", ImportPages_Click, ImportPagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-delete", "Elimina pagine…", DeletePages_Click, DeletePagesButton.IsEnabled)); pages.Items.Add(ContextItem("pages-options", "Posizione e numero di pagine…", PagesMenu_Click, true)); DocumentToolsMenu.Items.Add(pages);
         DocumentToolsMenu.Items.Add(ContextItem("electronic-signature", "Firma elettronica…", ElectronicSignature_Click, ElectronicSignatureButton.IsEnabled, false, "Icon.Certificate")); DocumentToolsMenu.Items.Add(new Separator());
         // InputGestureText only shows the shortcut text; it does not bind the key.
-        var edit = ContextItem("edit", "Modifica", isIcon: "Icon.Undo"); edit.Items.Add(ContextItem("undo", "Annulla", Undo_Click, UndoButton.IsEnabled)); ((MenuItem)edit.Items[^1]).InputGestureText = "Ctrl+Z"; edit.Items.Add(ContextItem("redo", "Ripeti", Redo_Click, RedoButton.IsEnabled)); ((MenuItem)edit.Items[^1]).InputGestureText = "Ctrl+Y"; edit.Items.Add(new Separator()); edit.Items.Add(ContextItem("copy-table", "Anteprima e copia tabella…", CopyTable_Click, CopyTableButton.IsEnabled)); edit.Items.Add(ContextItem("copy-text", "Copia testo selezionato", CopyText_Click, CopyTextButton.IsEnabled)); edit.Items.Add(ContextItem("edit-object", "Modifica oggetto selezionato…", EditText_Click, EditTextButton.IsEnabled)); edit.Items.Add(ContextItem("delete-object", "Elimina oggetto selezionato", DeleteText_Click, DeleteTextButton.IsEnabled)); DocumentToolsMenu.Items.Add(edit);
-        var view = ContextItem("view", "Visualizzazione", isIcon: "Icon.Pages"); view.Items.Add(ContextItem("fullscreen", IsFullScreen ? "Esci dallo schermo intero" : "Schermo intero", FullScreen_Click, isChecked: IsFullScreen)); ((MenuItem)view.Items[^1]).InputGestureText = "F11"; view.Items.Add(ContextItem("zoom-in", "Aumenta zoom", ZoomIn_Click, editable)); view.Items.Add(ContextItem("zoom-out", "Riduci zoom", ZoomOut_Click, editable)); view.Items.Add(ContextItem("fit", "Adatta alla larghezza", Fit_Click, editable)); view.Items.Add(ContextItem("search", "Cerca nel documento…", SearchMenu_Click, editable && workspace.AllowsContentCopy)); view.Items.Add(ContextItem("tools-panel", "Pannello strumenti", ToggleTools_Click, true, !IsFullScreen && ToolsPanel.Visibility == Visibility.Visible)); view.Items.Add(ContextItem("thumbnails-panel", "Miniature", ToggleThumbnails_Click, true, !IsFullScreen && ThumbnailsPanel.Visibility == Visibility.Visible)); DocumentToolsMenu.Items.Add(view);
-        var file = ContextItem("document", "Documento", isIcon: "Icon.Document"); file.Items.Add(ContextItem("open", "Apri…", Open_Click, true)); file.Items.Add(ContextItem("save", "Salva", Save_Click, SaveButton.IsEnabled)); file.Items.Add(ContextItem("save-copy", "Salva una copia…", Copy_Click, CopyButton.IsEnabled)); file.Items.Add(ContextItem("finalize", "Salva e Finalizza…", Finalize_Click, FinalizeButton.IsEnabled)); file.Items.Add(ContextItem("working-copy", "Crea copia di lavoro…", WorkingCopy_Click, WorkingCopyMenuItem.IsEnabled)); file.Items.Add(ContextItem("print", "Stampa / Anteprima…", Print_Click, PrintButton.IsEnabled)); file.Items.Add(ContextItem("email", "Invia via email…", Email_Click, EmailMenuItem.IsEnabled)); DocumentToolsMenu.Items.Add(file);
+        var edit = ContextItem("edit", "Modifica", iconKey: "Icon.Undo"); edit.Items.Add(ContextItem("undo", "Annulla", Undo_Click, UndoButton.IsEnabled)); ((MenuItem)edit.Items[^1]).InputGestureText = "Ctrl+Z"; edit.Items.Add(ContextItem("redo", "Ripeti", Redo_Click, RedoButton.IsEnabled)); ((MenuItem)edit.Items[^1]).InputGestureText = "Ctrl+Y"; edit.Items.Add(new Separator()); edit.Items.Add(ContextItem("copy-table", "Anteprima e copia tabella…", CopyTable_Click, CopyTableButton.IsEnabled)); edit.Items.Add(ContextItem("copy-text", "Copia testo selezionato", CopyText_Click, CopyTextButton.IsEnabled)); edit.Items.Add(ContextItem("edit-object", "Modifica oggetto selezionato…", EditText_Click, EditTextButton.IsEnabled)); edit.Items.Add(ContextItem("delete-object", "Elimina oggetto selezionato", DeleteText_Click, DeleteTextButton.IsEnabled)); DocumentToolsMenu.Items.Add(edit);
+        var view = ContextItem("view", "Visualizzazione", iconKey: "Icon.Pages"); view.Items.Add(ContextItem("fullscreen", IsFullScreen ? "Esci dallo schermo intero" : "Schermo intero", FullScreen_Click, isChecked: IsFullScreen)); ((MenuItem)view.Items[^1]).InputGestureText = "F11"; view.Items.Add(ContextItem("zoom-in", "Aumenta zoom", ZoomIn_Click, documentReady)); view.Items.Add(ContextItem("zoom-out", "Riduci zoom", ZoomOut_Click, documentReady)); view.Items.Add(ContextItem("fit", "Adatta alla larghezza", Fit_Click, documentReady)); view.Items.Add(ContextItem("search", "Cerca nel documento…", SearchMenu_Click, documentReady && workspace.AllowsContentCopy)); view.Items.Add(ContextItem("tools-panel", "Pannello strumenti", ToggleTools_Click, true, !IsFullScreen && ToolsPanel.Visibility == Visibility.Visible)); view.Items.Add(ContextItem("thumbnails-panel", "Miniature", ToggleThumbnails_Click, true, !IsFullScreen && ThumbnailsPanel.Visibility == Visibility.Visible)); DocumentToolsMenu.Items.Add(view);
+        var file = ContextItem("document", "Documento", iconKey: "Icon.Document"); file.Items.Add(ContextItem("open", "Apri…", Open_Click, true)); file.Items.Add(ContextItem("save", "Salva", Save_Click, SaveButton.IsEnabled)); file.Items.Add(ContextItem("save-copy", "Salva una copia…", Copy_Click, CopyButton.IsEnabled)); file.Items.Add(ContextItem("finalize", "Salva e Finalizza…", Finalize_Click, FinalizeButton.IsEnabled)); file.Items.Add(ContextItem("working-copy", "Crea copia di lavoro…", WorkingCopy_Click, WorkingCopyMenuItem.IsEnabled)); file.Items.Add(ContextItem("print", "Stampa / Anteprima…", Print_Click, PrintButton.IsEnabled)); file.Items.Add(ContextItem("email", "Invia via email…", Email_Click, EmailMenuItem.IsEnabled)); DocumentToolsMenu.Items.Add(file);
         var export = ContextItem("export", "Esporta");
-        var word = ContextItem("Word", "Word · testo e tabelle modificabili…", Export_Click, editable && workspace.AllowsContentCopy);
+        var word = ContextItem("Word", "Word · testo e tabelle modificabili…", Export_Click, documentReady && workspace.AllowsContentCopy);
         // Both Word entries carry the tag "Word"; only CommandParameter marks the faithful
         // variant.
-        var faithfulWord = ContextItem("Word", "Word · aspetto fedele…", Export_Click, editable && workspace.AllowsContentCopy); faithfulWord.CommandParameter = "Faithful";
-        export.Items.Add(word); export.Items.Add(faithfulWord); export.Items.Add(ContextItem("Pdf", "Adobe PDF…", Export_Click, editable));
-        export.Items.Add(ContextItem("Text", "Testo TXT…", Export_Click, editable && workspace.AllowsContentCopy));
-        var archive = ContextItem("archive", "PDF/A · copia visiva", isEnabled: editable && workspace.AllowsContentCopy);
+        var faithfulWord = ContextItem("Word", "Word · aspetto fedele…", Export_Click, documentReady && workspace.AllowsContentCopy); faithfulWord.CommandParameter = "Faithful";
+        export.Items.Add(word); export.Items.Add(faithfulWord); export.Items.Add(ContextItem("Pdf", "Adobe PDF…", Export_Click, documentReady));
+        export.Items.Add(ContextItem("Text", "Testo TXT…", Export_Click, documentReady && workspace.AllowsContentCopy));
+        var archive = ContextItem("archive", "PDF/A · copia visiva", isEnabled: documentReady && workspace.AllowsContentCopy);
         // Each profile's Tag is its enum name, which ExportArchive_Click turns back with
         // Enum.Parse. No enum member may be named "Standard". The parent item's enabled state
         // gates all of these entries.
         foreach (PdfArchiveProfile profile in Enum.GetValues<PdfArchiveProfile>()) archive.Items.Add(ContextItem(profile.ToString(), PdfArchive.Label(profile) + "…", ExportArchive_Click, true));
         export.Items.Add(archive);
-        export.Items.Add(ContextItem("Standard", "Da PDF/A a PDF standard…", ExportArchive_Click, editable && workspace.AllowsContentCopy));
+        export.Items.Add(ContextItem("Standard", "Da PDF/A a PDF standard…", ExportArchive_Click, documentReady && workspace.AllowsContentCopy));
         file.Items.Add(export);
     }
 
     /// <summary>
     /// A menu entry whose Tag is its key (ExportArchive_Click reads profiles back from it). The
-    /// isIcon key names a Geometry resource, drawn as the item's icon.
+    /// iconKey names a Geometry resource, drawn as the item's icon.
     /// </summary>
-    private MenuItem ContextItem(string key, string header, RoutedEventHandler? click = null, bool isEnabled = true, bool isChecked = false, string? isIcon = null)
+    private MenuItem ContextItem(string key, string header, RoutedEventHandler? click = null, bool isEnabled = true, bool isChecked = false, string? iconKey = null)
     {
         var item = new MenuItem { Header = header, Tag = key, IsEnabled = isEnabled, IsChecked = isChecked };
         if (click is not null) item.Click += click;
-        if (isIcon is not null && TryFindResource(isIcon) is Geometry icon)
+        if (iconKey is not null && TryFindResource(iconKey) is Geometry icon)
             item.Icon = new System.Windows.Shapes.Path { Data = icon, Width = 16, Height = 16, Stretch = Stretch.Uniform, Stroke = (Brush)FindResource("Fluent.Text"), StrokeThickness = 1.2 };
         return item;
     }
@@ -189,22 +188,22 @@ public partial class MainWindow : Window
         StatusLabel.Text = enabled ? "Gomma · Trascina sulla pagina, poi premi Canc o Cancella area · Esc per uscire" : "Modalità lettura";
     }
 
-    private PdfPoint EraserPoint(PdfPoint point)
+    private Point EraserPoint(Point point)
     {
         var size = workspace.PageSize(pageIndex);
         // Canvas pixels divided by Scale give page units. PageSize is in 96-dpi units, so ×72/96
         // turns it into points: a width of 816 gives 612. The clamp keeps the selection inside the
         // page.
-        return new PdfPoint(Math.Clamp(point.X / Scale, 0, size.Width * 72.0 / 96.0), Math.Clamp(point.Y / Scale, 0, size.Height * 72.0 / 96.0));
+        return new Point(Math.Clamp(point.X / Scale, 0, size.Width * 72.0 / 96.0), Math.Clamp(point.Y / Scale, 0, size.Height * 72.0 / 96.0));
     }
 
-    private void BeginEraserSelection(PdfPoint point)
+    private void BeginEraserSelection(Point point)
     {
         if (restriction is not null) return;
         eraserStart = EraserPoint(point); eraserArea = null; TextCanvas.Focus(); TextCanvas.CaptureMouse(); DrawAdditions(); UpdateControls();
     }
 
-    private void UpdateEraserSelection(PdfPoint point)
+    private void UpdateEraserSelection(Point point)
     {
         if (eraserStart is not { } start) return;
         // Rect(start, point) normalizes the corners, so a drag in any direction gives a positive
@@ -212,7 +211,7 @@ public partial class MainWindow : Window
         eraserArea = new Rect(start, EraserPoint(point)); DrawAdditions(); UpdateControls();
     }
 
-    private void FinishEraserSelection(PdfPoint point)
+    private void FinishEraserSelection(Point point)
     {
         // Update first so the release point is included. While eraserStart is set a drag is in
         // progress and ApplyEraserAsync refuses to run.
