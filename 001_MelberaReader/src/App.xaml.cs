@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Windows.Threading;
-using Melbera.Reader.Core;
 
 namespace Melbera.Reader;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text;
-using Melbera.Reader.Core;
 
 namespace Melbera.Reader;
 

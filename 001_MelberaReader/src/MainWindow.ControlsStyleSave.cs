@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using System.Globalization;
 using System.IO;
-using Melbera.Reader.Document;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;

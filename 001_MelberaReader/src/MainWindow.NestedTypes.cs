@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media.Imaging;
 using System.Windows.Shell;
-using Melbera.Reader.Core;
-using Melbera.Reader.Pdf;
 namespace Melbera.Reader;
 
 public partial class MainWindow : Window

@@ -15,8 +15,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using Melbera.Reader.Core;
-using Melbera.Reader.Pdf;
 
 namespace Melbera.Reader;
 

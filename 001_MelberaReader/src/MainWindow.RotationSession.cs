@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Melbera.Reader.Services;
 using System;
 using System.IO;
 using System.Linq;

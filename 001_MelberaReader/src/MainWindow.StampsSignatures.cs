@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Melbera.Reader.Core;
 using Microsoft.Win32;
 
 namespace Melbera.Reader;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Melbera.Reader.Core;
 
 namespace Melbera.Reader;
 

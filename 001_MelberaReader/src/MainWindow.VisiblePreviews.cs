@@ -8,7 +8,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Melbera.Reader.Core;
 using WpfPoint=System.Windows.Point;
 using WpfRect=System.Windows.Rect;
 using WpfRectangle=System.Windows.Shapes.Rectangle;

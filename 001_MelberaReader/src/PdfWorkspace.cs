@@ -3,7 +3,6 @@ using System.Text;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Melbera.Reader.Core;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;

@@ -1,4 +1,3 @@
-using Melbera.Reader.Pdf;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;

@@ -3,8 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Xml.Linq;
 using Microsoft.Win32;
-using Melbera.Reader.Core;
-using Melbera.Reader.Pdf;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.AcroForms.Fields;
 using UglyToad.PdfPig.Content;
